@@ -657,7 +657,7 @@ namespace EskiSistemKoprusu
                     }
                     try
                     {
-                        var cozulmus = YerelSifreCoz(ham);
+                        var cozulmus = YerelKriptoSaglayici.Coz(ham);
                         // This only reports whether the decrypted value is all digits or shaped
                         // like a GUID, plus its length, never its content.
                         var sadeceRakam = cozulmus.Length > 0 && cozulmus.All(char.IsDigit);

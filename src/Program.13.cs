@@ -232,7 +232,7 @@ namespace EskiSistemKoprusu
                 sirsizKip = true;
                 asama = "baglanti";
                 uygulamaDizini = SonUygulamaDizininiBul();
-                Type durumTipi = DllSozlesmesiniDogrula(uygulamaDizini);
+                Assembly durumTipi = DllSozlesmesiniDogrula(uygulamaDizini);
                 Type tip = TipiBul(durumTipi, AsmTipAdi);
                 // The working directory moves to the application folder before the DLL-dependent
                 // setup. Code invoked from the DLL may resolve relative paths against it.

@@ -302,13 +302,13 @@ namespace EskiSistemKoprusu
         {
             public string birimId;
             public List<object> personeller;
-            public bool BirimVeAktiflikUygun(object b) => OzellikMetni(b, "AileHekimligiBirimiID") == birimId && ProfilKaydiAktifMi(b);
+            public bool BirimVeAktiflikUygun(object b) => OzellikMetni(b, "AileHekimligiBirimiID") == birimId && HastaProfiliAktif(b);
             /// <summary>
             /// A target counts only when it belongs to the unit, is active, and matches an active
             /// staff record with the same PersonelID.
             /// </summary>
-            public bool HedefKisiEslesiyor(object h) => OzellikMetni(h, "AileHekimligiBirimiID") == birimId && ProfilKaydiAktifMi(h) && personeller.Any(p => OzellikMetni(p, "PersonelID") == OzellikMetni(h, "PersonelID") && ProfilKaydiAktifMi(p));
-            public bool PersonelEslesiyorMu(object a) => OzellikMetni(a, "AileHekimligiBirimiID") == birimId && ProfilKaydiAktifMi(a) && personeller.Any(p => OzellikMetni(p, "PersonelID") == OzellikMetni(a, "PersonelID") && ProfilKaydiAktifMi(p));
+            public bool HedefKisiEslesiyor(object h) => OzellikMetni(h, "AileHekimligiBirimiID") == birimId && HastaProfiliAktif(h) && personeller.Any(p => OzellikMetni(p, "PersonelID") == OzellikMetni(h, "PersonelID") && HastaProfiliAktif(p));
+            public bool PersonelEslesiyorMu(object a) => OzellikMetni(a, "AileHekimligiBirimiID") == birimId && HastaProfiliAktif(a) && personeller.Any(p => OzellikMetni(p, "PersonelID") == OzellikMetni(a, "PersonelID") && HastaProfiliAktif(p));
         }
 
         private sealed class BirimKodFiltresi
@@ -348,6 +348,35 @@ namespace EskiSistemKoprusu
             /// is converted to int, and a non-numeric value throws.
             /// </summary>
             public string anahtar; public object KayitDegeriAl(object s) => anahtar == null ? Convert.ToDateTime(OzellikDegeri(s, "KayitTarihi")) : (object)Convert.ToInt32(OzellikDegeri(s, anahtar));
+        }
+
+        private sealed class KisiIdTipBilgisi
+        {
+            public Type tip;
+        }
+
+        /// <summary>
+        /// One batch of the person lookup: the condition Contains(degerler, r.KisiID), built with
+        /// the exact KisiID type so the provider can translate it.
+        /// </summary>
+        private sealed class SorguParcasi
+        {
+            public KisiIdTipBilgisi vs;
+            public Array degerler;
+            public System.Linq.Expressions.Expression vt(System.Linq.Expressions.ParameterExpression r) =>
+                System.Linq.Expressions.Expression.Call(typeof(Enumerable), "Contains", new[] { vs.tip },
+                    System.Linq.Expressions.Expression.Constant(degerler), System.Linq.Expressions.Expression.Property(r, "KisiID"));
+        }
+
+        /// <summary>
+        /// The encryption method of the installed Hasta Kabul API, used where KSF fields are kept
+        /// in the API's encoding instead of the old library's AES.
+        /// </summary>
+        private static class YerelKriptoSaglayici
+        {
+            public const string Ad = "kurulu_api";
+            public static string Sifrele(string metin) => HastaKabulAPI.KriptoIslemleri.Sifrele(metin);
+            public static string Coz(string sifreli) => HastaKabulAPI.KriptoIslemleri.Coz(sifreli);
         }
 
         /// <summary>

@@ -8,8 +8,6 @@ namespace EskiSistemKoprusu
 {
     internal static partial class Program
     {
-        private static Func<object> InstanceFactory;
-
         private static void YardimiYaz()
         {
             Console.WriteLine("Kullanım: EskiSistemKoprusu.exe [seçenekler]");

@@ -396,7 +396,7 @@ namespace EskiSistemKoprusu
         {
             string enc;
             // Any encoding failure is treated as "not registered" rather than stopping the run.
-            try { enc = YerelSifreSifrele(tc); } catch { return 0; }
+            try { enc = YerelKriptoSaglayici.Sifrele(tc); } catch { return 0; }
             if (string.IsNullOrWhiteSpace(enc)) return 0;
             Type dbTipi = TipiBul(asmTipi.Assembly, "HastaKabulLibrary.HastaKabulDB");
             object db = Activator.CreateInstance(dbTipi);

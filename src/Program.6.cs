@@ -142,7 +142,7 @@ SELECT COUNT(*) FROM (
 
                 if (!string.IsNullOrWhiteSpace(tc))
                 {
-                    string yerelEnc = YerelSifreSifrele(tc);
+                    string yerelEnc = YerelKriptoSaglayici.Sifrele(tc);
                     Console.WriteLine("KOPRU_AES_ENC_UZUNLUK=" + yerelEnc.Length.ToString(System.Globalization.CultureInfo.InvariantCulture));
                     // Shows whether the local encryption of the given number gives exactly the
                     // stored value; 0 here means lookups by encrypted value will not match.

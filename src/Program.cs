@@ -215,11 +215,11 @@ namespace EskiSistemKoprusu
         private static Func<SqlConnection, String, List<String>, Object> ExecuteNonQueryBatch;
         private static Func<String, Boolean> IsEmptyOrWhitespace;
         private static Func<String, String> NormalizeTcKimlik;
-        private static Func<AnaKaynak, KaynakTuple<String, String, Boolean>> selectKeyMatcher;
+        private static Func<AnaKaynak, Tuple<String, String, Boolean>> selectKeyMatcher;
         private static Func<String, String> NormalizeAdi;
         private static Func<AnaKaynak, String> GetAnaKaynakKey;
         private static Func<IGrouping<String, AnaKaynak>, Boolean> IsDuplicateSourceGroup;
-        private static Func<AnaKaynak, KaynakTuple<String, String, Boolean>> selectFallbackMatcher;
+        private static Func<AnaKaynak, Tuple<String, String, Boolean>> selectFallbackMatcher;
         private static Func<Int32, Int32, String> FormatRangeLabel;
         private static Func<Int32, Int32, SqlParameter> CreateRangeParameter;
         private static Func<FieldInfo, Boolean> IsSerializedFieldFilter;

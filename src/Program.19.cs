@@ -1,0 +1,260 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Data;
+using System.Data.SqlClient;
+using System.Globalization;
+using System.Linq;
+using System.Reflection;
+using System.Security.Cryptography;
+using System.Text;
+
+namespace EskiSistemKoprusu
+{
+    internal static partial class Program
+    {
+        /// <summary>
+        /// Materialises one table property of the library's context. A missing or non-enumerable
+        /// property means the installed library does not fit the contract.
+        /// </summary>
+        private static List<object> TabloListesi(object context, string tabloAdi)
+        {
+            IEnumerable tablo = OzellikDegeri(context, tabloAdi) as IEnumerable;
+            if (tablo == null || tablo is string) throw new MissingMemberException("HastaKabulLibrary.HastaKabulDB", tabloAdi);
+            return tablo.Cast<object>().ToList();
+        }
+
+        /// <summary>
+        /// Decryption can leave blanks and '\0' padding at either end; both are removed.
+        /// </summary>
+        private static string Kirp(string metin)
+        {
+            return metin == null ? string.Empty : metin.Trim(' ', '\t', '\r', '\n', '\0');
+        }
+
+        /// <summary>
+        /// Decrypted text is plausible when it is not blank and holds no control or replacement
+        /// characters, which a wrong key would produce.
+        /// </summary>
+        private static bool MakulMetin(string metin)
+        {
+            return !string.IsNullOrWhiteSpace(metin) && metin.All(c => !char.IsControl(c) && c != '\uFFFD');
+        }
+
+        private static string DllSifreCoz(Assembly kutuphane, string sifreli)
+        {
+            Type crypto = TipiBul(kutuphane, "HastaKabulLibrary.Models.TntCryptoUtils");
+            MethodInfo decrypt = crypto.GetMethod("AES128_Decrypt", BindingFlags.Public | BindingFlags.Static, null, new[] { typeof(string) }, null);
+            if (decrypt == null) throw new MissingMethodException(crypto.FullName, "AES128_Decrypt(string)");
+            object acik = decrypt.Invoke(null, new object[] { sifreli });
+            return acik == null ? string.Empty : Convert.ToString(acik);
+        }
+
+        /// <summary>
+        /// A row property decrypted with the library. A missing row or value, or one that does
+        /// not decrypt, gives an empty string.
+        /// </summary>
+        private static string CozulmusMetin(Assembly kutuphane, object satir, string alan)
+        {
+            string sifreli = OzellikMetni(satir, alan);
+            if (string.IsNullOrWhiteSpace(sifreli)) return string.Empty;
+            try { return Kirp(DllSifreCoz(kutuphane, sifreli)); }
+            catch (Exception) { return string.Empty; }
+        }
+
+        private static object IlkEslesenAktif(List<object> satirlar, string alan, string deger)
+        {
+            return satirlar.FirstOrDefault(s => OzellikMetni(s, alan) == deger && HastaProfiliAktif(s));
+        }
+
+        private static int OzellikSayisi(object nesne, string alan)
+        {
+            object deger = OzellikDegeri(nesne, alan);
+            return deger == null ? 0 : Convert.ToInt32(deger, CultureInfo.InvariantCulture);
+        }
+
+        /// <summary>
+        /// Invokes the first static method of the library with this name and these exact
+        /// parameter types, wherever it is declared.
+        /// </summary>
+        private static object InvokeIlkUygun(Assembly kutuphane, string ad, Type[] tipler, params object[] degerler)
+        {
+            foreach (Type tip in kutuphane.GetTypes())
+            {
+                MethodInfo metot = tip.GetMethod(ad, BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, null, tipler, null);
+                if (metot != null) return metot.Invoke(null, degerler);
+            }
+            throw new KpsTaniHatasi("kps_dll_sozlesmesi_uyumsuz");
+        }
+
+        private static void IzYaz(string satir)
+        {
+            lock (izKilidi)
+            {
+                string zamanli = DateTime.Now.ToString("HH:mm:ss.fff", CultureInfo.InvariantCulture) + " " + satir;
+                if (izDosyasi == null) { Console.WriteLine(zamanli); return; }
+                izDosyasi.WriteLine(zamanli);
+                izDosyasi.Flush();
+            }
+        }
+
+        /// <summary>
+        /// Makes sure the library's application code is loaded. A value already present is left
+        /// as it is; otherwise the library loads its constants.
+        /// </summary>
+        private static void UssFirmaKodunuHazirla(Type asmTipi)
+        {
+            FieldInfo firma = asmTipi.GetField("FirmaKodu", BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic);
+            if (firma == null) throw new MissingFieldException(asmTipi.FullName, "FirmaKodu");
+            if (!string.IsNullOrWhiteSpace(Convert.ToString(firma.GetValue(null)))) return;
+            MethodInfo yukle = MetotBul(asmTipi, "SabitleriYukle");
+            if (yukle == null) throw new MissingMethodException(asmTipi.FullName, "SabitleriYukle");
+            yukle.Invoke(null, null);
+            if (string.IsNullOrWhiteSpace(Convert.ToString(firma.GetValue(null)))) throw new InvalidOperationException("uss_uygulama_kodu_hazir_degil");
+        }
+
+        /// <summary>
+        /// Windows-authentication connection to a read-only source. Server and catalog come from
+        /// discovery or a settings file, so anything that would add a keyword is refused.
+        /// </summary>
+        private static SqlConnectionStringBuilder WindowsSqlBaglantisi(string sunucu, string katalog)
+        {
+            foreach (string deger in new[] { sunucu, katalog })
+                if (string.IsNullOrWhiteSpace(deger) || deger.Length > 128 || deger.IndexOfAny(new[] { ';', '=', '\'', '"' }) >= 0 || deger.Any(char.IsControl))
+                    throw new InvalidOperationException("ana_hedef_gecersiz");
+            SqlConnectionStringBuilder b = new SqlConnectionStringBuilder();
+            b.DataSource = sunucu;
+            b.InitialCatalog = katalog;
+            b.IntegratedSecurity = true;
+            b.PersistSecurityInfo = false;
+            b.ApplicationIntent = ApplicationIntent.ReadOnly;
+            b.ConnectTimeout = 5;
+            return b;
+        }
+
+        /// <summary>
+        /// A stable, non-revealing id of the server and database behind an open connection, and
+        /// whether that database holds the old admission system's unit and admission tables.
+        /// </summary>
+        private static string KaynakKimligi(SqlConnection conn, out bool kabulVeritabani)
+        {
+            using (SqlCommand cmd = conn.CreateCommand())
+            {
+                cmd.CommandTimeout = 3;
+                cmd.CommandText = "SELECT @@SERVERNAME, DB_NAME(), CASE WHEN OBJECT_ID(N'dbo.BIRIM', N'U') IS NOT NULL AND OBJECT_ID(N'dbo.HASTA_KABUL', N'U') IS NOT NULL THEN 1 ELSE 0 END";
+                using (SqlDataReader r = cmd.ExecuteReader())
+                {
+                    if (!r.Read()) throw new InvalidOperationException("ana_kaynak_kimligi_yok");
+                    kabulVeritabani = Convert.ToInt32(r.GetValue(2), CultureInfo.InvariantCulture) == 1;
+                    string ad = (Convert.ToString(r.GetValue(0)) + "\\" + Convert.ToString(r.GetValue(1))).ToUpperInvariant();
+                    using (SHA256 sha = SHA256.Create())
+                        return BitConverter.ToString(sha.ComputeHash(Encoding.UTF8.GetBytes(ad)), 0, 8).Replace("-", "").ToLowerInvariant();
+                }
+            }
+        }
+
+        /// <summary>
+        /// Adds the source when it opens with Windows authentication and holds the main
+        /// database's admission table. A source already listed for the same unit is not added
+        /// twice.
+        /// </summary>
+        private static void KaynakDogrula(List<AnaKaynak> kaynaklar, string sunucu, string veritabani, string birim)
+        {
+            SqlConnectionStringBuilder hedef = WindowsSqlBaglantisi(sunucu, veritabani);
+            using (SqlConnection conn = new SqlConnection(hedef.ConnectionString))
+            {
+                conn.Open();
+                bool kabulVeritabani;
+                string kaynakId = KaynakKimligi(conn, out kabulVeritabani);
+                if (kabulVeritabani) return;
+                using (SqlCommand cmd = conn.CreateCommand())
+                {
+                    cmd.CommandTimeout = 3;
+                    cmd.CommandText = "SELECT OBJECT_ID(N'dbo.H_HASTA_KABUL', N'U')";
+                    object tablo = cmd.ExecuteScalar();
+                    if (tablo == null || tablo is DBNull) return;
+                }
+                if (kaynaklar.Any(k => k.KaynakId == kaynakId && k.Birim == birim)) return;
+                kaynaklar.Add(new AnaKaynak { Birim = birim, Baglanti = hedef.ConnectionString, KaynakId = kaynakId,
+                    Yerel = sunucu == "." || sunucu.StartsWith(".\\", StringComparison.Ordinal) });
+            }
+        }
+
+        private static IEnumerable<BirimOkumaHedefi> KayitliBirimHedefleriniOku()
+        {
+            return KayitliAnaKaynaklariOku().Select(k => {
+                SqlConnectionStringBuilder b = new SqlConnectionStringBuilder(k.Baglanti);
+                return new BirimOkumaHedefi { Birim = k.Birim, Sunucu = b.DataSource, Katalog = b.InitialCatalog, Baglanti = k.Baglanti,
+                    Hata = string.IsNullOrEmpty(k.Birim) ? "ana_birim_secimi_gerekli" : null };
+            }).ToList();
+        }
+
+        /// <summary>
+        /// One report section: its name, its column names and the rows of its query.
+        /// </summary>
+        private static object AnaDegerler(SqlConnection bag, string ad, string[] kolonlar, string sql)
+        {
+            return new { ad = ad, kolonlar = kolonlar, satirlar = AnaSatirlar(bag, sql) };
+        }
+
+        /// <summary>
+        /// Appends the patient's HYP follow-ups and the HYP items of the work plan, newest first.
+        /// </summary>
+        static void KlinikHypEkle(SqlConnection conn, string tc, List<List<object[]>> setler)
+        {
+            setler.Add(AnaSatirlar(conn, "SELECT TOP (20) TAKIPTIPI, HASTALIKTURU, PLANLANANTARIH, YAPILMATARIHI FROM H_HYP_IZLEM WHERE TCKIMLIKNO=@tc ORDER BY COALESCE(YAPILMATARIHI, PLANLANANTARIH) DESC", AnaParametre("@tc", SqlDbType.NVarChar, tc)));
+            setler.Add(AnaSatirlar(conn, "SELECT TOP (20) DURUM, TARIH, SONTARIH FROM H_IS_PLANI WHERE TCKIMLIKNO=@tc AND ISLEMTURU='HYP' ORDER BY TARIH DESC", AnaParametre("@tc", SqlDbType.NVarChar, tc)));
+        }
+
+        /// <summary>
+        /// Checks that the examination target fits the patient: 0 for the patient's own unit, 1
+        /// for another unit of the same institution (same first six digits), 2 for a patient
+        /// registered in another province. A unit-conflict warning or an empty family physician
+        /// blocks every case.
+        /// </summary>
+        private static int MuayeneHedefiniDogrula(HastaCozumSonucu hasta, string birimKodu, string kategori, string il)
+        {
+            if (hasta == null || !hasta.bulundu || !string.IsNullOrEmpty(hasta.uyari_kodu) || string.IsNullOrWhiteSpace(hasta.aile_hekimi))
+                throw new InvalidOperationException("muayene_hasta_uygun_degil");
+            string kayitli = hasta.kayitli_birim_kodu ?? "";
+            if (!BirimKoduGecerli(birimKodu) || !BirimKoduGecerli(kayitli) || il == null || il.Length != 2)
+                throw new InvalidOperationException("muayene_hedef_gecersiz");
+            if (kategori == "kendi_hastamiz" && birimKodu == kayitli) return MuayeneKendi;
+            if (kategori == "kurum_ici_misafir" && birimKodu != kayitli && birimKodu.Substring(0, 6) == kayitli.Substring(0, 6)) return MuayeneKurumIci;
+            if (kategori == "il_disi_misafir" && kayitli.StartsWith(il, StringComparison.Ordinal) && !birimKodu.StartsWith(il, StringComparison.Ordinal)) return MuayeneKurumDisi;
+            throw new InvalidOperationException("muayene_hedef_uyumsuz");
+        }
+
+        private static bool BirimKoduGecerli(string kod)
+        {
+            return kod != null && kod.Length == 7 && kod.All(c => c >= '0' && c <= '9');
+        }
+
+        private static int MuayeneSayisi(Dictionary<string, string> istek, string anahtar, bool sifirOlabilir)
+        {
+            string ham;
+            int sayi;
+            if (!istek.TryGetValue(anahtar, out ham) || !int.TryParse(ham, NumberStyles.None, CultureInfo.InvariantCulture, out sayi) || (sayi == 0 && !sifirOlabilir))
+                throw new InvalidOperationException("muayene_istek_gecersiz");
+            return sayi;
+        }
+
+        private static int KaliciKopruCalistir(bool gercekSiraOnayi) { throw new NotImplementedException("--kalici-stdin"); }
+        private static int KlinikIstemTumBirimler(string[] args) { throw new NotImplementedException("--klinik-istem-tum"); }
+        private static int KanIstemBildirim(string[] args) { throw new NotImplementedException("--kan-istem-bildirim"); }
+        private static int KanIstemIzle() { throw new NotImplementedException("--kan-istem-izle"); }
+        private static int KanIstemIzleTest() { throw new NotImplementedException("--kan-istem-izle-test"); }
+        private static int KanIstemSema(string[] args) { throw new NotImplementedException("--kan-istem-sema"); }
+        private static int MelisApiKesfi(string[] args) { throw new NotImplementedException("--melis-api-kesfi"); }
+        private static int KlinikSemaDok() { throw new NotImplementedException("--klinik-sema"); }
+        private static int MuayeneSirsizSozlesme() { throw new NotImplementedException("--muayene-sirsiz-sozlesme"); }
+        private static int KioskIzle(string[] args) { throw new NotImplementedException("--kiosk-izle"); }
+        private static void BirimProfilleriniYaz(Type asmTipi) { throw new NotImplementedException("--birim-profilleri"); }
+        private static void ParametreListesiniYaz(Type asmTipi) { throw new NotImplementedException("--parametre-listesi"); }
+        private static void YerelKabulSatirlariniYaz(Type asmTipi, int sayi) { throw new NotImplementedException("--yerel-kabul-dok"); }
+        private static void SemaDokumuYaz(Type asmTipi, string tablolar) { throw new NotImplementedException("--sema-dok"); }
+        private static void MhrsListesiniYaz(Type asmTipi, string birimKodu) { throw new NotImplementedException("--mhrs-liste-stdin"); }
+        private static void MhrsTcRandevusunuYaz(Type asmTipi, string tc) { throw new NotImplementedException("--mhrs-tc-randevu-stdin"); }
+        private static void MhrsYarinListesiniYaz(Type asmTipi, string birimKodu) { throw new NotImplementedException("--mhrs-yarin-stdin"); }
+    }
+}
