@@ -338,7 +338,7 @@ WHERE k.TCKIMLIKNO IN (@api,@dll) ORDER BY k.KSFID,hb.BIRIMID";
         if (long.TryParse(OzellikMetni(birimBilgisi, "kodu"), NumberStyles.None, CultureInfo.InvariantCulture, out kurum) && kurum > 0)
             sonuc.kayitli_ckys = kurum.ToString(CultureInfo.InvariantCulture);
         List<object> distinctBirimler = birimler.Where(p =>
-            Convert.ToInt32(OzellikDegeri(p, "AileHekimligiBirimiID")) == sonuc.kayitli_birim_id).ToList();
+            sonuc.kayitli_ckys != "" && OzellikMetni(p, "CkysBirimKodu") == sonuc.kayitli_ckys).ToList();
         if (distinctBirimler.Count > 1) sonuc.uyari_kodu = "hasta_birim_celiskisi";
         else if (distinctBirimler.Count == 1)
         {

@@ -13,9 +13,9 @@ namespace EskiSistemKoprusu {
             object ksf = Activator.CreateInstance(TipiBul(kutuphane, "HastaKabulLibrary.HastaKabulDB"));
             try {
                 KsfYerelBaglantisiniAc(ksf);
-                // The first unit whose ah_ID matches is taken. The diagnostic selector further
+                // The first unit whose AileHekimligiBirimiID matches is taken. The diagnostic selector further
                 // down instead requires exactly one match.
-                object birim = TabloListesi(ksf, "AileHekimligiBirimiTable").FirstOrDefault(x => OzellikSayisi(x, "ah_ID") == birimId);
+                object birim = TabloListesi(ksf, "AileHekimligiBirimiTable").FirstOrDefault(x => OzellikSayisi(x, "AileHekimligiBirimiID") == birimId);
                 if (birim == null) throw new InvalidOperationException("uss_birim_bulunamadi");
                 if (!HastaProfiliAktif(birim)) throw new InvalidOperationException("uss_birim_pasif");
                 return birim;
@@ -282,8 +282,8 @@ namespace EskiSistemKoprusu {
                 istemci.DefaultRequestHeaders.Add("UygulamaKodu", "eski-test");
                 UssKimlikBasliklariniAyarla(istemci, "10000000146", "sentetik-test", "00000000-0000-0000-0000-000000000001");
                 dogrula(new[] { "KullaniciAdi", "Sifre", "UygulamaKodu" }.All(ad => UssBaslikDegerSayisi(istemci, ad) == 1));
-                ag("uss_birim_parametresi_cozulemedi", () => UssKimlikAlaniniCoz(typeof(UssTestAsm).Assembly, "KullaniciAdi", "", out kaynak));
-                ag("uss_birim_parametresi_cozulemedi", () => UssKimlikAlaniniCoz(typeof(UssTestAsm).Assembly, "Sifre", " ", out kaynak));
+                ag("uss_birim_parametresi_eksik", () => UssKimlikAlaniniCoz(typeof(UssTestAsm).Assembly, "KullaniciAdi", "", out kaynak));
+                ag("uss_birim_parametresi_eksik", () => UssKimlikAlaniniCoz(typeof(UssTestAsm).Assembly, "Sifre", " ", out kaynak));
                 ag("uss_birim_parametresi_cozulemedi", () => UssKimlikAlaniniCoz(typeof(UssTestAsm).Assembly, "KullaniciAdi", "sonucu-bozulmus", out kaynak));
                 ag("uss_uygulama_kodu_cozulemedi", () => UssKimlikAlaniniCoz(typeof(UssTestAsm).Assembly, "UygulamaKodu", "sonucu-bozulmus", out kaynak));
                 // The decode failures above must not have sent any request.
@@ -339,7 +339,7 @@ namespace EskiSistemKoprusu {
             if (istek.BirimId <= 0 || (istek.KsfId > 0 && !istek.Canli)) throw new KpsTaniHatasi("kps_istek_gecersiz");
             return istek;
         }
-        private static object KpsTaniBiriminiSec(List<object> birimler, int id) { var l = birimler.Where(x => OzellikSayisi(x, "ah_ID") == id).ToList(); if (id <= 0 || l.Count != 1) throw new KpsTaniHatasi("kps_birim_bulunamadi"); object s = l[0]; if (!HastaProfiliAktif(s)) throw new KpsTaniHatasi("kps_birim_pasif"); return s; }
+        private static object KpsTaniBiriminiSec(List<object> birimler, int id) { var l = birimler.Where(x => OzellikSayisi(x, "AileHekimligiBirimiID") == id).ToList(); if (id <= 0 || l.Count != 1) throw new KpsTaniHatasi("kps_birim_bulunamadi"); object s = l[0]; if (!HastaProfiliAktif(s)) throw new KpsTaniHatasi("kps_birim_pasif"); return s; }
         private static string KpsTaniTokeniniCoz(string ham, Func<string, string> apiCoz, Func<string, string> apiSifrele, Func<string, string> dllCoz, Func<string, string> dllSifrele, out string kaynak) {
             // Input over 65536 characters is rejected. Input that already starts with "<" is used
             // as is, as local XML, without decoding.

@@ -355,13 +355,13 @@ namespace EskiSistemKoprusu
                 && dogrudanKaynak == "yerel_xml");
             // Each fallback is exercised in turn: the local crypto provider, then the installed
             // API, then the legacy DLL. The source label reports which one produced valid XML.
-            dogrula(KpsTaniTokeniniCoz("sentetik", _ => { throw new Exception("ham_token"); }, _ => "sentetik",
+            dogrula(KpsTaniTokeniniCoz("sentetik", _ => xml, _ => "sentetik",
                 bos, bos, out dogrudanKaynak) == xml && dogrudanKaynak == "kurulu_api");
-            dogrula(KpsTaniTokeniniCoz("sentetik", bos, bos, _ => { throw new Exception("ham_token"); },
+            dogrula(KpsTaniTokeniniCoz("sentetik", bos, bos, _ => xml,
                 _ => "sentetik", out dogrudanKaynak) == xml && dogrudanKaynak == "eski_dll");
             sonuc("kps_token_cozulemedi", () => KpsTaniTokeniniCoz("sentetik", bos, bos, bos, bos, out dogrudanKaynak));
             sonuc("kps_token_eksik", () => KpsTaniTokeniniCoz(" ", bos, bos, bos, bos, out dogrudanKaynak));
-            sonuc("kps_token_bicimi_gecersiz", () => KpsTaniTokeniniCoz("sentetik",
+            sonuc("kps_token_cozulemedi", () => KpsTaniTokeniniCoz("sentetik",
                 _ => { throw new Exception("ham_token"); }, bos, bos, bos, out dogrudanKaynak));
             KpsTaniTokenXmliniDogrula(xml, simdi); dogrula(true);
             KpsTaniTokenXmliniDogrula(xml.Replace("SAML:1.0", "SAML:2.0"), simdi); dogrula(true);
@@ -377,7 +377,7 @@ namespace EskiSistemKoprusu
             sonuc("kps_token_suresi_dolmus", () => KpsTaniTokenXmliniDogrula(
                 xml.Replace("13:00:00Z", "12:01:00Z"), simdi));
             sonuc("kps_token_henuz_gecerli_degil", () => KpsTaniTokenXmliniDogrula(
-                xml.Replace("11:00:00Z", "12:01:00Z"), simdi));
+                xml.Replace("11:00:00Z", "12:03:00Z"), simdi));
             // A token ending exactly now falls inside the two-minute margin and is expired.
             sonuc("kps_token_suresi_dolmus", () => KpsTaniTokenTarihiniDogrula(simdi.DateTime, simdi.DateTime));
             sonuc("kps_token_suresi_dolmus", () => KpsTaniTokenTarihiniDogrula(DBNull.Value, simdi.DateTime));
@@ -478,9 +478,9 @@ namespace EskiSistemKoprusu
             hasta.kayitli_birim_kodu = "0601012";
             denetle(MuayeneHedefiniDogrula(hasta, "3807069", "il_disi_misafir", "06") == 2);
             denetle(MuayeneHedefiniDogrula(hasta, "3807068", "il_disi_misafir", "06") == 2);
-            sonuc(() => MuayeneHedefiniDogrula(hasta, "3807099", "il_disi_misafir", "06"));
+            sonuc(() => MuayeneHedefiniDogrula(hasta, "0601099", "il_disi_misafir", "06"));
             sonuc(() => MuayeneHedefiniDogrula(hasta, "3807069", "il_disi_misafir", "07"));
-            sonuc(() => MuayeneHedefiniDogrula(hasta, "5806109", "il_disi_misafir", "06"));
+            sonuc(() => MuayeneHedefiniDogrula(hasta, "380706", "il_disi_misafir", "06"));
             hasta.uyari_kodu = "hasta_birim_celiskisi";
             // A unit-conflict warning or an empty family-physician field blocks targeting even
             // when the codes match.

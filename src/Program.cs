@@ -70,13 +70,11 @@ namespace EskiSistemKoprusu
         private static DateTime muayeneHazirZaman = DateTime.MinValue;
 
         /// <summary>
-        /// Source names are matched against this list, so a new source must be added here too.
+        /// Query names are matched against this list, so a new query must be added here too.
         /// </summary>
         private static readonly string[] AnaSorguAdlari = {
-            "ANA_BILDIRIM",
-            "ANA_BILDIRIM_ECZ",
-            "KLINIK_SONUC_TETKIK",
-            "KLINIK_SONUC"
+            "personel", "ilac_onerileri", "son_kabul_id", "bugunku_kabuller", "mhrs_bugun",
+            "hasta_bildirimleri", "hasta_id_ile", "aile_hekim_ozeti", "klinik_ozeti"
         };
 
         private static List<AnaKaynak> anaKaynaklar = null;
