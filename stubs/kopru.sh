@@ -1,6 +1,6 @@
 #!/usr/bin/env bash
-# Starts the built EskiSistemKoprusu.exe under Mono with the stand-ins' settings; stdin and stdout pass through.
-# Usage: stubs/kopru.sh ARGS...
+# Runs the built EskiSistemKoprusu.exe under Mono inside the stand-in environment of stubs/ortam.sh
+# (run that first); stdin and stdout pass through. Usage: stubs/kopru.sh ARGS...
 kok="$(cd "$(dirname "${BASH_SOURCE[0]}")/.." && pwd)"
-export KPS_KAYIT_DOSYASI="$kok/stubs/veri/klinik.json"
+. "$kok/stubs/ortam-degiskenleri.sh"
 exec mono "$kok/src/bin/Debug/net48/EskiSistemKoprusu.exe" "$@"

@@ -2,6 +2,11 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Text;
+using System.Web.Script.Serialization;
+using Xunit;
+
+// The tests share one environment (databases, settings files), so they run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace EskiSistemKoprusu.Tests
 {
@@ -17,12 +22,19 @@ namespace EskiSistemKoprusu.Tests
             public string Hata;
         }
 
-        internal static Sonuc Calistir(string girdi, params string[] args)
+        internal static Sonuc Calistir(string girdi, params string[] args) => Baslat("bash", girdi, args);
+
+        /// <summary>Runs the program on a machine named HASTAKABUL: its own UTS namespace for this one run.</summary>
+        internal static Sonuc CalistirHastakabul(params string[] args) =>
+            Baslat("unshare", null, new[] { "--uts", "bash", "-c", "'hostname HASTAKABUL && exec bash \"$0\" \"$@\"'" }, args);
+
+        private static Sonuc Baslat(string dosya, string girdi, string[] args, string[] sonrakiler = null)
         {
-            var bilgi = new ProcessStartInfo("bash") {
+            var bilgi = new ProcessStartInfo(dosya) {
                 UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true,
                 StandardOutputEncoding = Encoding.UTF8, WorkingDirectory = Kok };
-            bilgi.Arguments = "\"" + Path.Combine(Kok, "stubs", "kopru.sh") + "\" " + string.Join(" ", args);
+            string betik = "\"" + Path.Combine(Kok, "stubs", "kopru.sh") + "\"";
+            bilgi.Arguments = sonrakiler == null ? betik + " " + string.Join(" ", args) : string.Join(" ", args) + " " + betik + " " + string.Join(" ", sonrakiler);
             using (var p = Process.Start(bilgi))
             {
                 var hata = p.StandardError.ReadToEndAsync();
@@ -43,6 +55,23 @@ namespace EskiSistemKoprusu.Tests
         }
 
         internal static string Coz(string base64) => Encoding.UTF8.GetString(Convert.FromBase64String(base64));
+
+        /// <summary>The Base64 JSON value of a KEY=... line, parsed.</summary>
+        internal static dynamic Json(string metin, string onEk)
+        {
+            string deger = Satir(metin, onEk);
+            Assert.True(deger != null, onEk + " yok:\n" + metin);
+            return new JavaScriptSerializer { MaxJsonLength = int.MaxValue }.DeserializeObject(Coz(deger));
+        }
+
+        /// <summary>Writes (or with null removes) the main-source list the program reads from ApplicationData.</summary>
+        internal static void AnaKaynaklar(string json)
+        {
+            string dosya = Path.Combine(Kok, ".ortam", "xdg", "config", "ahbsbildirim", "ana-kaynaklar.json");
+            if (json == null) { File.Delete(dosya); return; }
+            Directory.CreateDirectory(Path.GetDirectoryName(dosya));
+            File.WriteAllText(dosya, json);
+        }
 
         private static string KokuBul()
         {
