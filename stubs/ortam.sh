@@ -1,7 +1,7 @@
 #!/usr/bin/env bash
 # Stand-in environment for EskiSistemKoprusu (idempotent): installs missing system packages, builds the stubs, and
 # creates and starts, when not running, a private PostgreSQL cluster, a private Kerberos KDC and stubs/Sunucular
-# (SQL Server and SQL Browser stand-ins), all under .ortam/; lays out the old application folder and settings.ini;
+# (SQL Server, SQL Browser and USS stand-ins), all under .ortam/; lays out the old application folder and settings.ini;
 # loads the seed data when the databases are new. stubs/kopru.sh runs the program inside this environment.
 set -euo pipefail
 kok="$(cd "$(dirname "${BASH_SOURCE[0]}")/.." && pwd)"
@@ -9,7 +9,7 @@ ortam="$kok/.ortam"
 . "$kok/stubs/ortam-degiskenleri.sh"
 mkdir -p "$ortam"
 
-paketler=(mono-complete postgresql krb5-kdc krb5-admin-server krb5-user)
+paketler=(mono-complete postgresql krb5-kdc krb5-admin-server krb5-user openssl)
 eksik=(); for p in "${paketler[@]}"; do dpkg -s "$p" >/dev/null 2>&1 || eksik+=("$p"); done
 if [ ${#eksik[@]} -gt 0 ]; then
   apt-get update -qq && DEBIAN_FRONTEND=noninteractive apt-get install -y -qq "${eksik[@]}" >/dev/null
@@ -61,8 +61,28 @@ if [ ! -f "$k/principal" ]; then
 fi
 if ! pgrep -f "krb5kdc.*$k" >/dev/null; then krb5kdc -P "$k/kdc.pid" -n -r AHBS.TEST >"$k/kdc.log" 2>&1 & fi
 
-# The old application's folder with settings.ini beside the app-* folders (the library comes as a stand-in).
-mkdir -p "$XDG_DATA_HOME/SBAhbsHastaKabulSistemi/app-1.0.0" "$XDG_CONFIG_HOME"
+# USS: a CA and a server certificate for ussservis.saglik.gov.tr (SAN DNS) with its PFX for stubs/Sunucular ($USS_PFX),
+# made once under .ortam/uss/; the CA is trusted for Mono as $XDG_CONFIG_HOME/.mono/new-certs/Trust/<subject hash>.0.
+u="$ortam/uss"; mkdir -p "$u"
+if [ ! -f "$USS_PFX" ]; then
+  openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=EskiSistemKoprusu USS Test CA" -keyout "$u/ca.key" \
+    -out "$u/ca.pem" -addext basicConstraints=critical,CA:TRUE -addext keyUsage=critical,keyCertSign,cRLSign 2>/dev/null
+  openssl req -newkey rsa:2048 -nodes -subj "/CN=ussservis.saglik.gov.tr" -keyout "$u/sunucu.key" -out "$u/sunucu.csr" 2>/dev/null
+  printf 'subjectAltName=DNS:ussservis.saglik.gov.tr\nbasicConstraints=CA:FALSE\nkeyUsage=digitalSignature,keyEncipherment\nextendedKeyUsage=serverAuth\n' > "$u/sunucu.ext"
+  openssl x509 -req -in "$u/sunucu.csr" -CA "$u/ca.pem" -CAkey "$u/ca.key" -CAcreateserial -days 3650 -sha256 \
+    -extfile "$u/sunucu.ext" -out "$u/sunucu.pem" 2>/dev/null
+  openssl pkcs12 -export -inkey "$u/sunucu.key" -in "$u/sunucu.pem" -out "$USS_PFX" -passout "pass:$USS_PFX_SIFRE"
+fi
+mkdir -p "$XDG_CONFIG_HOME/.mono/new-certs/Trust"
+cp "$u/ca.pem" "$XDG_CONFIG_HOME/.mono/new-certs/Trust/$(openssl x509 -hash -noout -in "$u/ca.pem").0"
+
+# The old application's folder with settings.ini beside the app-* folders; its libraries are the stand-ins
+# stubs/HastaKabulLibrary and stubs/MELIS, with the HastaKabul API assembly they ship with.
+uygulama="$XDG_DATA_HOME/SBAhbsHastaKabulSistemi/app-1.0.0"
+mkdir -p "$uygulama" "$XDG_CONFIG_HOME"
+dotnet build "$kok/stubs/HastaKabulLibrary/HastaKabulLibrary.csproj" -nologo -v q -o "$ortam/eski-derleme" >/dev/null
+for d in HastaKabulLibrary MELIS; do cp "$ortam/eski-derleme/$d.dll" "$uygulama/"; done
+cp "$kok/src/bin/Debug/net48/HastaKabulAPI.dll" "$uygulama/"
 printf 'Data Source=.\\SQLEXPRESS\n' > "$XDG_DATA_HOME/SBAhbsHastaKabulSistemi/settings.ini"
 
 # Seed data: its dates are relative to the load day, so it is loaded again on a new day (or with ORTAM_VERI_YUKLE=1).
@@ -71,7 +91,7 @@ if [ "$(cat "$ortam/veri-gunu" 2>/dev/null)" != "$(date +%F)" ] || [ "${ORTAM_VE
   date +%F > "$ortam/veri-gunu"
 fi
 
-# The servers: SQL Server on 127.0.0.1:1433 and SQL Browser on UDP 1434.
+# The servers: SQL Server on 127.0.0.1:1433, SQL Browser on UDP 1434, the USS proxy on 127.0.0.1:$USS_VEKIL_PORT.
 if ! { exec 3<>/dev/tcp/127.0.0.1/1433; } 2>/dev/null; then
   setsid nohup dotnet "$ortam/sunucular/Sunucular.dll" >"$ortam/sunucular.log" 2>&1 < /dev/null &
   for i in $(seq 1 100); do grep -q SUNUCULAR_HAZIR "$ortam/sunucular.log" 2>/dev/null && break; sleep 0.2; done

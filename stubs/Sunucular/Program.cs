@@ -19,6 +19,8 @@ namespace Sunucular
             string sspiGiris = Environment.GetEnvironmentVariable("SUNUCULAR_SSPI_GIRIS") ?? "HASTAKABUL\\Yonetici";
             TdsSunucusu.Baslat(IPAddress.Loopback, 1433, sspiGiris, PgOturum.Ac);
             TarayiciSunucusu.Baslat(1434, 1433);
+            EskiServis.Baslat(3858);
+            UssSunucusu.Baslat(); // USS web service stand-in (Uss/): USS_VEKIL_PORT, USS_PFX, USS_PFX_SIFRE, KPS_KAYIT_DOSYASI
             Console.WriteLine("SUNUCULAR_HAZIR");
             Thread.Sleep(Timeout.Infinite);
             return 0;

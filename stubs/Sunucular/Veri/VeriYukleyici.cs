@@ -43,7 +43,7 @@ namespace Sunucular
 
             using (TabloYazici y = new TabloYazici(Baglanti(pgTaban, "sbhastakabul"), "sbhastakabul"))
             {
-                SbHastaKabulTohumu.Yaz(klinik, y);
+                SbHastaKabulTohumu.Yaz(Path.Combine(veriDizini, "klinik.json"), klinik, tarih, y);
                 y.Bitir();
                 y.OzetYaz();
             }
