@@ -45,7 +45,7 @@ namespace EskiSistemKoprusu.Tests
                 "Database:VeritabaniBaglantisi,HastaBirimTable:List`1,HastaKabulTable:IQueryable`1,HekimTable:List`1,KisiTable:IQueryable`1," +
                 "KsfTable:List`1,ParametrelerTable:List`1,PersonelTable:List`1", Kopru.Coz(Kopru.Satir(cikti, "KOPRU_DB_TIP_B64=")));
             string birim = Satirlar(cikti, "KOPRU_TIP_B64=").Select(Kopru.Coz).Single(t => t.StartsWith("HastaKabulLibrary.Models.AileHekimligiBirimi|"));
-            Assert.Contains("ah_ID:Int32,AileHekimligiBirimiID:Int32,", birim);
+            Assert.Contains("AileHekimligiBirimiID:Int32,", birim);
             Assert.Contains(",StsToken:String,StsTokenEncrypted:String,StsTokenEndOfDate:Nullable`1", birim);
         }
 

@@ -1,6 +1,6 @@
 // Stand-in for the old library's entry class (HastaKabulLibrary.Models.ASM): database connection check, startup
-// (DAOs, application constants), and the contract members the bridge checks. The patient flow, KPS and USS
-// members of the old library are not part of this stand-in yet.
+// (DAOs, application constants, unit parameters), and the contract members the bridge checks; other files add
+// the patient flow, KPS and USS members to this partial class.
 using System;
 using System.Data.SqlClient;
 using HastaKabulLibrary.Data;
@@ -10,7 +10,7 @@ using MELIS;
 
 namespace HastaKabulLibrary.Models
 {
-    public class ASM
+    public partial class ASM
     {
         /// <summary>Filled by the constructor (the library's startup).</summary>
         public static HastaKabulDao hastaKabulDao;
@@ -49,6 +49,10 @@ namespace HastaKabulLibrary.Models
         {
             FirmaKodu = Convert.ToString(Veri.Tek("SELECT MIN(DEGER) FROM dbo.PARAMETRELER WHERE BIRIMID IS NULL AND PARAMETRE = @p", "@p", "UygulamaKodu"));
         }
+
+        /// <summary>A unit's parameter from dbo.PARAMETRELER as stored (the USS credentials encrypted), or null.</summary>
+        public static object BirimParametreDegerGetir(AileHekimligiBirimi birim, string parametre) =>
+            Veri.Tek("SELECT MIN(DEGER) FROM dbo.PARAMETRELER WHERE BIRIMID = @b AND PARAMETRE = @p", "@b", birim.AileHekimligiBirimiID, "@p", parametre);
 
         public void BirimParametreKontrol()
         {

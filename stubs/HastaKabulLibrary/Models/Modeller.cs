@@ -8,7 +8,6 @@ namespace HastaKabulLibrary.Models
     public class AileHekimligiBirimi
     {
         public int AileHekimligiBirimiID { get; set; }
-        public int ah_ID { get => AileHekimligiBirimiID; set => AileHekimligiBirimiID = value; }
         public string BirimKodu { get; set; }
         public long CkysBirimKodu { get; set; }
         public string BirimAdi { get; set; }
