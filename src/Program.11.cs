@@ -582,10 +582,11 @@ namespace EskiSistemKoprusu
                 var kod = OzellikMetni(birim, "BirimKodu");
                 Console.WriteLine("UBT_BIRIM kod=" + kod + " id=" + OzellikMetni(birim, "AileHekimligiBirimiID")
                     + " aktif=" + aktif);
-                // With a code given, the unit is matched by its BirimKodu text even if it is
-                // inactive. The first match wins.
+                // With a code given, the unit is matched by its BirimKodu number (a leading 0 of
+                // the province code included) even if it is inactive. The first match wins.
+                int kodSayisi;
                 if (secilenBirim == null
-                    && (birimKodu == 0 ? aktif : kod == birimKodu.ToString(CultureInfo.InvariantCulture)))
+                    && (birimKodu == 0 ? aktif : int.TryParse(kod, out kodSayisi) && kodSayisi == birimKodu))
                     secilenBirim = birim;
             }
             if (secilenBirim == null)

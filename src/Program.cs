@@ -57,9 +57,10 @@ namespace EskiSistemKoprusu
         private static Boolean sirsizKip = false;
 
         /// <summary>
-        /// These KSF columns are handled separately from the other fields as encrypted values.
+        /// These KSF columns are handled separately from the other fields as encrypted values. The
+        /// identity number comes first: index 0 is read as the T.C. (KsfUyumPlaniniOku).
         /// </summary>
-        private static readonly string[] KsfKriptoAlanlari = { "IBANNO", "EFATURAADRESI", "EFATURAALIASI" };
+        private static readonly string[] KsfKriptoAlanlari = { "TCKIMLIKNO", "ADI", "SOYADI", "DOGUMYERI", "ANAADI", "BABAADI", "HEKIMADI", "HEKIMSOYADI" };
         /// <summary>
         /// These four fields cache one prepared patient for an examination. -1 and
         /// DateTime.MinValue mark that nothing is cached, so they should be reset together.

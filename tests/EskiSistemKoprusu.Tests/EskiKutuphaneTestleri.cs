@@ -176,8 +176,9 @@ namespace EskiSistemKoprusu.Tests
         public void SirsizSifreliMetaIkiKodlamayiAyirir()
         {
             string cikti = Basarili(null, "--sirsiz-sifreli-meta", "--kabul-id", "48236", "--referans-id", "48232", "--saglayici-kontrolu");
-            Assert.Equal(new[] { "TEST|kabul_id=48236|ksf_id=2|misafir_durum=null|hasta_turu=1", "REFERANS|kabul_id=48232|ksf_id=9|misafir_durum=null|hasta_turu=2" },
-                Satirlar(cikti, "SIRSIZ_META_KAYIT="));
+            // The program's query has no ORDER BY: the two rows may come in either order.
+            Assert.Equal(new[] { "REFERANS|kabul_id=48232|ksf_id=9|misafir_durum=null|hasta_turu=2", "TEST|kabul_id=48236|ksf_id=2|misafir_durum=null|hasta_turu=1" },
+                Satirlar(cikti, "SIRSIZ_META_KAYIT=").OrderBy(x => x));
             Assert.Contains("TEST|TCKIMLIKNO|dolu|karakter=24|bicim=base64_aes_blok_uyumlu|bayt=16", Satirlar(cikti, "SIRSIZ_META_ALAN="));
             // The installed API's decryption fits only Serkan's row.
             string[] saglayici = Satirlar(cikti, "SIRSIZ_SAGLAYICI_ALAN=");

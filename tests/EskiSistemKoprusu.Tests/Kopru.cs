@@ -28,7 +28,7 @@ namespace EskiSistemKoprusu.Tests
         internal static Sonuc CalistirHastakabul(params string[] args) =>
             Baslat("unshare", null, new[] { "--uts", "bash", "-c", "'hostname HASTAKABUL && exec bash \"$0\" \"$@\"'" }, args);
 
-        private static Sonuc Baslat(string dosya, string girdi, string[] args, string[] sonrakiler = null)
+        internal static Sonuc Baslat(string dosya, string girdi, string[] args, string[] sonrakiler = null)
         {
             var bilgi = new ProcessStartInfo(dosya) {
                 UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true,

@@ -37,7 +37,7 @@ namespace HastaKabulLibrary.Data
             }
         }
 
-        private static SqlCommand Komut(SqlConnection c, string sql, object[] parametreler)
+        internal static SqlCommand Komut(SqlConnection c, string sql, object[] parametreler)
         {
             SqlCommand k = c.CreateCommand();
             k.CommandText = sql;

@@ -61,12 +61,6 @@ namespace HastaKabulLibrary.Models
 
         public enum ArayuzTipi { kiosk_arayuzu = 1, personel_arayuzu = 2 }
 
-        public class KioskIslemleri
-        {
-            public static HastaSiraVerDonusMesaj HekimHastaKabulSiraVer(string tcKimlikNo) =>
-                throw new NotSupportedException("Kiosk sıra verme bu vekil kütüphanede yok.");
-        }
-
         /// <summary>The patient's lab history from the MELIS service.</summary>
         public static class MelisIslemleri
         {

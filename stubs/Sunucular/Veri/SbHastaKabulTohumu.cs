@@ -97,7 +97,7 @@ namespace Sunucular.Veri
             foreach (EskiBirim b in e.Birimler.Where(b => b.Uss != null))
             {
                 y.Ekle("PARAMETRELER", ("BIRIMID", b.Id), ("PARAMETRE", "eskrsusername"), ("DEGER", dll(b.Uss.KullaniciAdi)));
-                y.Ekle("PARAMETRELER", ("BIRIMID", b.Id), ("PARAMETRE", "eskrspassword"), ("DEGER", dll(b.Uss.Sifre)));
+                y.Ekle("PARAMETRELER", ("BIRIMID", b.Id), ("PARAMETRE", "eskrspassword"), ("DEGER", dll(b.Uss.KayitliSifre ?? b.Uss.Sifre)));
             }
 
             foreach (EskiLog l in e.EskiLog)
@@ -136,6 +136,7 @@ namespace Sunucular.Veri
         {
             public string KullaniciAdi { get; set; }
             public string Sifre { get; set; }
+            public string KayitliSifre { get; set; }
         }
 
         private sealed class EskiKisi
