@@ -64,7 +64,7 @@ namespace EskiSistemKoprusu.Tests
             Assert.Equal(new object[] { "DİKLORON 75 MG/3 ML IM AMPUL", "4" }, (object[])kume(2)[0]);
             Assert.Equal(2, kume(2).Length);
             Assert.Equal("48241", ((object[])kume(3)[0])[0]);
-            Assert.Equal(6, kume(4).Length);
+            Assert.Equal(7, kume(4).Length);
             // Today's MHRS appointments in time order; a number of '0' is not an appointment.
             Assert.Equal(new[] { "48236", "48238", "48240", "48234" }, kume(5).Select(r => (string)((object[])r)[0]).ToArray());
             Assert.Equal(new[] { "48240", "48241" }, kume(6).Select(r => (string)((object[])r)[0]).ToArray());

@@ -73,7 +73,7 @@ namespace EskiSistemKoprusu.Tests
             // Unit|HASTATIPI|MISAFIRDURUM|MHRS|afternoon|ISLEMTURU|count over 30 days; the deleted 48230 is left out,
             // MHRS numbers "", " " and "0" count as none.
             string[] beklenen = { "0605101|1|-1|0|0|1|2", "0605101|3|2|0|0|1|2", "0605101|1|-1|1|0|1|1", "0605101|1|-1|1|1|1|2",
-                "0605102|1|-1|1|0|1|2", "0605102|1|-1|0|0|1|2", "0605103|1|-1|1|0|1|1", "0605103|1|-1|1|1|1|1" };
+                "0605102|1|-1|1|0|1|2", "0605102|1|-1|0|0|1|2", "0605103|1|-1|1|0|1|2", "0605103|1|-1|1|1|1|1" };
             string cikti = Basarili(null, "--kabul-sayilari", "30");
             Assert.Equal(beklenen.OrderBy(s => s), Satirlar(cikti, "KOPRU_KABUL_SAYI=").OrderBy(s => s));
             Assert.Equal("8", Kopru.Satir(cikti, "KOPRU_KABUL_SAYI_SATIR="));
@@ -83,8 +83,8 @@ namespace EskiSistemKoprusu.Tests
         public void YerelSayimTabloToplamlariniVerir()
         {
             string cikti = Basarili(null, "--yerel-sayim");
-            var beklenen = new Dictionary<string, string> { { "HK_TOPLAM", "14" }, { "HK_SILINMEMIS", "13" }, { "HK_MHRS_DOLU", "9" },
-                { "HK_BUGUN", "6" }, { "HK_BUGUN_MHRS", "4" }, { "HK_AYRI_BIRIM", "3" }, { "KSF_TOPLAM", "12" }, { "HASTA_BIRIM_TOPLAM", "10" } };
+            var beklenen = new Dictionary<string, string> { { "HK_TOPLAM", "15" }, { "HK_SILINMEMIS", "14" }, { "HK_MHRS_DOLU", "10" },
+                { "HK_BUGUN", "7" }, { "HK_BUGUN_MHRS", "5" }, { "HK_AYRI_BIRIM", "3" }, { "KSF_TOPLAM", "12" }, { "HASTA_BIRIM_TOPLAM", "10" } };
             foreach (var b in beklenen) Assert.Equal(b.Key + "=" + b.Value, b.Key + "=" + Kopru.Satir(cikti, "KOPRU_SAYIM_" + b.Key + "="));
         }
 
