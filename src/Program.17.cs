@@ -378,8 +378,8 @@ namespace EskiSistemKoprusu
             Func<MethodBase,string> kimlik = m => m.DeclaringType.FullName + "." + m.Name + "#" + m.MetadataToken;
             var kenarlar = new List<object[]>();
             var notlar = new List<string>();
-            Action<MethodBase,MethodBase,int,string> ekle = (kaynakMetot,hedef,derinlik,kaynakKanit) => kenarlar.Add(new object[] {
-                kimlik(kaynakMetot),hedef.Module.Assembly.GetName().Name,kimlik(hedef),derinlik,kaynakKanit});
+            Action<MethodBase,MethodBase,int,string> ekle = (kaynakMetot,hedef,derinlik,kaynakKanit) => { kenarlar.Add(new object[] {
+                kimlik(kaynakMetot),hedef.Module.Assembly.GetName().Name,kimlik(hedef),derinlik,kaynakKanit}); kuyruk.Enqueue(Tuple.Create(hedef,derinlik)); };
             // The walk stops after 160 distinct methods; whatever remains queued is reported as a
             // truncated target in the output.
             while (kuyruk.Count > 0 && ziyaret.Count < 160)

@@ -268,10 +268,16 @@ namespace EskiSistemKoprusu.Tests
             var sonuc = Kopru.Calistir(null, "--klinik-melis-akis");
             Assert.Equal(0, sonuc.Kod);
             dynamic json = Kopru.Json(sonuc.Cikti, "KOPRU_KLINIK_MELIS_AKIS_B64=");
-            Assert.Equal(3, json["ziyaretSayisi"]);
-            string[] kenarlar = ((object[])json["cagrilar"][0]["satirlar"]).Select(s => Hucre(s, 0).Split('#')[0] + ">" + Hucre(s, 2).Split('#')[0]).ToArray();
-            Assert.Contains("HastaKabulLibrary.Models.ASM+MelisIslemleri.LaboratuvarGecmisGetir>MELIS.MelisWebService.HastaGecmisZiyaretleriniGetir", kenarlar);
-            Assert.Contains("MELIS.MelisWebService.TektikSonucGetir>MELIS.MelisWebService.Cagir", kenarlar);
+            // The walk goes past the three entry methods: a call target is expanded in its turn, one step deeper.
+            Assert.True(json["ziyaretSayisi"] > 3);
+            object[] satirlar = json["cagrilar"][0]["satirlar"];
+            string[] kenarlar = satirlar.Select(s => Hucre(s, 0).Split('#')[0] + ">" + Hucre(s, 2).Split('#')[0] + "@" + ((object[])s)[3]).ToArray();
+            Assert.Contains("HastaKabulLibrary.Models.ASM+MelisIslemleri.LaboratuvarGecmisGetir>MELIS.MelisWebService.HastaGecmisZiyaretleriniGetir@1", kenarlar);
+            Assert.Contains("MELIS.MelisWebService.TektikSonucGetir>MELIS.MelisWebService.Cagir@1", kenarlar);
+            Assert.Contains("MELIS.MelisWebService.Cagir>MELIS.MelisWebService.get_ServisAdresi@2", kenarlar);
+            // A method reached twice is expanded once: each source's edges form one run.
+            var kaynaklar = satirlar.Select(s => Hucre(s, 0)).ToList();
+            Assert.Equal(kaynaklar.Distinct().Count(), kaynaklar.Where((k, i) => i == 0 || k != kaynaklar[i - 1]).Count());
         }
 
         [Fact]
