@@ -253,8 +253,67 @@ namespace EskiSistemKoprusu
         private static void ParametreListesiniYaz(Type asmTipi) { throw new NotImplementedException("--parametre-listesi"); }
         private static void YerelKabulSatirlariniYaz(Type asmTipi, int sayi) { throw new NotImplementedException("--yerel-kabul-dok"); }
         private static void SemaDokumuYaz(Type asmTipi, string tablolar) { throw new NotImplementedException("--sema-dok"); }
-        private static void MhrsListesiniYaz(Type asmTipi, string birimKodu) { throw new NotImplementedException("--mhrs-liste-stdin"); }
-        private static void MhrsTcRandevusunuYaz(Type asmTipi, string tc) { throw new NotImplementedException("--mhrs-tc-randevu-stdin"); }
-        private static void MhrsYarinListesiniYaz(Type asmTipi, string birimKodu) { throw new NotImplementedException("--mhrs-yarin-stdin"); }
+        private static void MhrsListesiniYaz(Type asmTipi, string birimKodu) { MhrsGunListesiniYaz(asmTipi, birimKodu, DateTime.Today); }
+
+        /// <summary>
+        /// Reads the local appointment list of one unit for one day: the day's admissions with an
+        /// MHRS number whose unit is the one with this code, each with its person's T.C. in Base64.
+        /// </summary>
+        private static void MhrsGunListesiniYaz(Type asmTipi, string birimKodu, DateTime gun)
+        {
+            object cozumleyici = Activator.CreateInstance(TipiBul(asmTipi.Assembly, "HastaKabulLibrary.HastaKabulDB"));
+            try
+            {
+                AileHekimligiFiltresi filtre = new AileHekimligiFiltresi();
+                filtre.BirimFiltre = new BirimKodFiltresi();
+                filtre.BirimFiltre.birimKodu = birimKodu;
+                object birim = TabloListesi(cozumleyici, "AileHekimligiBirimiTable").FirstOrDefault(filtre.BirimFiltre.BirimKoduEslesiyor);
+                if (birim == null) throw new InvalidOperationException("MHRS listesi için birim bulunamadı: " + birimKodu);
+                // The filter's birimId must be set before it is used as the predicate below.
+                filtre.birimId = OzellikMetni(birim, "AileHekimligiBirimiID");
+                List<object> adaylar = BugunkuRandevuAdaylariniOku(cozumleyici, gun).Where(filtre.AileHekimligiEslesiyor).ToList();
+                Dictionary<string, object> kisiler = RandevuKisileriniOku(cozumleyici, adaylar);
+                Console.WriteLine("KOPRU_MHRS_BIRIM=" + birimKodu);
+                Console.WriteLine("KOPRU_MHRS_TARIH=" + gun.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture));
+                foreach (object aday in adaylar)
+                {
+                    string tc = HastaAlaniniCoz(asmTipi.Assembly, "TCKIMLIKNO", OzellikMetni(kisiler[OzellikMetni(aday, "KisiID")], "TcKimlikNoEncrypted"));
+                    Console.WriteLine("KOPRU_MHRS_SATIR=" + string.Join("|", OzellikMetni(aday, "HastaKabulID"), OzellikMetni(aday, "KisiID"), Base64(tc),
+                        ((DateTime)OzellikDegeri(aday, "KAYITTARIHI")).ToString("O", CultureInfo.InvariantCulture), OzellikMetni(aday, "SiraNo"), OzellikMetni(aday, "MhrsRandevuNo").Trim()));
+                }
+                Console.WriteLine("KOPRU_MHRS_SAYISI=" + adaylar.Count.ToString(CultureInfo.InvariantCulture));
+            }
+            finally
+            {
+                IDisposable atim = cozumleyici as IDisposable;
+                if (atim != null) atim.Dispose();
+            }
+        }
+
+        /// <summary>
+        /// Searches today's appointments in all units for the person with this T.C.; neither the
+        /// input nor any candidate's T.C. is printed.
+        /// </summary>
+        private static void MhrsTcRandevusunuYaz(Type asmTipi, string tc)
+        {
+            object cozumleyici = Activator.CreateInstance(TipiBul(asmTipi.Assembly, "HastaKabulLibrary.HastaKabulDB"));
+            try
+            {
+                List<object> adaylar = BugunkuRandevuAdaylariniOku(cozumleyici, DateTime.Today);
+                Dictionary<string, object> kisiler = RandevuKisileriniOku(cozumleyici, adaylar);
+                List<object> eslesenler = adaylar.Where(a => HastaAlaniniCoz(asmTipi.Assembly, "TCKIMLIKNO", OzellikMetni(kisiler[OzellikMetni(a, "KisiID")], "TcKimlikNoEncrypted")) == tc).ToList();
+                foreach (object aday in eslesenler)
+                    Console.WriteLine("KOPRU_MHRS_TC_RANDEVU=" + string.Join("|", OzellikMetni(OzellikDegeri(aday, "ENCOUNTER"), "WARD"), OzellikMetni(aday, "HastaKabulID"), OzellikMetni(aday, "KisiID"),
+                        ((DateTime)OzellikDegeri(aday, "KAYITTARIHI")).ToString("O", CultureInfo.InvariantCulture), OzellikMetni(aday, "SiraNo"), OzellikMetni(aday, "MhrsRandevuNo").Trim()));
+                Console.WriteLine("KOPRU_MHRS_TC_RANDEVU_SAYISI=" + eslesenler.Count.ToString(CultureInfo.InvariantCulture));
+            }
+            finally
+            {
+                IDisposable atim = cozumleyici as IDisposable;
+                if (atim != null) atim.Dispose();
+            }
+        }
+
+        private static void MhrsYarinListesiniYaz(Type asmTipi, string birimKodu) { MhrsGunListesiniYaz(asmTipi, birimKodu, DateTime.Today.AddDays(1)); }
     }
 }

@@ -297,6 +297,47 @@ namespace EskiSistemKoprusu.Tests
                 sorgu("\"sorgu\":\"hasta_id_ile\",\"idler\":[48236,48240,48232]").Select(s => string.Join("|", s[0], s[1], s[2])).OrderBy(s => s));
         }
 
+        // "@" stands for the listed day (yyyy-MM-dd): today, or tomorrow for --mhrs-yarin-stdin.
+        [Theory]
+        [InlineData("--mhrs-liste-stdin", 0, "0605102", "48238|4|NDM4Mjc1MTY5NzI=|@T09:25:00.0000000|3|7203368012", "48240|10|OTkyMDE3MzQ1MDA=|@T10:30:00.0000000|5|7203370458")]
+        // 48239 ("0") and 48241 (" ") drop out.
+        [InlineData("--mhrs-liste-stdin", 0, "0605101", "48236|2|MjE1ODM5NDY3Mzg=|@T08:40:00.0000000|1|7203366541")]
+        [InlineData("--mhrs-yarin-stdin", 1, "0605103", "48227|6|NjUxNDkyODM3Mzg=|@T09:10:00.0000000|0|7203389917")]
+        [InlineData("--mhrs-yarin-stdin", 1, "0605101")]
+        public void MhrsListesiBiriminGunlukRandevulariniVerir(string kip, int gun, string birim, params string[] beklenen)
+        {
+            string cikti = Basarili(birim + "\n", kip);
+            string tarih = DateTime.Today.AddDays(gun).ToString("yyyy-MM-dd");
+            Assert.Equal(birim, Kopru.Satir(cikti, "KOPRU_MHRS_BIRIM="));
+            Assert.Equal(tarih, Kopru.Satir(cikti, "KOPRU_MHRS_TARIH="));
+            Assert.Equal(beklenen.Select(s => s.Replace("@", tarih)), Satirlar(cikti, "KOPRU_MHRS_SATIR="));
+            Assert.Equal(beklenen.Length.ToString(), Kopru.Satir(cikti, "KOPRU_MHRS_SAYISI="));
+        }
+
+        [Theory]
+        [InlineData("21583946738", "0605101|48236|2|@T08:40:00.0000000|1|7203366541")]
+        // Ayşe's 48241 has a blank MHRS number.
+        [InlineData("10458273628")]
+        public void MhrsTcRandevusuTcYazmadanBulunur(string tc, params string[] beklenen)
+        {
+            var sonuc = Kopru.Calistir(tc + "\n", "--mhrs-tc-randevu-stdin");
+            Assert.True(sonuc.Kod == 0, sonuc.Cikti + sonuc.Hata);
+            string tarih = DateTime.Today.ToString("yyyy-MM-dd");
+            Assert.Equal(beklenen.Select(s => s.Replace("@", tarih)), Satirlar(sonuc.Cikti, "KOPRU_MHRS_TC_RANDEVU="));
+            Assert.Equal(beklenen.Length.ToString(), Kopru.Satir(sonuc.Cikti, "KOPRU_MHRS_TC_RANDEVU_SAYISI="));
+            Assert.DoesNotContain(tc, sonuc.Cikti + sonuc.Hata);
+            Assert.DoesNotContain(Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(tc)), sonuc.Cikti + sonuc.Hata);
+        }
+
+        [Fact]
+        public void MhrsListesiBilinmeyenBirimiKutuphaneYuklendiktenSonraReddeder()
+        {
+            var sonuc = Kopru.Calistir("0605199\n", "--mhrs-liste-stdin");
+            Assert.Equal(1, sonuc.Kod);
+            Assert.Contains("[OK] Eski uygulama dizini", sonuc.Cikti);
+            Assert.Equal("InvalidOperationException: MHRS listesi için birim bulunamadı: 0605199", Kopru.Coz(Kopru.Satir(sonuc.Hata, "KOPRU_HATA_B64=")));
+        }
+
         [Theory]
         [InlineData("12345678901\n", "--yol-b-dogrula-stdin", "T.C. kimlik numarası biçimi/checksum geçersiz.")]
         [InlineData("21583946739\n", "--yerel-hasta-kontrol-stdin", "T.C. kimlik numarası biçimi/checksum geçersiz.")]
@@ -307,6 +348,7 @@ namespace EskiSistemKoprusu.Tests
         [InlineData(null, "--sirsiz-ksf-tc-b64 --ksfid 0", "Kullanım: --sirsiz-ksf-tc-b64 --ksfid N")]
         [InlineData(null, "--sirsiz-sifreli-meta --kabul-id 0 --referans-id 48232", "Kullanım: --sirsiz-sifreli-meta --kabul-id N --referans-id M [--saglayici-kontrolu]")]
         [InlineData(null, "--sirsiz-birim-aday --birim-id 3", "Kullanım: --sirsiz-birim-aday --birim-id 2")]
+        [InlineData("21583946739\n", "--mhrs-tc-randevu-stdin", "Geçerli T.C. kimlik numarası gerekli.")]
         public void GecersizGirdiKutuphaneYuklenmedenReddedilir(string girdi, string args, string mesaj)
         {
             var sonuc = Kopru.Calistir(girdi, args.Split(' '));
