@@ -4,10 +4,13 @@ using System.Collections.Generic;
 using System.Data;
 using System.Data.SqlClient;
 using System.Globalization;
+using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Security.Cryptography;
 using System.Text;
+using System.Threading;
+using System.Web.Script.Serialization;
 
 namespace EskiSistemKoprusu
 {
@@ -240,13 +243,118 @@ namespace EskiSistemKoprusu
         }
 
         private static int KaliciKopruCalistir(bool gercekSiraOnayi) { throw new NotImplementedException("--kalici-stdin"); }
-        private static int KlinikIstemTumBirimler(string[] args) { throw new NotImplementedException("--klinik-istem-tum"); }
-        private static int KanIstemBildirim(string[] args) { throw new NotImplementedException("--kan-istem-bildirim"); }
-        private static int KanIstemIzle() { throw new NotImplementedException("--kan-istem-izle"); }
-        private static int KanIstemIzleTest() { throw new NotImplementedException("--kan-istem-izle-test"); }
-        private static int KanIstemSema(string[] args) { throw new NotImplementedException("--kan-istem-sema"); }
-        private static int MelisApiKesfi(string[] args) { throw new NotImplementedException("--melis-api-kesfi"); }
-        private static int KlinikSemaDok() { throw new NotImplementedException("--klinik-sema"); }
+        private static int KlinikIstemTumBirimler(string[] args)
+        {
+            string melis = args.Length > 1 ? args[1].Trim() : "";
+            if (melis.Length > 0 && (melis.Length < 6 || melis.Length > 15 || !melis.All(Char.IsDigit))) throw new ArgumentException("melis_no_gecersiz");
+            List<object> birimler = KayitliBirimlerdeYurut((conn, birim, uyarilar) => { List<object> bolumler = new List<object>(); IstemKaynakKesfi(conn, melis, bolumler, uyarilar); return bolumler; });
+            Console.WriteLine("KOPRU_KLINIK_ISTEM_TUM_B64=" + Base64(new JavaScriptSerializer { MaxJsonLength = Int32.MaxValue }.Serialize(new { kontrat = 1, salt = (melis.Length > 0), birimler })));
+            return 0;
+        }
+
+        /// <summary>
+        /// Lab requests (L codes) of the last @gun days sent to Melis, by examination; no T.C. or
+        /// physician column.
+        /// </summary>
+        private const string KanIstemSql = "SELECT CONVERT(varchar(30),MUAYENEID),ID,LTRIM(RTRIM(ISTEMKODU)),ISTEMACIKADI,PANELADI,MIKTAR,ONAY,GONDERIMDURUM,DURUM,SONUCDURUM,ISLEMTURU,MOBIL,ORNEKNO,KAYITTARIHI,DEGISTIRMETARIHI,NUMUNEZAMANI,PRTID FROM dbo.H_MUAYENE_ISTEMLER WHERE KAYITTARIHI>=DATEADD(DAY,-@gun,GETDATE()) AND LTRIM(ISTEMKODU) LIKE 'L%' AND GONDERIMDURUM<>0 ORDER BY MUAYENEID,ID";
+
+        private static int KanIstemBildirim(string[] args)
+        {
+            // Read as --kabul-sayilari reads its day count: default 1, clamped to 1..90.
+            int gun = args.Length > 1 ? Math.Max(1, Math.Min(90, Convert.ToInt32(args[1], CultureInfo.InvariantCulture))) : 1;
+            List<object> birimler = KayitliBirimlerdeYurut((conn, birim, uyarilar) => KanIstemDegisenleri(new Dictionary<string, string>(), birim, AnaSatirlar(conn, KanIstemSql, AnaParametre("@gun", SqlDbType.Int, gun))));
+            Console.WriteLine("KOPRU_KAN_ISTEM_BILDIRIM_B64=" + Base64(new JavaScriptSerializer { MaxJsonLength = Int32.MaxValue }.Serialize(new { kontrat = 1, gun,
+                sutunlar = new[] { "id", "kod", "acikAd", "panel", "miktar", "onay", "gonderimDurum", "durum", "sonucDurum", "islemTuru", "mobil", "ornekNo", "kayit", "degistirme", "numune", "prtId" }, birimler })));
+            return 0;
+        }
+
+        /// <summary>
+        /// The examinations (cell 0) whose rows are new or differ from the state kept under
+        /// "birim|muayeneId"; their new state is stored.
+        /// </summary>
+        private static List<object> KanIstemDegisenleri(Dictionary<string, string> onceki, string birim, List<object[]> satirlar)
+        {
+            List<object> degisenler = new List<object>();
+            foreach (IGrouping<string, object[]> muayene in satirlar.GroupBy(s => (string)s[0]))
+            {
+                object[][] istemler = muayene.Select(s => s.Skip(1).ToArray()).ToArray();
+                string anahtar = birim + "|" + muayene.Key, durum = new JavaScriptSerializer { MaxJsonLength = Int32.MaxValue }.Serialize(istemler), eski;
+                if (onceki.TryGetValue(anahtar, out eski) && eski == durum) continue;
+                onceki[anahtar] = durum;
+                degisenler.Add(new { muayeneId = muayene.Key, istemler });
+            }
+            return degisenler;
+        }
+
+        private static int KanIstemIzle()
+        {
+            // The watch ends when standard input closes.
+            new Thread(() => { Console.In.ReadToEnd(); izDur = true; }) { IsBackground = true }.Start();
+            Dictionary<string, string> onceki = new Dictionary<string, string>();
+            for (; ; Thread.Sleep(KanIzlemeAraligiMs))
+            {
+                List<object> birimler = KayitliBirimlerdeYurut((conn, birim, uyarilar) => KanIstemDegisenleri(onceki, birim, AnaSatirlar(conn, KanIstemSql, AnaParametre("@gun", SqlDbType.Int, 1))));
+                Console.WriteLine("KOPRU_KAN_ISTEM_IZLE_B64=" + Base64(new JavaScriptSerializer { MaxJsonLength = Int32.MaxValue }.Serialize(new { kontrat = 1, birimler })));
+                Console.Out.Flush();
+                if (izDur) return 0;
+            }
+        }
+
+        private static int KanIstemIzleTest()
+        {
+            int sayac = 0;
+            Action<bool> denetle = d => { if (!d) throw new Exception("kan_istem_izle_test_basarisiz"); sayac++; };
+            Dictionary<string, string> onceki = new Dictionary<string, string>();
+            Func<string, List<object[]>, string> gecis = (birim, s) => String.Join(",", KanIstemDegisenleri(onceki, birim, s).Select(m => OzellikMetni(m, "muayeneId")).ToArray());
+            List<object[]> satirlar = new List<object[]> { new object[] { "1", "10", "L2100", "2" }, new object[] { "1", "11", "L2110", "2" }, new object[] { "2", "12", "L1030", "2" } };
+            denetle(gecis("0605101", satirlar) == "1,2");
+            denetle(gecis("0605101", satirlar) == "");
+            satirlar[2][3] = "3";
+            denetle(gecis("0605101", satirlar) == "2");
+            denetle(gecis("0605102", satirlar) == "1,2");
+            satirlar.Add(new object[] { "3", "13", "L3010", "2" });
+            denetle(gecis("0605101", satirlar) == "3");
+            denetle(gecis("0605101", new List<object[]>()) == "");
+            Console.WriteLine("KAN_ISTEM_IZLE_TEST={0}/{0};db=0;ag=0", sayac);
+            return 0;
+        }
+
+        private static int KanIstemSema(string[] args)
+        {
+            List<object> birimler = KayitliBirimlerdeYurut((conn, birim, uyarilar) => AnaSatirlar(conn, "SELECT s.name,t.name,c.name,ty.name FROM sys.tables t JOIN sys.schemas s ON s.schema_id=t.schema_id JOIN sys.columns c ON c.object_id=t.object_id JOIN sys.types ty ON ty.user_type_id=c.user_type_id WHERE t.name IN ('H_MUAYENE_ISTEMLER','H_MELIS_ISTEM_BILGILERI') ORDER BY s.name,t.name,c.column_id"));
+            Console.WriteLine("KOPRU_KAN_ISTEM_SEMA_B64=" + Base64(new JavaScriptSerializer { MaxJsonLength = Int32.MaxValue }.Serialize(new { kontrat = 1, sutunlar = new[] { "sema", "tablo", "sutun", "tip" }, birimler })));
+            return 0;
+        }
+
+        private static int MelisApiKesfi(string[] args)
+        {
+            uygulamaDizini = SonUygulamaDizininiBul();
+            DllSozlesmesiniDogrula(uygulamaDizini);
+            List<object[]> metotlar = new List<object[]>(), ozellikler = new List<object[]>();
+            foreach (Type tip in Assembly.LoadFrom(Path.Combine(uygulamaDizini, "MELIS.dll")).GetExportedTypes().OrderBy(t => t.FullName))
+            {
+                foreach (MethodInfo m in tip.GetMethods(BindingFlags.Public | BindingFlags.Instance | BindingFlags.Static | BindingFlags.DeclaredOnly).Where(x => !x.IsSpecialName))
+                    metotlar.Add(new object[] { tip.FullName, m.Name, String.Join(",", m.GetParameters().Select(p => p.ParameterType.Name + " " + p.Name).ToArray()), m.ReturnType.ToString() });
+                foreach (PropertyInfo p in tip.GetProperties(BindingFlags.Public | BindingFlags.Instance))
+                    ozellikler.Add(new object[] { tip.FullName, p.Name, p.PropertyType.ToString() });
+            }
+            object[] bolumler = { new { ad = "metotlar", kolonlar = new[] { "tip", "metot", "parametreler", "donus" }, satirlar = metotlar }, new { ad = "ozellikler", kolonlar = new[] { "tip", "ozellik", "tur" }, satirlar = ozellikler } };
+            Console.WriteLine("KOPRU_MELIS_API_B64=" + Base64(new JavaScriptSerializer { MaxJsonLength = Int32.MaxValue }.Serialize(new { versiyon = 1, bolumler })));
+            return 0;
+        }
+
+        private static int KlinikSemaDok()
+        {
+            uygulamaDizini = SonUygulamaDizininiBul();
+            Assembly asm = DllSozlesmesiniDogrula(uygulamaDizini);
+            Environment.CurrentDirectory = uygulamaDizini;
+            YerelDllBaglantisiniHazirla(asm, TipiBul(asm, AsmTipAdi));
+            object[] bolumler;
+            using (SqlConnection bag = AnaAhbsBaglantisiAc(asm))
+                bolumler = new[] { AnaDegerler(bag, "sema", new[] { "sema", "tablo", "sutun", "tip" }, "SELECT s.name,t.name,c.name,ty.name FROM sys.tables t JOIN sys.schemas s ON s.schema_id=t.schema_id JOIN sys.columns c ON c.object_id=t.object_id JOIN sys.types ty ON ty.user_type_id=c.user_type_id ORDER BY s.name,t.name,c.column_id") };
+            Console.WriteLine("KOPRU_KLINIK_SEMA_B64=" + Base64(new JavaScriptSerializer { MaxJsonLength = Int32.MaxValue }.Serialize(new { versiyon = 1, bolumler })));
+            return 0;
+        }
         private static int MuayeneSirsizSozlesme() { throw new NotImplementedException("--muayene-sirsiz-sozlesme"); }
         private static int KioskIzle(string[] args) { throw new NotImplementedException("--kiosk-izle"); }
         private static void BirimProfilleriniYaz(Type asmTipi) { throw new NotImplementedException("--birim-profilleri"); }
