@@ -105,6 +105,80 @@ namespace EskiSistemKoprusu.Tests
         }
 
         [Fact]
+        public void KlinikIstemTumBirimlerdeIstemleriBulur()
+        {
+            Kopru.AnaKaynaklar(BirimliKaynak);
+            var sonuc = Kopru.Calistir(null, "--klinik-istem-tum", "4100236042");
+            Assert.Equal(0, sonuc.Kod);
+            dynamic birim = Kopru.Json(sonuc.Cikti, "KOPRU_KLINIK_ISTEM_TUM_B64=")["birimler"][0];
+            Assert.True(birim["baglandi"]);
+            Assert.Equal(12, ((object[])birim["veri"]).Length);
+            Assert.Equal(4, ((object[])((object[])birim["veri"]).Cast<dynamic>().Single(b => b["ad"] == "ornekMuayeneIstemleri")["satirlar"]).Length);
+        }
+
+        [Theory]
+        [InlineData("9", new[] { "731601" }, 4)]
+        [InlineData("30", new[] { "731250", "731400", "731488", "731560", "731601" }, 14)]
+        public void KanIstemBildirimMeliseGidenLabIstemleriniVerir(string gun, string[] muayeneler, int satir)
+        {
+            Kopru.AnaKaynaklar(BirimliKaynak);
+            var sonuc = Kopru.Calistir(null, "--kan-istem-bildirim", gun);
+            Assert.Equal(0, sonuc.Kod);
+            object[] veri = Kopru.Json(sonuc.Cikti, "KOPRU_KAN_ISTEM_BILDIRIM_B64=")["birimler"][0]["veri"];
+            Assert.Equal(muayeneler, veri.Select(m => (string)((dynamic)m)["muayeneId"]));
+            // Unsent (GONDERIMDURUM 0) and non-lab requests are left out.
+            object[] istemler = veri.SelectMany(m => (object[])((dynamic)m)["istemler"]).ToArray();
+            Assert.Equal(satir, istemler.Length);
+            // No T.C. identity number (11 digits) is in any cell.
+            Assert.DoesNotContain(istemler.SelectMany(s => (object[])s).OfType<string>(), h => h.Length == 11 && h.All(char.IsDigit));
+        }
+
+        [Fact]
+        public void KanIstemBildirimSayiOlmayanGunuReddeder()
+        {
+            var sonuc = Kopru.Calistir(null, "--kan-istem-bildirim", "x");
+            Assert.Equal(1, sonuc.Kod);
+            Assert.Null(Kopru.Satir(sonuc.Cikti, "KOPRU_KAN_ISTEM_BILDIRIM_B64="));
+            Assert.StartsWith("FormatException: ", Kopru.Coz(Kopru.Satir(sonuc.Hata, "KOPRU_HATA_B64=")));
+        }
+
+        [Fact]
+        public void KanIstemIzleGirdiKapanincaBiter()
+        {
+            Kopru.AnaKaynaklar(BirimliKaynak);
+            var sonuc = Kopru.Calistir(null, "--kan-istem-izle");
+            Assert.Equal(0, sonuc.Kod);
+            Assert.True(Kopru.Json(sonuc.Cikti, "KOPRU_KAN_ISTEM_IZLE_B64=")["birimler"][0]["baglandi"]);
+        }
+
+        [Fact]
+        public void KanIstemSemasiIstemVeMelisTablolariniVerir()
+        {
+            // Without the settings file the discovered source has no unit, so it is not read.
+            Kopru.AnaKaynaklar(null);
+            dynamic birimsiz = Kopru.Json(Kopru.Calistir(null, "--kan-istem-sema").Cikti, "KOPRU_KAN_ISTEM_SEMA_B64=")["birimler"][0];
+            Assert.False(birimsiz["baglandi"]);
+            Assert.Equal(new object[] { "birim:InvalidOperationException" }, (object[])birimsiz["uyarilar"]);
+            Kopru.AnaKaynaklar(BirimliKaynak);
+            // 20 columns of H_MUAYENE_ISTEMLER and 9 of H_MELIS_ISTEM_BILGILERI.
+            Assert.Equal(29, ((object[])Kopru.Json(Kopru.Calistir(null, "--kan-istem-sema").Cikti, "KOPRU_KAN_ISTEM_SEMA_B64=")["birimler"][0]["veri"]).Length);
+        }
+
+        [Fact]
+        public void KlinikSemaTekKaynaktaTumSemayiVerir()
+        {
+            Kopru.AnaKaynaklar(BirimliKaynak.Replace("}]}", "},{\"sunucu\":\".\\\\SQLEXPRESS\",\"veritabani\":\"AHBS\",\"birim\":\"0605102\"}]}"));
+            var iki = Kopru.Calistir(null, "--klinik-sema");
+            Assert.Equal(1, iki.Kod);
+            Assert.Equal("InvalidOperationException: ana_windows_tani_kaynagi_belirsiz", Kopru.Coz(Kopru.Satir(iki.Hata, "KOPRU_HATA_B64=")));
+            Kopru.AnaKaynaklar(BirimliKaynak);
+            var sonuc = Kopru.Calistir(null, "--klinik-sema");
+            Assert.Equal(0, sonuc.Kod);
+            object[] satirlar = Kopru.Json(sonuc.Cikti, "KOPRU_KLINIK_SEMA_B64=")["bolumler"][0]["satirlar"];
+            Assert.Equal(18, satirlar.Select(s => ((object[])s)[1]).Distinct().Count());
+        }
+
+        [Fact]
         public void YerelLoginYalnizHastakabulCihazindaEtkinlestirilir()
         {
             var baska = Kopru.Calistir(null, "--yerel-login-durum");

@@ -250,6 +250,17 @@ namespace EskiSistemKoprusu.Tests
         }
 
         [Fact]
+        public void MelisApiKesfiGenelMetotVeOzellikleriVerir()
+        {
+            object json = Kopru.Json(Basarili(null, "--melis-api-kesfi"), "KOPRU_MELIS_API_B64=");
+            string[] metotlar = Bolum(json, "metotlar").Select(s => Hucre(s, 0) + "." + Hucre(s, 1)).ToArray();
+            Assert.Contains("MELIS.MelisWebService.TektikSonucGetir", metotlar);
+            // Cagir is private.
+            Assert.DoesNotContain("MELIS.MelisWebService.Cagir", metotlar);
+            Assert.Contains("MELIS.MelisWebService.ServisAdresi", Bolum(json, "ozellikler").Select(s => Hucre(s, 0) + "." + Hucre(s, 1)));
+        }
+
+        [Fact]
         public void KlinikKapsamDllEnumlariniVeSozlukSayilariniVerir()
         {
             Kopru.AnaKaynaklar(null);
@@ -349,6 +360,7 @@ namespace EskiSistemKoprusu.Tests
         [InlineData(null, "--sirsiz-sifreli-meta --kabul-id 0 --referans-id 48232", "Kullanım: --sirsiz-sifreli-meta --kabul-id N --referans-id M [--saglayici-kontrolu]")]
         [InlineData(null, "--sirsiz-birim-aday --birim-id 3", "Kullanım: --sirsiz-birim-aday --birim-id 2")]
         [InlineData("21583946739\n", "--mhrs-tc-randevu-stdin", "Geçerli T.C. kimlik numarası gerekli.")]
+        [InlineData(null, "--klinik-istem-tum 12", "melis_no_gecersiz")]
         public void GecersizGirdiKutuphaneYuklenmedenReddedilir(string girdi, string args, string mesaj)
         {
             var sonuc = Kopru.Calistir(girdi, args.Split(' '));

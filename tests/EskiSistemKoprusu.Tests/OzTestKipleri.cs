@@ -12,6 +12,7 @@ namespace EskiSistemKoprusu.Tests
         [InlineData("--ana-sorgu-test", "ANA_SORGU_TEST=")]
         [InlineData("--muayene-sirsiz-test", "MUAYENE_SIRSIZ_TEST=")]
         [InlineData("--melis-akis-test", "MELIS_IL_TEST=")]
+        [InlineData("--kan-istem-izle-test", "KAN_ISTEM_IZLE_TEST=")]
         public void OzTestBasariliBiter(string kip, string onEk)
         {
             var sonuc = Kopru.Calistir(null, kip);
