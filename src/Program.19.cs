@@ -7,6 +7,7 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
@@ -242,7 +243,122 @@ namespace EskiSistemKoprusu
             return sayi;
         }
 
-        private static int KaliciKopruCalistir(bool gercekSiraOnayi) { throw new NotImplementedException("--kalici-stdin"); }
+        /// <summary>
+        /// Persistent examination bridge: one JSON request per line ("hazirla" resolves and caches
+        /// the patient, "muayene" checks the target and, with the confirmation flag, queues the
+        /// patient through the library). Each reply ends with a SIRA METODU line and is flushed;
+        /// a failed request is reported and the loop goes on until standard input closes.
+        /// </summary>
+        private static int KaliciKopruCalistir(bool gercekSiraOnayi)
+        {
+            Func<string> siraDurumu = () => gercekSiraCagrisiBasladi
+                ? "SIRA METODU ÇAĞRILDI; sonuç alınamadı. Mükerrer çağrı yapmadan kayıt kontrol edilmelidir."
+                : (ilkAdimHastaCozumuBasladi ? "SIRA METODU ÇAĞRILMADI; DLL kişi kaydını oluşturmuş/güncellemiş olabilir."
+                   : "SIRA METODU ÇAĞRILMADI; hiçbir hasta veya sıra kaydı oluşturulmadı.");
+            Assembly kutuphane;
+            Type asmTipi;
+            MethodInfo hastaGetir;
+            object kiosk;
+            try
+            {
+                sirsizKip = true;
+                uygulamaDizini = SonUygulamaDizininiBul();
+                kutuphane = DllSozlesmesiniDogrula(uygulamaDizini);
+                asmTipi = TipiBul(kutuphane, AsmTipAdi);
+                Type genel = TipiBul(kutuphane, AsmTipAdi + "+GenelIslemler");
+                Type arayuzTipi = TipiBul(kutuphane, AsmTipAdi + "+ArayuzTipi");
+                hastaGetir = genel.GetMethod("HastaBilgileriGetirV2", BindingFlags.Public | BindingFlags.Static, null, new[] { typeof(string), arayuzTipi, typeof(int) }, null);
+                if (hastaGetir == null) throw new MissingMethodException(genel.FullName, "HastaBilgileriGetirV2");
+                kiosk = Enum.Parse(arayuzTipi, "kiosk_arayuzu");
+                Environment.CurrentDirectory = uygulamaDizini;
+                SirsizVeriKaynaginiAyarla(kutuphane);
+                RuntimeHelpers.RunClassConstructor(asmTipi.TypeHandle);
+                SirsizDllBaglan(asmTipi);
+                Activator.CreateInstance(asmTipi);
+                Thread.Sleep(TimeSpan.FromSeconds(3));
+            }
+            catch (Exception hata)
+            {
+                Console.Error.WriteLine("\nSONUÇ: KÖPRÜ BAŞARISIZ");
+                string m = HataMesaji(hata); Console.Error.WriteLine(m);
+                Console.Error.WriteLine("KOPRU_HATA_B64=" + Base64(m));
+                Console.Error.WriteLine(siraDurumu());
+                return 1;
+            }
+            Console.WriteLine("KOPRU_HAZIR");
+            Console.Out.Flush();
+            string satir;
+            while ((satir = Console.ReadLine()) != null)
+            {
+                gercekSiraCagrisiBasladi = false;
+                ilkAdimHastaCozumuBasladi = false;
+                try
+                {
+                    // An unparsable line becomes an empty request, which MuayeneSayisi rejects.
+                    Dictionary<string, string> istek;
+                    try { istek = new JavaScriptSerializer().Deserialize<Dictionary<string, string>>(satir) ?? new Dictionary<string, string>(); }
+                    catch (Exception) { istek = new Dictionary<string, string>(); }
+                    Func<string, string> deger = ad => istek.TryGetValue(ad, out string d) ? d : null;
+                    int ksfId = MuayeneSayisi(istek, "ksf_id", true), birimId = MuayeneSayisi(istek, "birim_id", false);
+                    bool muayene = deger("islem") == "muayene";
+                    if (!muayene && deger("islem") != "hazirla") throw new InvalidOperationException("muayene_istek_gecersiz");
+                    if (!muayene) { muayeneHazirHasta = null; muayeneHazirTc = null; muayeneHazirHesap = -1; muayeneHazirZaman = DateTime.MinValue; }
+                    string tc = ksfId > 0 ? KisiTcGetir(asmTipi, ksfId) : deger("tc");
+                    // A patient prepared for the same person and unit today is reused; a
+                    // "hazirla" request has just cleared the cache, so it always resolves.
+                    HastaCozumSonucu hasta = muayeneHazirHasta != null && muayeneHazirTc == tc && muayeneHazirHesap == birimId && muayeneHazirZaman.Date == DateTime.Today
+                        ? muayeneHazirHasta
+                        : HastaCozUssIleTamamla(HastaCoz(kutuphane, tc), birimId, () => UssHastaSaglayiciIleSorgula(kutuphane, asmTipi, birimId, tc),
+                            () => TabloListesi(kutuphane.CreateInstance("HastaKabulLibrary.HastaKabulDB"), "AileHekimligiBirimiTable"));
+                    if (!muayene)
+                    {
+                        muayeneHazirHasta = hasta; muayeneHazirTc = tc; muayeneHazirHesap = birimId; muayeneHazirZaman = DateTime.Now;
+                        Console.WriteLine("KOPRU_HASTA_B64=" + Base64(new JavaScriptSerializer().Serialize(hasta)));
+                        Console.WriteLine("SIRA METODU ÇAĞRILMADI; yalnız hasta hazırlandı.");
+                    }
+                    else
+                    {
+                        Console.WriteLine("KOPRU_MUAYENE_TURU=" + MuayeneHedefiniDogrula(hasta, OzellikMetni(UssSorguBiriminiGetir(kutuphane, birimId), "BirimKodu"), deger("kategori"), deger("il")));
+                        if (!gercekSiraOnayi) throw new InvalidOperationException("Canlı sıra için --gercek-sira-onayi gereklidir.");
+                        using (Mutex kilit = new Mutex(false, "Local\\AhbsBildirimMuayeneKoprusu"))
+                        {
+                            bool alindi;
+                            try { alindi = kilit.WaitOne(0); }
+                            catch (AbandonedMutexException) { alindi = true; }
+                            if (!alindi) throw new InvalidOperationException("Başka bir sıra işlemi sürüyor.");
+                            try
+                            {
+                                ilkAdimHastaCozumuBasladi = true;
+                                object gelen = hastaGetir.Invoke(null, new object[] { tc, kiosk, ksfId });
+                                KesinKaydiGelenHastayaUygula(asmTipi, gelen, tc);
+                                object birim = SiraAlacagiBirimiCoz(kutuphane, gelen);
+                                // The library may pick another unit (e.g. a guest's candidate); only
+                                // the physician's own unit is queued.
+                                if (OzellikSayisi(birim, "AileHekimligiBirimiID") != birimId) throw new InvalidOperationException("muayene_hedef_uyumsuz");
+                                object sonuc = SiraSatiriniAc(kutuphane, gelen, birim);
+                                if (sonuc != null)
+                                {
+                                    object siraBilgisi = OzellikDegeri(sonuc, "HastaSiraBilgisi");
+                                    Console.WriteLine("KOPRU_SIRA_NO=" + OzellikMetni(siraBilgisi, "SiraNo"));
+                                    Console.WriteLine("KOPRU_HASTA_KABUL_ID=" + OzellikMetni(siraBilgisi, "HastaKabulID"));
+                                }
+                                muayeneHazirHasta = null; muayeneHazirTc = null; muayeneHazirHesap = -1; muayeneHazirZaman = DateTime.MinValue;
+                                Console.WriteLine(sonuc != null ? "SIRA METODU ÇAĞRILDI; muayene kabulü kaydedildi."
+                                    : "SIRA METODU ÇAĞRILDI; DLL kayıt yapmadı, nedeni KOPRU_SIRAVER_MESAJ_B64 satırındadır.");
+                            }
+                            finally { kilit.ReleaseMutex(); }
+                        }
+                    }
+                }
+                catch (Exception hata)
+                {
+                    Console.WriteLine("KOPRU_HATA_B64=" + Base64(GuvenliIlkAdimHataMesaji(HataMesaji(hata))));
+                    Console.WriteLine(siraDurumu());
+                }
+                Console.Out.Flush();
+            }
+            return 0;
+        }
         private static int KlinikIstemTumBirimler(string[] args)
         {
             string melis = args.Length > 1 ? args[1].Trim() : "";
