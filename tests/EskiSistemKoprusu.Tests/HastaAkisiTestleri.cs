@@ -56,6 +56,35 @@ namespace EskiSistemKoprusu.Tests
 
         private static object[] KsfAlanlariniOku(int ksf) => Sql("SELECT " + string.Join(", ", KsfAlanlari) + " FROM dbo.KSF WHERE KSFID = @p0", ksf)[0];
 
+        private static string Hata(string yanit) => Kopru.Coz(Kopru.Satir(yanit, "KOPRU_HATA_B64=") ?? "");
+
+        private static string Istek(string islem, int ksf, int birim, string ek = "") =>
+            "{\"islem\":\"" + islem + "\",\"ksf_id\":\"" + ksf + "\",\"birim_id\":\"" + birim + "\"" + ek + "}\n";
+
+        private const string Kendi = ",\"kategori\":\"kendi_hastamiz\",\"il\":\"06\"";
+
+        /// <summary>The replies of a --kalici-stdin run after KOPRU_HAZIR, each up to and with its SIRA METODU line.</summary>
+        private static List<string> Yanitlar(Kopru.Sonuc s)
+        {
+            Assert.True(s.Kod == 0 && s.Cikti.Contains("KOPRU_HAZIR\n"), s.Cikti + s.Hata);
+            var yanitlar = new List<string> { "" };
+            foreach (string satir in s.Cikti.Substring(s.Cikti.IndexOf("KOPRU_HAZIR\n") + 12).Split('\n').Where(x => x != ""))
+            {
+                yanitlar[yanitlar.Count - 1] += satir + "\n";
+                if (satir.StartsWith("SIRA METODU ")) yanitlar.Add("");
+            }
+            Assert.Equal("", yanitlar.Last());
+            return yanitlar.Take(yanitlar.Count - 1).ToList();
+        }
+
+        /// <summary>Admission 48236 (KSF 2 queued today in unit 1) soft-deleted meanwhile, so KSF 2 can be queued again.</summary>
+        private static void Kabul48236Silinmis(Action<int> islem)
+        {
+            Sql("UPDATE dbo.HASTA_KABUL SET SILINDI = 1 WHERE HASTA_KABULID = 48236");
+            try { GeriAlarak(new int[0], (kabul, log) => islem(kabul)); }
+            finally { Sql("UPDATE dbo.HASTA_KABUL SET SILINDI = 0 WHERE HASTA_KABULID = 48236"); }
+        }
+
         [Fact]
         public void BaslangicDogrulamasiSuresiBitenBirimlereDllIleTokenAlir()
         {
@@ -210,6 +239,73 @@ namespace EskiSistemKoprusu.Tests
                 Assert.StartsWith("tamam;kalici_yazma=1;", Kopru.Satir(onar.Cikti, "SIRSIZ_UYUM_TANI="));
                 object[] sonra = KsfAlanlariniOku(2);
                 Assert.All(Enumerable.Range(0, 8), i => Assert.NotEqual(once[i], sonra[i]));
+            });
+        }
+
+        [Fact]
+        public void KaliciKopruHastaHazirlarOnaysizSiraCagirmaz()
+        {
+            int kabul = Sayi("SELECT MAX(HASTA_KABULID) FROM dbo.HASTA_KABUL");
+            var y = Yanitlar(Kos(Istek("hazirla", 5, 3) + Istek("muayene", 5, 3, Kendi) + "{\"islem\":\"hazirla\",\"ksf_id\":\"0\",\"tc\":\"87362415994\",\"birim_id\":\"1\"}\n" +
+                Istek("hazirla", 5, 0), "--kalici-stdin"));
+            Assert.Equal(4, y.Count);
+            Assert.All(y, x => Assert.Contains("\nSIRA METODU ÇAĞRILMADI;", "\n" + x));
+            var hasta = (Dictionary<string, object>)Kopru.Json(y[0], "KOPRU_HASTA_B64=");
+            Assert.Equal(15, hasta.Count);
+            Assert.False(hasta.ContainsKey("tc"));
+            Assert.Equal(new object[] { 5, "0605103", "Gülşen", "Elif Şahin", "06", "yerel_kayit" },
+                new[] { "ksf_id", "kayitli_birim_kodu", "ad", "aile_hekimi", "kayitli_il", "kaynak" }.Select(a => hasta[a]));
+            Assert.Equal("0", Kopru.Satir(y[1], "KOPRU_MUAYENE_TURU="));
+            Assert.Equal("InvalidOperationException: Canlı sıra için --gercek-sira-onayi gereklidir.", Hata(y[1]));
+            var uss = (Dictionary<string, object>)Kopru.Json(y[2], "KOPRU_HASTA_B64=");
+            Assert.Equal(new object[] { 8, "uss", "384012" }, new[] { "ksf_id", "kaynak", "kayitli_ckys" }.Select(a => uss[a]));
+            Assert.Equal("InvalidOperationException: muayene_istek_gecersiz", Hata(y[3]));
+            Assert.Equal(kabul, Sayi("SELECT MAX(HASTA_KABULID) FROM dbo.HASTA_KABUL"));
+        }
+
+        [Fact]
+        public void KaliciKopruOnayliMuayeneTekKabulYazarTekrardaVeHizmetSecimindeYazmaz()
+        {
+            Kabul48236Silinmis(kabul =>
+            {
+                var y = Yanitlar(Kos(Istek("muayene", 2, 1, Kendi) + Istek("muayene", 2, 1, Kendi) + Istek("muayene", 5, 3, Kendi), "--kalici-stdin --gercek-sira-onayi"));
+                Assert.Equal(new[] { "1", "7" }, new[] { "KOPRU_SIRAVER_KAYIT=", "KOPRU_SIRA_NO=" }.Select(a => Kopru.Satir(y[0], a)));
+                // One admission, KSF 2 in unit 1 with queue number 7; the repeat finds it, unit 3 asks for the service.
+                var satir = Sql("SELECT HASTA_KABULID, KSFID, BIRIMID, SIRANO FROM dbo.HASTA_KABUL WHERE HASTA_KABULID > @p0", kabul).Single();
+                Assert.Equal(Kopru.Satir(y[0], "KOPRU_HASTA_KABUL_ID="), satir[0].ToString());
+                Assert.Equal(new object[] { 2, 1, 7 }, satir.Skip(1));
+                Assert.Equal(new[] { "0", null }, new[] { "KOPRU_SIRAVER_KAYIT=", "KOPRU_SIRA_NO=" }.Select(a => Kopru.Satir(y[1], a)));
+                Assert.Equal("0", Kopru.Satir(y[2], "KOPRU_SIRAVER_KAYIT="));
+                Assert.Equal("Hizmet talebinizi seçiniz.", Kopru.Coz(Kopru.Satir(y[2], "KOPRU_SIRAVER_MESAJ_B64=")));
+                Assert.All(y, x => Assert.Contains("\nSIRA METODU ÇAĞRILDI;", "\n" + x));
+            });
+        }
+
+        [Fact]
+        public void KaliciKopruHataliIstekleriYanitlayipSurer()
+        {
+            var y = Yanitlar(Kos(Istek("muayene", 5, 1, Kendi) + Istek("muayene", 7, 1, ",\"kategori\":\"kurum_ici_misafir\",\"il\":\"06\"") +
+                "{\"islem\":\"hazirla\",\"ksf_id\":\"0\",\"tc\":\"87362415994\",\"birim_id\":\"2\"}\n" + Istek("hazirla", 9, 1) + Istek("hazirla", 5, 3), "--kalici-stdin"));
+            Assert.Equal(new[] { "muayene_hedef_uyumsuz", "muayene_hasta_uygun_degil", "uss_birim_kimligi_reddedildi", "istek_gecersiz", "" }
+                .Select(k => k == "" ? "" : "InvalidOperationException: " + k), y.Select(x => Hata(x)));
+            Assert.Equal(5, Kopru.Json(y[4], "KOPRU_HASTA_B64=")["ksf_id"]);
+        }
+
+        [Fact]
+        public void KaliciKopruKilitliykenSiraCagirmaz()
+        {
+            Kabul48236Silinmis(kabul =>
+            {
+                // As in the kiosk queue test: the C# shell holds the lock in another thread of its Mono process.
+                string betik = Path.Combine(Path.GetTempPath(), "kilitli-kalici.cs");
+                File.WriteAllText(betik, "using System.Threading;\nvar hazir = new ManualResetEvent(false);\n" +
+                    "new Thread(() => { new Mutex(true, @\"Local\\AhbsBildirimMuayeneKoprusu\"); hazir.Set(); Thread.Sleep(Timeout.Infinite); }) { IsBackground = true }.Start();\n" +
+                    "hazir.WaitOne(); System.Environment.Exit((int)System.Reflection.Assembly.LoadFrom(@\"" + Path.Combine(Kopru.Kok, "src", "bin", "Debug", "net48", "EskiSistemKoprusu.exe") +
+                    "\").EntryPoint.Invoke(null, new object[] { new[] { \"--kalici-stdin\", \"--gercek-sira-onayi\" } }));\n");
+                var kilitli = Kopru.Baslat("bash", Istek("muayene", 2, 1, Kendi), new[] { "-c", "'kok=\"$(dirname \"$0\")/..\"; . \"$kok/stubs/ortam-degiskenleri.sh\"; exec csharp \"$1\"'" }, new[] { betik });
+                File.Delete(betik);
+                Assert.Equal("InvalidOperationException: Başka bir sıra işlemi sürüyor.", Hata(Yanitlar(kilitli).Single()));
+                Assert.Equal(0, Sayi("SELECT COUNT(*) FROM dbo.HASTA_KABUL WHERE HASTA_KABULID > @p0", kabul));
             });
         }
     }
