@@ -471,12 +471,202 @@ namespace EskiSistemKoprusu
             Console.WriteLine("KOPRU_KLINIK_SEMA_B64=" + Base64(new JavaScriptSerializer { MaxJsonLength = Int32.MaxValue }.Serialize(new { versiyon = 1, bolumler })));
             return 0;
         }
-        private static int MuayeneSirsizSozlesme() { throw new NotImplementedException("--muayene-sirsiz-sozlesme"); }
-        private static int KioskIzle(string[] args) { throw new NotImplementedException("--kiosk-izle"); }
-        private static void BirimProfilleriniYaz(Type asmTipi) { throw new NotImplementedException("--birim-profilleri"); }
-        private static void ParametreListesiniYaz(Type asmTipi) { throw new NotImplementedException("--parametre-listesi"); }
-        private static void YerelKabulSatirlariniYaz(Type asmTipi, int sayi) { throw new NotImplementedException("--yerel-kabul-dok"); }
-        private static void SemaDokumuYaz(Type asmTipi, string tablolar) { throw new NotImplementedException("--sema-dok"); }
+
+        /// <summary>
+        /// Checks, by metadata alone, the library members the secretless examination flow calls; no
+        /// database, library code or network is touched.
+        /// </summary>
+        private static int MuayeneSirsizSozlesme()
+        {
+            uygulamaDizini = SonUygulamaDizininiBul(); Assembly da = DllSozlesmesiniDogrula(uygulamaDizini);
+            Type genel = TipiBul(da, AsmTipAdi + "+GenelIslemler"), arayuz = TipiBul(da, AsmTipAdi + "+ArayuzTipi"), bilgi = TipiBul(da, AsmTipAdi + "+GelenHastaBilgileri");
+            Type kisiDao = TipiBul(da, "HastaKabulLibrary.Data.Dao.KisiDao");
+            UyeleriListele("MUAYENE_SOZLESME_HASTA", System.Runtime.Serialization.FormatterServices.GetUninitializedObject(bilgi));
+            Enum.Parse(arayuz, "personel_arayuzu"); Enum.Parse(arayuz, "kiosk_arayuzu");
+            // Looked up as their call sites do, so a member that would fail there fails here.
+            string[] adlar = { "HastaBilgileriGetirV2", "SiraVerV2", "MisafirHastaProtokolKontroluV2", "GetKisi(int)", "GetHastaKesinKayitBirimID(int)", "GetHastaKesinKayitBirim(int)" };
+            MethodInfo[] metotlar = {
+                genel.GetMethod("HastaBilgileriGetirV2", BindingFlags.Public | BindingFlags.Static, null, new[] { typeof(string), arayuz, typeof(int) }, null),
+                genel.GetMethod("SiraVerV2", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static, null, new[] { bilgi, arayuz }, null),
+                da.GetTypes().SelectMany(t => t.GetMethods(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static)).FirstOrDefault(m => m.Name == "MisafirHastaProtokolKontroluV2" && m.GetParameters().Length == 3),
+                MetotBul(kisiDao, "GetKisi", typeof(int)), MetotBul(kisiDao, "GetHastaKesinKayitBirimID", typeof(int)), MetotBul(kisiDao, "GetHastaKesinKayitBirim", typeof(int)) };
+            for (int i = 0; i < metotlar.Length; i++)
+            {
+                MethodInfo m = metotlar[i];
+                if (m == null) throw new MissingMethodException("HastaKabulLibrary", adlar[i]);
+                Console.WriteLine("MUAYENE_SOZLESME_METOT=" + m.DeclaringType.FullName + " :: " + (m.IsStatic ? "static " : "") + m.ReturnType.Name + " " + m.Name + "(" +
+                    string.Join(", ", m.GetParameters().Select(x => x.ParameterType.Name + " " + x.Name).ToArray()) + ")");
+            }
+            Console.WriteLine("MUAYENE_SIRSIZ_SOZLESME=6/6;yordam=0;db=0;ag=0;yazma=0");
+            Console.WriteLine("SIRA METODU ÇAĞRILMADI; yalnız muayene sözleşmesinin metadata'sı okundu.");
+            return 0;
+        }
+
+        /// <summary>
+        /// Watches the kiosk's local tables, the old application's processes and the unit tokens
+        /// once a second until the deadline or Ctrl+C. Only ids, codes, states and times are
+        /// printed.
+        /// </summary>
+        private static int KioskIzle(string[] args)
+        {
+            int saniye = 1800;
+            if (args[0] != "--kiosk-izle" || args.Length > 2 || (args.Length == 2 && !(int.TryParse(args[1], NumberStyles.None, CultureInfo.InvariantCulture, out saniye) && saniye > 0)))
+                throw new ArgumentException("Kullanım: --kiosk-izle [saniye]");
+            uygulamaDizini = SonUygulamaDizininiBul(); Assembly da = DllSozlesmesiniDogrula(uygulamaDizini); Type asmTipi = TipiBul(da, AsmTipAdi);
+            Environment.CurrentDirectory = uygulamaDizini; YerelDllBaglantisiniHazirla(da, asmTipi); Activator.CreateInstance(asmTipi);
+            System.Threading.Thread.Sleep(TimeSpan.FromSeconds(3));
+            Type dbTipi = TipiBul(da, "HastaKabulLibrary.HastaKabulDB"); object db = Activator.CreateInstance(dbTipi);
+            try
+            {
+                SqlConnection baglanti = ContextBaglantisi(db); if (baglanti == null) throw new InvalidOperationException("DLL yerel bağlantısı bulunamadı.");
+                if (baglanti.State != ConnectionState.Open) baglanti.Open(); if (!string.Equals(baglanti.Database, "SBHASTAKABUL", StringComparison.OrdinalIgnoreCase)) throw new InvalidOperationException("Yalnız yerel SBHASTAKABUL veritabanı sorgulanabilir.");
+                // Rows that exist when the watch starts are not reported as new.
+                Dictionary<string, int> sonId = new Dictionary<string, int>();
+                foreach (string[] t in new[] { new[] { "HASTA_KABUL", "HASTA_KABULID" }, new[] { "HASTA_BIRIM", "HASTABIRIMID" }, new[] { "KSF", "KSFID" }, new[] { "LOG", "LOGID" } })
+                    using (SqlCommand komut = baglanti.CreateCommand()) { komut.CommandText = "SELECT ISNULL(MAX(" + t[1] + "),0) FROM dbo." + t[0]; komut.CommandTimeout = 5; sonId[t[0]] = Convert.ToInt32(komut.ExecuteScalar(), CultureInfo.InvariantCulture); }
+                IzYaz("IZLEME_BASLADI saniye=" + saniye.ToString(CultureInfo.InvariantCulture));
+                Console.CancelKeyPress += (s, e) => { e.Cancel = true; izDur = true; };
+                HashSet<int> bilinen = new HashSet<int>(); Dictionary<int, string> kabuller = new Dictionary<int, string>(), birimler = new Dictionary<int, string>(); string token = null;
+                DateTime bitis = DateTime.Now.AddSeconds(saniye);
+                while (!izDur && DateTime.Now < bitis)
+                {
+                    IzSurecleri(bilinen);
+                    IzKabulDegisiklikleri(baglanti, DateTime.Today, kabuller); IzBirimDegisiklikleri(baglanti, DateTime.Today, birimler);
+                    IzYeniSatirlar(baglanti, "HASTA_KABUL", "HASTA_KABULID", "HASTA_KABULID, KSFID, BIRIMID, SIRANO, KAYITTARIHI, ISLEMTURU, KSFDURUM, HASTATIPI, ISLEMDURUM, SILINDI, MISAFIRDURUM", sonId, r => "HK_YENI " + IzKabulSatiri(r));
+                    IzYeniSatirlar(baglanti, "HASTA_BIRIM", "HASTABIRIMID", "HASTABIRIMID, KSFID, BIRIMID, KSFDURUM, DURUM, KAYITTARIHI, GUNCELLEMETARIHI", sonId, r => "HB_YENI " + IzBirimSatiri(r));
+                    IzYeniSatirlar(baglanti, "LOG", "LOGID", "LOGID, ISLEMTURU, KAYITTARIHI", sonId, r => "LOG_YENI id=" + IzMetin(r, "LOGID") + " tur=" + IzGuvenliTur(r["ISLEMTURU"] as string) + " kayit=" + IzTarih(r, "KAYITTARIHI"));
+                    IzYeniSatirlar(baglanti, "KSF", "KSFID", "KSFID, BIRIMKODU, HASTATURU, KAYITTARIHI", sonId, r => "KSF_YENI id=" + IzMetin(r, "KSFID") + " birim=" + IzMetin(r, "BIRIMKODU") + " hasta_turu=" + IzMetin(r, "HASTATURU") + " kayit=" + IzTarih(r, "KAYITTARIHI"));
+                    string durum = IzTokenDurumu(asmTipi);
+                    if (token == null) IzYaz("TOKEN_DURUMU " + durum); else if (durum != token) IzYaz("TOKEN_DEGISTI " + durum);
+                    token = durum;
+                    System.Threading.Thread.Sleep(1000);
+                }
+                IzYaz("IZLEME_BITTI neden=" + (izDur ? "iptal" : "sure"));
+                Console.WriteLine("SIRA METODU ÇAĞRILMADI; yalnız kiosk tabloları, süreçler ve token durumu izlendi.");
+                return 0;
+            }
+            finally { IDisposable dispose = db as IDisposable; if (dispose != null) dispose.Dispose(); }
+        }
+
+        /// <summary>
+        /// The unit diagnosis, then for the same active units their physician and kiosk service
+        /// parameters, then the active connection rows decrypted.
+        /// </summary>
+        private static void BirimProfilleriniYaz(Type asmTipi)
+        {
+            Assembly kutuphane = asmTipi.Assembly;
+            BirimleriTanila(kutuphane, asmTipi);
+            object birimDao = BirimDaoGetir(asmTipi);
+            MethodInfo liste = birimDao.GetType().GetMethod("GetAileHekimligiBirimiList", BindingFlags.Public | BindingFlags.Instance, null, Type.EmptyTypes, null);
+            int i = 0;
+            // Same filter as BirimleriTanila, so KOPRU_BIRIM_i names the same unit in both.
+            if (liste != null) foreach (object birim in (IEnumerable)liste.Invoke(birimDao, null))
+            {
+                if (!Convert.ToBoolean(OzellikDegeri(birim, "Durum")) || Convert.ToBoolean(OzellikDegeri(birim, "Silindi"))) continue;
+                Console.WriteLine("KOPRU_BIRIM_" + i + "_HEKIM_B64=" + Base64(BirimHekimAdi(asmTipi, birim)));
+                SirsizHizmetParametreleriniYaz(kutuphane, "KOPRU_BIRIM_" + i, birim);
+                i++;
+            }
+            object db = Activator.CreateInstance(TipiBul(kutuphane, "HastaKabulLibrary.HastaKabulDB"));
+            try
+            {
+                int k = 0;
+                foreach (object baglanti in TabloListesi(db, "BaglantiTable"))
+                {
+                    if (!Convert.ToBoolean(OzellikDegeri(baglanti, "Durum"))) continue;
+                    Console.WriteLine("KOPRU_BAGLANTI_" + k + "_VERITABANI_B64=" + Base64(CozulmusMetin(kutuphane, baglanti, "DBNameEncrypted")));
+                    Console.WriteLine("KOPRU_BAGLANTI_" + k + "_SUNUCU_B64=" + Base64(CozulmusMetin(kutuphane, baglanti, "DBSourceEncrypted")));
+                    k++;
+                }
+                Console.WriteLine("KOPRU_AKTIF_BAGLANTI_SAYISI=" + k);
+            }
+            finally { IDisposable dispose = db as IDisposable; if (dispose != null) dispose.Dispose(); }
+        }
+
+        /// <summary>
+        /// Every parameter row; a value that may hold a secret is printed only as its length.
+        /// </summary>
+        private static void ParametreListesiniYaz(Type asmTipi)
+        {
+            object db = Activator.CreateInstance(TipiBul(asmTipi.Assembly, "HastaKabulLibrary.HastaKabulDB"));
+            try
+            {
+                SqlConnection baglanti = ContextBaglantisi(db); if (baglanti == null) throw new InvalidOperationException("DLL yerel bağlantısı bulunamadı.");
+                if (baglanti.State != ConnectionState.Open) baglanti.Open(); if (!string.Equals(baglanti.Database, "SBHASTAKABUL", StringComparison.OrdinalIgnoreCase)) throw new InvalidOperationException("Yalnız yerel SBHASTAKABUL veritabanı sorgulanabilir.");
+                int sayi = 0;
+                using (SqlCommand komut = baglanti.CreateCommand())
+                {
+                    komut.CommandText = "SELECT PARAMETRELERID, BIRIMID, PARAMETRE, DEGER FROM dbo.PARAMETRELER ORDER BY PARAMETRELERID"; komut.CommandTimeout = 10;
+                    using (SqlDataReader r = komut.ExecuteReader())
+                        while (r.Read())
+                        {
+                            string ad = r.IsDBNull(2) ? "" : r.GetString(2), deger = r.IsDBNull(3) ? "" : r.GetString(3), k = ad.ToLowerInvariant();
+                            // The USS credentials and application code the program itself never
+                            // prints, plus the name fragments IlkelAlanlariYaz hides.
+                            bool gizli = new[] { "eskrsusername", "eskrspassword", "uygulamakodu" }.Contains(k) || k.Contains("tc") || k.Contains("kimlik") || k.Contains("token") || k.Contains("sifre") || k.Contains("password");
+                            Console.WriteLine("KOPRU_PARAMETRE=" + Convert.ToString(r.GetValue(0), CultureInfo.InvariantCulture) + "|" + (r.IsDBNull(1) ? "null" : Convert.ToString(r.GetValue(1), CultureInfo.InvariantCulture)) +
+                                "|" + Base64(ad) + "|" + (gizli ? "GIZLI:" + deger.Length.ToString(CultureInfo.InvariantCulture) : Base64(deger)));
+                            sayi++;
+                        }
+                }
+                Console.WriteLine("KOPRU_PARAMETRE_SAYISI=" + sayi);
+            }
+            finally { IDisposable dispose = db as IDisposable; if (dispose != null) dispose.Dispose(); }
+        }
+
+        /// <summary>
+        /// The newest local admission rows, every column by IlkelAlanlariYaz's rules.
+        /// </summary>
+        private static void YerelKabulSatirlariniYaz(Type asmTipi, int sayi)
+        {
+            object db = Activator.CreateInstance(TipiBul(asmTipi.Assembly, "HastaKabulLibrary.HastaKabulDB"));
+            try
+            {
+                SqlConnection baglanti = ContextBaglantisi(db); if (baglanti == null) throw new InvalidOperationException("DLL yerel bağlantısı bulunamadı.");
+                if (baglanti.State != ConnectionState.Open) baglanti.Open(); if (!string.Equals(baglanti.Database, "SBHASTAKABUL", StringComparison.OrdinalIgnoreCase)) throw new InvalidOperationException("Yalnız yerel SBHASTAKABUL veritabanı sorgulanabilir.");
+                int i = 0;
+                using (SqlCommand komut = baglanti.CreateCommand())
+                {
+                    komut.CommandText = "SELECT TOP (@sayi) * FROM dbo.HASTA_KABUL ORDER BY HASTA_KABULID DESC";
+                    komut.Parameters.Add("@sayi", SqlDbType.Int).Value = sayi; komut.CommandTimeout = 10;
+                    using (SqlDataReader r = komut.ExecuteReader())
+                        for (; r.Read(); i++)
+                            for (int c = 0; c < r.FieldCount; c++)
+                            {
+                                Type t = r.GetFieldType(c);
+                                if (t != typeof(string) && !t.IsPrimitive && t != typeof(DateTime) && t != typeof(decimal)) continue;
+                                string onek = "KOPRU_YEREL_KABUL_" + i + "_" + r.GetName(c), k = r.GetName(c).ToLowerInvariant();
+                                object deger = r.GetValue(c);
+                                if (k.Contains("tc") || k.Contains("kimlik") || k.Contains("token") || k.Contains("sifre") || k.Contains("password"))
+                                    Console.WriteLine(onek + "_UZUNLUK=" + (deger is DBNull ? "0" : Convert.ToString(deger).Length.ToString(CultureInfo.InvariantCulture)));
+                                else if (deger is DBNull) Console.WriteLine(onek + "=<null>");
+                                else if (t == typeof(string))
+                                {
+                                    string v = (string)deger;
+                                    if (v.Length == 11 && v.All(char.IsDigit)) v = Maskele(v, 3, 3);
+                                    Console.WriteLine(onek + "_B64=" + Base64(v));
+                                }
+                                else if (t == typeof(DateTime)) Console.WriteLine(onek + "=" + ((DateTime)deger).ToString("O", CultureInfo.InvariantCulture));
+                                else Console.WriteLine(onek + "=" + Convert.ToString(deger, CultureInfo.InvariantCulture));
+                            }
+                }
+                Console.WriteLine("KOPRU_YEREL_KABUL_SAYISI=" + i);
+            }
+            finally { IDisposable dispose = db as IDisposable; if (dispose != null) dispose.Dispose(); }
+        }
+
+        private static void SemaDokumuYaz(Type asmTipi, string tablolar)
+        {
+            object db = Activator.CreateInstance(TipiBul(asmTipi.Assembly, "HastaKabulLibrary.HastaKabulDB"));
+            try
+            {
+                SqlConnection baglanti = ContextBaglantisi(db); if (baglanti == null) throw new InvalidOperationException("DLL yerel bağlantısı bulunamadı.");
+                if (baglanti.State != ConnectionState.Open) baglanti.Open(); if (!string.Equals(baglanti.Database, "SBHASTAKABUL", StringComparison.OrdinalIgnoreCase)) throw new InvalidOperationException("Yalnız yerel SBHASTAKABUL veritabanı sorgulanabilir.");
+                SemaSatirlariniYaz(baglanti, SemaTablolariniCoz(tablolar, new[] { "KSF", "HASTA_BIRIM", "HASTA_KABUL" }));
+            }
+            finally { IDisposable dispose = db as IDisposable; if (dispose != null) dispose.Dispose(); }
+        }
+
         private static void MhrsListesiniYaz(Type asmTipi, string birimKodu) { MhrsGunListesiniYaz(asmTipi, birimKodu, DateTime.Today); }
 
         /// <summary>

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Text;
 using Xunit;
 
 namespace EskiSistemKoprusu.Tests
@@ -349,6 +350,82 @@ namespace EskiSistemKoprusu.Tests
             Assert.Equal("InvalidOperationException: MHRS listesi için birim bulunamadı: 0605199", Kopru.Coz(Kopru.Satir(sonuc.Hata, "KOPRU_HATA_B64=")));
         }
 
+        [Fact]
+        public void BirimProfilleriHekimHizmetVeBaglantilariVerir()
+        {
+            string cikti = Basarili(null, "--birim-profilleri");
+            Assert.Equal("3", Kopru.Satir(cikti, "KOPRU_AKTIF_BIRIM_SAYISI="));
+            Assert.Equal(new[] { "Zeynep Kaya", "Ahmet Yıldız", "Elif Şahin" }, Enumerable.Range(0, 3).Select(i => Kopru.Coz(Kopru.Satir(cikti, "KOPRU_BIRIM_" + i + "_HEKIM_B64="))));
+            // Unit 1 sets no working hours, so it is open at any time of day.
+            Assert.Equal("CalismaSaatiIcinde", Kopru.Satir(cikti, "KOPRU_BIRIM_0_SAAT_SONUC="));
+            Assert.Equal("sayi_12", Kopru.Satir(cikti, "KOPRU_BIRIM_2_COMHIZMETTALEBI="));
+            Assert.Equal(new[] { "AHBS", ".\\SQLEXPRESS" }, new[] { "VERITABANI", "SUNUCU" }.Select(a => Kopru.Coz(Kopru.Satir(cikti, "KOPRU_BAGLANTI_0_" + a + "_B64="))));
+            Assert.Equal("1", Kopru.Satir(cikti, "KOPRU_AKTIF_BAGLANTI_SAYISI="));
+        }
+
+        [Fact]
+        public void ParametreListesiSirlariYalnizUzunluklaVerir()
+        {
+            string cikti = Basarili(null, "--parametre-listesi");
+            string[] satirlar = Satirlar(cikti, "KOPRU_PARAMETRE=");
+            Assert.Equal("26", Kopru.Satir(cikti, "KOPRU_PARAMETRE_SAYISI="));
+            Assert.Equal("14|3|" + B64("comhizmettalebi") + "|" + B64("12"), satirlar[13]);
+            // The application code (20) and the units' USS user names and passwords (21-26).
+            Assert.Equal("20|null|" + B64("UygulamaKodu") + "|GIZLI:64", satirlar[19]);
+            Assert.Equal(Enumerable.Repeat("GIZLI:24", 6), satirlar.Skip(20).Select(s => s.Split('|')[3]));
+            Assert.All(HastaAkisiTestleri.Sql("SELECT DEGER FROM dbo.PARAMETRELER WHERE PARAMETRELERID >= 20"), d =>
+            {
+                Assert.DoesNotContain((string)d[0], cikti);
+                Assert.DoesNotContain(B64((string)d[0]), cikti);
+            });
+        }
+
+        private static string B64(string metin) => Convert.ToBase64String(Encoding.UTF8.GetBytes(metin));
+
+        [Fact]
+        public void YerelKabulDokumuEnYeniSatirlariVerir()
+        {
+            string cikti = Basarili(null, "--yerel-kabul-dok");
+            Assert.Equal(new[] { "48241", "48240", "48239", "48238", "48237", "48236" }, Enumerable.Range(0, 6).Select(i => Kopru.Satir(cikti, "KOPRU_YEREL_KABUL_" + i + "_HASTA_KABULID=")));
+            Assert.Equal("6", Kopru.Satir(cikti, "KOPRU_YEREL_KABUL_SAYISI="));
+            Assert.Equal("1", Kopru.Satir(cikti, "KOPRU_YEREL_KABUL_0_KSFID="));
+            // Ayşe's appointment number is a single blank.
+            Assert.Equal("IA==", Kopru.Satir(cikti, "KOPRU_YEREL_KABUL_0_MHRSRANDEVUNO_B64="));
+            Assert.Equal("2", Kopru.Satir(Basarili(null, "--yerel-kabul-dok", "2"), "KOPRU_YEREL_KABUL_SAYISI="));
+            var hatali = Kopru.Calistir(null, "--yerel-kabul-dok", "x");
+            Assert.Equal(1, hatali.Kod);
+            Assert.DoesNotContain("[OK] Eski uygulama dizini", hatali.Cikti);
+            Assert.StartsWith("FormatException: ", Kopru.Coz(Kopru.Satir(hatali.Hata, "KOPRU_HATA_B64=")));
+        }
+
+        [Fact]
+        public void SemaDokumuIstenenTablolarinSutunlariniVerir()
+        {
+            Func<string[], string[]> sema = ek => Satirlar(Basarili(null, new[] { "--sema-dok" }.Concat(ek).ToArray()), "KOPRU_SEMA=");
+            string[] varsayilan = sema(new string[0]);
+            // KSF, HASTA_BIRIM and HASTA_KABUL.
+            Assert.Equal(36, varsayilan.Length);
+            Assert.Contains("dbo.HASTA_KABUL|MHRSRANDEVUNO|nvarchar|50|YES|12", varsayilan);
+            Assert.Equal(9, sema(new[] { "log,PARAMETRELER" }).Length);
+            Assert.Empty(sema(new[] { "YOK" }));
+        }
+
+        [Fact]
+        public void MuayeneSirsizSozlesmesiYalnizMetadataIleDogrulanir()
+        {
+            string cikti = Basarili(null, "--muayene-sirsiz-sozlesme");
+            string[] ozellikler = Satirlar(cikti, "MUAYENE_SOZLESME_HASTA_PROP=");
+            Assert.Equal(8, ozellikler.Length);
+            Assert.Contains("KesinKayitlimi:Boolean", ozellikler);
+            Assert.Equal(8, Satirlar(cikti, "MUAYENE_SOZLESME_HASTA_FIELD=").Length);
+            string[] metotlar = Satirlar(cikti, "MUAYENE_SOZLESME_METOT=");
+            Assert.Equal(6, metotlar.Length);
+            Assert.Contains("HastaKabulLibrary.Data.Dao.KisiDao :: Kisi GetKisi(Int32 kisiId)", metotlar);
+            Assert.Equal("6/6;yordam=0;db=0;ag=0;yazma=0", Kopru.Satir(cikti, "MUAYENE_SIRSIZ_SOZLESME="));
+            // The library's own database connection is never made.
+            Assert.Null(Kopru.Satir(cikti, "SIRSIZ_DB_CONNECT="));
+        }
+
         [Theory]
         [InlineData("12345678901\n", "--yol-b-dogrula-stdin", "T.C. kimlik numarası biçimi/checksum geçersiz.")]
         [InlineData("21583946739\n", "--yerel-hasta-kontrol-stdin", "T.C. kimlik numarası biçimi/checksum geçersiz.")]
@@ -361,6 +438,9 @@ namespace EskiSistemKoprusu.Tests
         [InlineData(null, "--sirsiz-birim-aday --birim-id 3", "Kullanım: --sirsiz-birim-aday --birim-id 2")]
         [InlineData("21583946739\n", "--mhrs-tc-randevu-stdin", "Geçerli T.C. kimlik numarası gerekli.")]
         [InlineData(null, "--klinik-istem-tum 12", "melis_no_gecersiz")]
+        [InlineData(null, "--kiosk-izle 0", "Kullanım: --kiosk-izle [saniye]")]
+        [InlineData(null, "--kiosk-izle x", "Kullanım: --kiosk-izle [saniye]")]
+        [InlineData(null, "--muayene-sirsiz-sozlesme x", "Bilinmeyen argüman: --muayene-sirsiz-sozlesme")]
         public void GecersizGirdiKutuphaneYuklenmedenReddedilir(string girdi, string args, string mesaj)
         {
             var sonuc = Kopru.Calistir(girdi, args.Split(' '));

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data.SqlClient;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using Xunit;
@@ -18,7 +19,7 @@ namespace EskiSistemKoprusu.Tests
     {
         private static readonly string[] KsfAlanlari = { "TCKIMLIKNO", "ADI", "SOYADI", "DOGUMYERI", "ANAADI", "BABAADI", "HEKIMADI", "HEKIMSOYADI" };
 
-        private static List<object[]> Sql(string sql, params object[] p)
+        internal static List<object[]> Sql(string sql, params object[] p)
         {
             using (var c = new SqlConnection("Data Source=127.0.0.1;Initial Catalog=SBHASTAKABUL;User ID=sa;Password=sa"))
             using (var k = new SqlCommand(sql, c))
@@ -219,6 +220,59 @@ namespace EskiSistemKoprusu.Tests
                 Assert.Equal("InvalidOperationException: Başka bir sıra işlemi sürüyor.", Hata(kilitli));
                 Assert.Equal(0, Sayi("SELECT COUNT(*) FROM dbo.HASTA_KABUL WHERE HASTA_KABULID > @p0", kabul));
             });
+        }
+
+        [Fact]
+        public void KioskIzlemeTokenDurumunuYazarVeSuresindeBiter()
+        {
+            var sonuc = Kos(null, "--kiosk-izle 3");
+            Assert.True(sonuc.Kod == 0, sonuc.Cikti + sonuc.Hata);
+            Assert.Contains(" IZLEME_BASLADI saniye=3\n", sonuc.Cikti);
+            // Unit 1's token runs until 06:00 tomorrow; the passive unit 4 has none.
+            Assert.Contains(" TOKEN_DURUMU ckys=333991,aktif=True,sifreli_uzunluk=384,bitis=" + DateTime.Today.AddDays(1).ToString("yyyy-MM-dd") + " 06:00:00,cozuluyor=1;", sonuc.Cikti);
+            Assert.Contains(";ckys=333994,aktif=False,sifreli_uzunluk=0,bitis=-,cozuluyor=0;", sonuc.Cikti);
+            Assert.Contains(" IZLEME_BITTI neden=sure\nSIRA METODU ÇAĞRILMADI;", sonuc.Cikti);
+        }
+
+        [Fact]
+        public void KioskIzlemeSurecKabulLogVeDurumDegisikliginiYazar()
+        {
+            using (var izleme = new Kopru.ArkaPlan("--kiosk-izle", "25"))
+            {
+                izleme.Bekle(" TOKEN_DURUMU ");
+                // Mono names a process by its executable file, so a renamed copy of sleep stands in for the old application.
+                string dizin = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N")), kopya = Path.Combine(dizin, "HastaKabulKiosk");
+                Directory.CreateDirectory(dizin);
+                File.Copy("/bin/sleep", kopya);
+                try
+                {
+                    using (var surec = Process.Start(kopya, "60"))
+                    {
+                        izleme.Bekle(" SUREC_ACIK pid=" + surec.Id + " ad=HastaKabulKiosk");
+                        surec.Kill();
+                        surec.WaitForExit();
+                        izleme.Bekle(" SUREC_KAPANDI pid=" + surec.Id);
+                    }
+                }
+                finally { Directory.Delete(dizin, true); }
+                GeriAlarak(new int[0], (kabul, log) =>
+                {
+                    try
+                    {
+                        var sira = Kos(null, "--sirsiz-kiosk-sira --ksfid 11 --birim-kodu 0605101 --gercek-sira-onayi");
+                        Assert.True(sira.Kod == 0, sira.Cikti + sira.Hata);
+                        string yeni = izleme.Bekle(" HK_YENI id=" + Kopru.Satir(sira.Cikti, "SIRSIZ_SIRA_HASTA_KABUL_ID=") + " ");
+                        Assert.Contains(" ksf=11 birim=1 sira=7 ", yeni);
+                        Assert.Contains(" hasta_tipi=3 ", yeni);
+                        Assert.Contains(" misafir=2 ", yeni);
+                        foreach (string tur in new[] { "HASTAKABUL", "SIRA" })
+                            izleme.Bekle(" LOG_YENI id=" + Sayi("SELECT MIN(LOGID) FROM dbo.LOG WHERE LOGID > @p0 AND ISLEMTURU = @p1", log, tur) + " tur=" + tur + " ");
+                        Sql("UPDATE dbo.HASTA_KABUL SET ISLEMDURUM = 1 WHERE HASTA_KABULID = 48241");
+                        Assert.Contains(" islem_durum=1 ", izleme.Bekle(" HK_DEGISTI id=48241 "));
+                    }
+                    finally { Sql("UPDATE dbo.HASTA_KABUL SET ISLEMDURUM = 0 WHERE HASTA_KABULID = 48241"); }
+                });
+            }
         }
 
         [Fact]

@@ -1,7 +1,10 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Text;
+using System.Threading;
 using System.Web.Script.Serialization;
 using Xunit;
 
@@ -44,6 +47,35 @@ namespace EskiSistemKoprusu.Tests
                 if (!p.WaitForExit(300000)) { p.Kill(); throw new TimeoutException(string.Join(" ", args)); }
                 // Mono writes a UTF-8 byte-order mark where the program sets Console.OutputEncoding.
                 return new Sonuc { Kod = p.ExitCode, Cikti = cikti.Replace("\uFEFF", ""), Hata = hata.Result.Replace("\uFEFF", "") };
+            }
+        }
+
+        /// <summary>A run in the background whose stdout lines can be awaited while it runs; disposing waits for its end.</summary>
+        internal sealed class ArkaPlan : IDisposable
+        {
+            private readonly Process p;
+            private readonly List<string> satirlar = new List<string>();
+
+            internal ArkaPlan(params string[] args)
+            {
+                p = Process.Start(new ProcessStartInfo("bash", "\"" + Path.Combine(Kok, "stubs", "kopru.sh") + "\" " + string.Join(" ", args)) {
+                    UseShellExecute = false, RedirectStandardOutput = true, StandardOutputEncoding = Encoding.UTF8, WorkingDirectory = Kok });
+                p.OutputDataReceived += (s, e) => { if (e.Data != null) lock (satirlar) satirlar.Add(e.Data.Replace("\uFEFF", "")); };
+                p.BeginOutputReadLine();
+            }
+
+            /// <summary>The first line that contains the text, waited for up to 30 s.</summary>
+            internal string Bekle(string parca)
+            {
+                for (var sure = Stopwatch.StartNew(); sure.Elapsed.TotalSeconds < 30; Thread.Sleep(100))
+                    lock (satirlar) { string satir = satirlar.FirstOrDefault(x => x.Contains(parca)); if (satir != null) return satir; }
+                lock (satirlar) throw new TimeoutException(parca + ":\n" + string.Join("\n", satirlar));
+            }
+
+            public void Dispose()
+            {
+                if (!p.WaitForExit(300000)) p.Kill();
+                p.Dispose();
             }
         }
 
