@@ -515,11 +515,8 @@ namespace EskiSistemKoprusu
             uygulamaDizini = SonUygulamaDizininiBul(); Assembly da = DllSozlesmesiniDogrula(uygulamaDizini); Type asmTipi = TipiBul(da, AsmTipAdi);
             Environment.CurrentDirectory = uygulamaDizini; YerelDllBaglantisiniHazirla(da, asmTipi); Activator.CreateInstance(asmTipi);
             System.Threading.Thread.Sleep(TimeSpan.FromSeconds(3));
-            Type dbTipi = TipiBul(da, "HastaKabulLibrary.HastaKabulDB"); object db = Activator.CreateInstance(dbTipi);
-            try
+            YerelBaglantidaYurut(asmTipi, baglanti =>
             {
-                SqlConnection baglanti = ContextBaglantisi(db); if (baglanti == null) throw new InvalidOperationException("DLL yerel bağlantısı bulunamadı.");
-                if (baglanti.State != ConnectionState.Open) baglanti.Open(); if (!string.Equals(baglanti.Database, "SBHASTAKABUL", StringComparison.OrdinalIgnoreCase)) throw new InvalidOperationException("Yalnız yerel SBHASTAKABUL veritabanı sorgulanabilir.");
                 // Rows that exist when the watch starts are not reported as new.
                 Dictionary<string, int> sonId = new Dictionary<string, int>();
                 foreach (string[] t in new[] { new[] { "HASTA_KABUL", "HASTA_KABULID" }, new[] { "HASTA_BIRIM", "HASTABIRIMID" }, new[] { "KSF", "KSFID" }, new[] { "LOG", "LOGID" } })
@@ -543,9 +540,8 @@ namespace EskiSistemKoprusu
                 }
                 IzYaz("IZLEME_BITTI neden=" + (izDur ? "iptal" : "sure"));
                 Console.WriteLine("SIRA METODU ÇAĞRILMADI; yalnız kiosk tabloları, süreçler ve token durumu izlendi.");
-                return 0;
-            }
-            finally { IDisposable dispose = db as IDisposable; if (dispose != null) dispose.Dispose(); }
+            });
+            return 0;
         }
 
         /// <summary>
@@ -588,11 +584,8 @@ namespace EskiSistemKoprusu
         /// </summary>
         private static void ParametreListesiniYaz(Type asmTipi)
         {
-            object db = Activator.CreateInstance(TipiBul(asmTipi.Assembly, "HastaKabulLibrary.HastaKabulDB"));
-            try
+            YerelBaglantidaYurut(asmTipi, baglanti =>
             {
-                SqlConnection baglanti = ContextBaglantisi(db); if (baglanti == null) throw new InvalidOperationException("DLL yerel bağlantısı bulunamadı.");
-                if (baglanti.State != ConnectionState.Open) baglanti.Open(); if (!string.Equals(baglanti.Database, "SBHASTAKABUL", StringComparison.OrdinalIgnoreCase)) throw new InvalidOperationException("Yalnız yerel SBHASTAKABUL veritabanı sorgulanabilir.");
                 int sayi = 0;
                 using (SqlCommand komut = baglanti.CreateCommand())
                 {
@@ -610,8 +603,7 @@ namespace EskiSistemKoprusu
                         }
                 }
                 Console.WriteLine("KOPRU_PARAMETRE_SAYISI=" + sayi);
-            }
-            finally { IDisposable dispose = db as IDisposable; if (dispose != null) dispose.Dispose(); }
+            });
         }
 
         /// <summary>
@@ -619,11 +611,8 @@ namespace EskiSistemKoprusu
         /// </summary>
         private static void YerelKabulSatirlariniYaz(Type asmTipi, int sayi)
         {
-            object db = Activator.CreateInstance(TipiBul(asmTipi.Assembly, "HastaKabulLibrary.HastaKabulDB"));
-            try
+            YerelBaglantidaYurut(asmTipi, baglanti =>
             {
-                SqlConnection baglanti = ContextBaglantisi(db); if (baglanti == null) throw new InvalidOperationException("DLL yerel bağlantısı bulunamadı.");
-                if (baglanti.State != ConnectionState.Open) baglanti.Open(); if (!string.Equals(baglanti.Database, "SBHASTAKABUL", StringComparison.OrdinalIgnoreCase)) throw new InvalidOperationException("Yalnız yerel SBHASTAKABUL veritabanı sorgulanabilir.");
                 int i = 0;
                 using (SqlCommand komut = baglanti.CreateCommand())
                 {
@@ -651,18 +640,26 @@ namespace EskiSistemKoprusu
                             }
                 }
                 Console.WriteLine("KOPRU_YEREL_KABUL_SAYISI=" + i);
-            }
-            finally { IDisposable dispose = db as IDisposable; if (dispose != null) dispose.Dispose(); }
+            });
         }
 
         private static void SemaDokumuYaz(Type asmTipi, string tablolar)
+        {
+            YerelBaglantidaYurut(asmTipi, baglanti => SemaSatirlariniYaz(baglanti, SemaTablolariniCoz(tablolar, new[] { "KSF", "HASTA_BIRIM", "HASTA_KABUL" })));
+        }
+
+        /// <summary>
+        /// Runs the work on the library's own connection, opened, only when it points at the local
+        /// SBHASTAKABUL database; the context is disposed afterwards.
+        /// </summary>
+        private static void YerelBaglantidaYurut(Type asmTipi, Action<SqlConnection> isi)
         {
             object db = Activator.CreateInstance(TipiBul(asmTipi.Assembly, "HastaKabulLibrary.HastaKabulDB"));
             try
             {
                 SqlConnection baglanti = ContextBaglantisi(db); if (baglanti == null) throw new InvalidOperationException("DLL yerel bağlantısı bulunamadı.");
                 if (baglanti.State != ConnectionState.Open) baglanti.Open(); if (!string.Equals(baglanti.Database, "SBHASTAKABUL", StringComparison.OrdinalIgnoreCase)) throw new InvalidOperationException("Yalnız yerel SBHASTAKABUL veritabanı sorgulanabilir.");
-                SemaSatirlariniYaz(baglanti, SemaTablolariniCoz(tablolar, new[] { "KSF", "HASTA_BIRIM", "HASTA_KABUL" }));
+                isi(baglanti);
             }
             finally { IDisposable dispose = db as IDisposable; if (dispose != null) dispose.Dispose(); }
         }
