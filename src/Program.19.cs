@@ -255,6 +255,8 @@ namespace EskiSistemKoprusu
                 ? "SIRA METODU ÇAĞRILDI; sonuç alınamadı. Mükerrer çağrı yapmadan kayıt kontrol edilmelidir."
                 : (ilkAdimHastaCozumuBasladi ? "SIRA METODU ÇAĞRILMADI; DLL kişi kaydını oluşturmuş/güncellemiş olabilir."
                    : "SIRA METODU ÇAĞRILMADI; hiçbir hasta veya sıra kaydı oluşturulmadı.");
+            // The four cache fields are reset together, as their declaration asks.
+            Action onbellegiBosalt = () => { muayeneHazirHasta = null; muayeneHazirTc = null; muayeneHazirHesap = -1; muayeneHazirZaman = DateTime.MinValue; };
             Assembly kutuphane;
             Type asmTipi;
             MethodInfo hastaGetir;
@@ -302,7 +304,7 @@ namespace EskiSistemKoprusu
                     int ksfId = MuayeneSayisi(istek, "ksf_id", true), birimId = MuayeneSayisi(istek, "birim_id", false);
                     bool muayene = deger("islem") == "muayene";
                     if (!muayene && deger("islem") != "hazirla") throw new InvalidOperationException("muayene_istek_gecersiz");
-                    if (!muayene) { muayeneHazirHasta = null; muayeneHazirTc = null; muayeneHazirHesap = -1; muayeneHazirZaman = DateTime.MinValue; }
+                    if (!muayene) onbellegiBosalt();
                     string tc = ksfId > 0 ? KisiTcGetir(asmTipi, ksfId) : deger("tc");
                     // A patient prepared for the same person and unit today is reused; a
                     // "hazirla" request has just cleared the cache, so it always resolves.
@@ -342,7 +344,7 @@ namespace EskiSistemKoprusu
                                     Console.WriteLine("KOPRU_SIRA_NO=" + OzellikMetni(siraBilgisi, "SiraNo"));
                                     Console.WriteLine("KOPRU_HASTA_KABUL_ID=" + OzellikMetni(siraBilgisi, "HastaKabulID"));
                                 }
-                                muayeneHazirHasta = null; muayeneHazirTc = null; muayeneHazirHesap = -1; muayeneHazirZaman = DateTime.MinValue;
+                                onbellegiBosalt();
                                 Console.WriteLine(sonuc != null ? "SIRA METODU ÇAĞRILDI; muayene kabulü kaydedildi."
                                     : "SIRA METODU ÇAĞRILDI; DLL kayıt yapmadı, nedeni KOPRU_SIRAVER_MESAJ_B64 satırındadır.");
                             }
