@@ -262,7 +262,7 @@ WHERE k.TCKIMLIKNO IN (@api,@dll) ORDER BY k.KSFID,hb.BIRIMID";
                 sonuc.kayitli_birim_kodu = OzellikMetni(birim, "BirimKodu");
                 sonuc.kayitli_ckys = OzellikMetni(birim, "CkysBirimKodu");
                 sonuc.kayitli_birim_adi = OzellikMetni(birim, "BirimAdi");
-                object hekim = TabloListesi(db, "HekimTable").FirstOrDefault(p => string.Equals(OzellikMetni(p, "KimlikNo"), tc, StringComparison.Ordinal));
+                object hekim = TabloListesi(db, "HekimTable").FirstOrDefault(p => string.Equals(OzellikMetni(p, "AileHekimligiBirimiID"), OzellikMetni(birim, "AileHekimligiBirimiID"), StringComparison.Ordinal));
                 object personel = hekim == null ? null : TabloListesi(db, "PersonelTable").FirstOrDefault(p =>
                     Convert.ToInt32(OzellikDegeri(p, "PersonelID")) == Convert.ToInt32(OzellikDegeri(hekim, "PersonelID")));
                 // Personel tablosu hekim olmayan iletişim kaydı da taşır; sahipliği Hekim PersonelID ile ilişkilendir.
@@ -378,7 +378,8 @@ WHERE k.TCKIMLIKNO IN (@api,@dll) ORDER BY k.KSFID,hb.BIRIMID";
         return HastaCozUssIleTamamla(HastaCoz(dll, tc), birimId,
             () => dll.CreateInstance("HastaKabulLibrary.Services.UssApiService")
                 .GetType().GetMethod("GetHastaByKimlikIdBirim").Invoke(null, new object[] { tc, birimId }),
-            () => TabloListesi(dll.CreateInstance("HastaKabulLibrary.HastaKabulDB"), "AileHekimligiBirimiTable"));
+            () => { object db = dll.CreateInstance("HastaKabulLibrary.HastaKabulDB");
+                try { return TabloListesi(db, "AileHekimligiBirimiTable"); } finally { if (db is IDisposable dispose) dispose.Dispose(); } });
     }
     private static int HastaCozumUssTanisi(string[] args)
     {

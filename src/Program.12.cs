@@ -39,9 +39,9 @@ namespace EskiSistemKoprusu {
         private static string UssKimlikAlaniniCoz(Assembly kutuphane, string baslik, string ham, out string kaynak) {
             kaynak = "";
             string hata = baslik == "UygulamaKodu" ? "uss_uygulama_kodu_cozulemedi" : "uss_birim_parametresi_cozulemedi";
-            // An empty raw value fails before any decoding, with a code distinct from the
-            // decode-failure code below.
-            if (string.IsNullOrWhiteSpace(ham)) throw new InvalidOperationException(baslik == "UygulamaKodu" ? "uss_uygulama_kodu_hazir_degil" : "uss_birim_parametresi_eksik");
+            // An empty raw value fails before any decoding: a user name or password with the
+            // decode-failure code below, the application code with its own not-ready code.
+            if (string.IsNullOrWhiteSpace(ham)) throw new InvalidOperationException(baslik == "UygulamaKodu" ? "uss_uygulama_kodu_hazir_degil" : hata);
             // The installed API is tried before the old DLL. A decoded value is accepted only if
             // it passes the format check for its header; otherwise the next source is tried.
             foreach (bool apiDene in new[] { true, false }) {
@@ -282,8 +282,8 @@ namespace EskiSistemKoprusu {
                 istemci.DefaultRequestHeaders.Add("UygulamaKodu", "eski-test");
                 UssKimlikBasliklariniAyarla(istemci, "10000000146", "sentetik-test", "00000000-0000-0000-0000-000000000001");
                 dogrula(new[] { "KullaniciAdi", "Sifre", "UygulamaKodu" }.All(ad => UssBaslikDegerSayisi(istemci, ad) == 1));
-                ag("uss_birim_parametresi_eksik", () => UssKimlikAlaniniCoz(typeof(UssTestAsm).Assembly, "KullaniciAdi", "", out kaynak));
-                ag("uss_birim_parametresi_eksik", () => UssKimlikAlaniniCoz(typeof(UssTestAsm).Assembly, "Sifre", " ", out kaynak));
+                ag("uss_birim_parametresi_cozulemedi", () => UssKimlikAlaniniCoz(typeof(UssTestAsm).Assembly, "KullaniciAdi", "", out kaynak));
+                ag("uss_birim_parametresi_cozulemedi", () => UssKimlikAlaniniCoz(typeof(UssTestAsm).Assembly, "Sifre", " ", out kaynak));
                 ag("uss_birim_parametresi_cozulemedi", () => UssKimlikAlaniniCoz(typeof(UssTestAsm).Assembly, "KullaniciAdi", "sonucu-bozulmus", out kaynak));
                 ag("uss_uygulama_kodu_cozulemedi", () => UssKimlikAlaniniCoz(typeof(UssTestAsm).Assembly, "UygulamaKodu", "sonucu-bozulmus", out kaynak));
                 // The decode failures above must not have sent any request.

@@ -311,7 +311,8 @@ namespace EskiSistemKoprusu
                     HastaCozumSonucu hasta = muayeneHazirHasta != null && muayeneHazirTc == tc && muayeneHazirHesap == birimId && muayeneHazirZaman.Date == DateTime.Today
                         ? muayeneHazirHasta
                         : HastaCozUssIleTamamla(HastaCoz(kutuphane, tc), birimId, () => UssHastaSaglayiciIleSorgula(kutuphane, asmTipi, birimId, tc),
-                            () => TabloListesi(kutuphane.CreateInstance("HastaKabulLibrary.HastaKabulDB"), "AileHekimligiBirimiTable"));
+                            () => { object db = kutuphane.CreateInstance("HastaKabulLibrary.HastaKabulDB");
+                                try { return TabloListesi(db, "AileHekimligiBirimiTable"); } finally { if (db is IDisposable dispose) dispose.Dispose(); } });
                     if (!muayene)
                     {
                         muayeneHazirHasta = hasta; muayeneHazirTc = tc; muayeneHazirHesap = birimId; muayeneHazirZaman = DateTime.Now;
