@@ -468,9 +468,9 @@ namespace EskiSistemKoprusu
 
         private static List<object> BugunkuRandevuAdaylariniOku(object context, DateTime bugun)
         {
-            // The date and ward filter runs in the query; the appointment number filter runs in
-            // memory, dropping blanks and "0".
-            return System.Linq.Enumerable.ToList(System.Linq.Enumerable.Where(RandevuSuz(OzellikDegeri(context, "HastaKabulTable"), r => System.Linq.Expressions.Expression.AndAlso(System.Linq.Expressions.Expression.AndAlso(System.Linq.Expressions.Expression.GreaterThanOrEqual(System.Linq.Expressions.Expression.Property(r,"KAYITTARIHI"),System.Linq.Expressions.Expression.Constant(bugun)),System.Linq.Expressions.Expression.LessThan(System.Linq.Expressions.Expression.Property(r,"KAYITTARIHI"),System.Linq.Expressions.Expression.Constant(bugun.AddDays(1)))),System.Linq.Expressions.Expression.NotEqual(System.Linq.Expressions.Expression.Property(System.Linq.Expressions.Expression.Property(r,"ENCOUNTER"),"WARD"),System.Linq.Expressions.Expression.Constant(null,typeof(string))))), k => !string.IsNullOrWhiteSpace(OzellikMetni(k,"MhrsRandevuNo")) && OzellikMetni(k,"MhrsRandevuNo").Trim() != "0"));
+            // The date and ward filter runs in the query; the appointment number and deletion
+            // filter runs in memory, dropping blanks, "0" and deleted admissions.
+            return System.Linq.Enumerable.ToList(System.Linq.Enumerable.Where(RandevuSuz(OzellikDegeri(context, "HastaKabulTable"), r => System.Linq.Expressions.Expression.AndAlso(System.Linq.Expressions.Expression.AndAlso(System.Linq.Expressions.Expression.GreaterThanOrEqual(System.Linq.Expressions.Expression.Property(r,"KAYITTARIHI"),System.Linq.Expressions.Expression.Constant(bugun)),System.Linq.Expressions.Expression.LessThan(System.Linq.Expressions.Expression.Property(r,"KAYITTARIHI"),System.Linq.Expressions.Expression.Constant(bugun.AddDays(1)))),System.Linq.Expressions.Expression.NotEqual(System.Linq.Expressions.Expression.Property(System.Linq.Expressions.Expression.Property(r,"ENCOUNTER"),"WARD"),System.Linq.Expressions.Expression.Constant(null,typeof(string))))), k => !string.IsNullOrWhiteSpace(OzellikMetni(k,"MhrsRandevuNo")) && OzellikMetni(k,"MhrsRandevuNo").Trim() != "0" && !Convert.ToBoolean(OzellikDegeri(k,"Silindi"))));
         }
     }
 }

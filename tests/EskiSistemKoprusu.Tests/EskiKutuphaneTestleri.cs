@@ -342,6 +342,15 @@ namespace EskiSistemKoprusu.Tests
         }
 
         [Fact]
+        public void MhrsRandevusuSilinenKabuluVermez()
+        {
+            // Mehmet's 48236, deleted meanwhile, is no appointment any more.
+            HastaAkisiTestleri.Sql("UPDATE dbo.HASTA_KABUL SET SILINDI = 1 WHERE HASTA_KABULID = 48236");
+            try { Assert.Equal("0", Kopru.Satir(Basarili("21583946738\n", "--mhrs-tc-randevu-stdin"), "KOPRU_MHRS_TC_RANDEVU_SAYISI=")); }
+            finally { HastaAkisiTestleri.Sql("UPDATE dbo.HASTA_KABUL SET SILINDI = 0 WHERE HASTA_KABULID = 48236"); }
+        }
+
+        [Fact]
         public void MhrsListesiBilinmeyenBirimiKutuphaneYuklendiktenSonraReddeder()
         {
             var sonuc = Kopru.Calistir("0605199\n", "--mhrs-liste-stdin");
