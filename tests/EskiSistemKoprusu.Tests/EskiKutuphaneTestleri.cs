@@ -345,9 +345,8 @@ namespace EskiSistemKoprusu.Tests
         public void MhrsRandevusuSilinenKabuluVermez()
         {
             // Mehmet's 48236, deleted meanwhile, is no appointment any more.
-            HastaAkisiTestleri.Sql("UPDATE dbo.HASTA_KABUL SET SILINDI = 1 WHERE HASTA_KABULID = 48236");
-            try { Assert.Equal("0", Kopru.Satir(Basarili("21583946738\n", "--mhrs-tc-randevu-stdin"), "KOPRU_MHRS_TC_RANDEVU_SAYISI=")); }
-            finally { HastaAkisiTestleri.Sql("UPDATE dbo.HASTA_KABUL SET SILINDI = 0 WHERE HASTA_KABULID = 48236"); }
+            HastaAkisiTestleri.Kabul48236Silinmis(kabul =>
+                Assert.Equal("0", Kopru.Satir(Basarili("21583946738\n", "--mhrs-tc-randevu-stdin"), "KOPRU_MHRS_TC_RANDEVU_SAYISI=")));
         }
 
         [Fact]

@@ -79,7 +79,7 @@ namespace EskiSistemKoprusu.Tests
         }
 
         /// <summary>Admission 48236 (KSF 2 queued today in unit 1) soft-deleted meanwhile, so KSF 2 can be queued again.</summary>
-        private static void Kabul48236Silinmis(Action<int> islem)
+        internal static void Kabul48236Silinmis(Action<int> islem)
         {
             Sql("UPDATE dbo.HASTA_KABUL SET SILINDI = 1 WHERE HASTA_KABULID = 48236");
             try { GeriAlarak(new int[0], (kabul, log) => islem(kabul)); }
