@@ -175,9 +175,8 @@ namespace EskiSistemKoprusu
                 case "bugunku_kabuller":
                     return new List<List<object[]>> {
                         AnaSatirlar(conn,
-                            "SELECT TOP (200) ID, TCKIMLIKNO, ADI, SOYADI, KAYITTARIHI, SIRANO, DURUM, " +
-                            "CASE WHEN NULLIF(NULLIF(LTRIM(RTRIM(MHRSNO)),''),'0') IS NOT NULL THEN RANDEVUTARIHI END " +
-                            "FROM H_HASTA_KABUL WHERE KAYITTARIHI>=CAST(GETDATE() AS date) ORDER BY ID DESC")
+                            "SELECT TOP (200) " + AnaBildirimSutunlari +
+                            "WHERE KAYITTARIHI>=CAST(GETDATE() AS date) ORDER BY ID DESC")
                     };
                 case "mhrs_bugun":
                     return new List<List<object[]>> {
@@ -190,9 +189,8 @@ namespace EskiSistemKoprusu
                 case "hasta_bildirimleri":
                     return new List<List<object[]>> {
                         AnaSatirlar(conn,
-                            "SELECT TOP (200) ID, TCKIMLIKNO, ADI, SOYADI, KAYITTARIHI, SIRANO, DURUM, " +
-                            "CASE WHEN NULLIF(NULLIF(LTRIM(RTRIM(MHRSNO)),''),'0') IS NOT NULL THEN RANDEVUTARIHI END " +
-                            "FROM H_HASTA_KABUL WHERE ID > @son ORDER BY ID ASC",
+                            "SELECT TOP (200) " + AnaBildirimSutunlari +
+                            "WHERE ID > @son ORDER BY ID ASC",
                             AnaParametre("@son", SqlDbType.Int, AnaSorguSayisi(istek, "son_id", 0, 0, int.MaxValue)))
                     };
                 case "hasta_id_ile":
@@ -205,9 +203,8 @@ namespace EskiSistemKoprusu
                         AnaParametre("@id" + i, SqlDbType.Int, id)).ToArray();
                     return new List<List<object[]>> {
                         AnaSatirlar(conn,
-                            "SELECT ID, TCKIMLIKNO, ADI, SOYADI, KAYITTARIHI, SIRANO, DURUM, " +
-                            "CASE WHEN NULLIF(NULLIF(LTRIM(RTRIM(MHRSNO)),''),'0') IS NOT NULL THEN RANDEVUTARIHI END " +
-                            "FROM H_HASTA_KABUL WHERE ID IN (" +
+                            "SELECT " + AnaBildirimSutunlari +
+                            "WHERE ID IN (" +
                             string.Join(",", parametreler.Select(x => x.ParameterName).ToArray()) + ")",
                             parametreler)
                     };
@@ -429,7 +426,7 @@ namespace EskiSistemKoprusu
                 // sample date, then the request date, for the window filter and ordering. The same
                 // expression is repeated in SELECT, WHERE and ORDER BY. Changing one copy without
                 // the others makes the flag in column 9 disagree with the filtering.
-                var yerel = KlinikLabSatirlar(conn, filtreli + "SELECT TOP (@limit) testAdi,sonuc,birim,referans,degerDurumu,sonucTarihi,@kaynak,numuneTarihi,istemTarihi,CASE WHEN sonucTarihi IS NOT NULL AND NOT (sonucTarihi>'19000101' AND sonucTarihi<=GETDATE() AND (istemTarihi IS NULL OR sonucTarihi>=istemTarihi) AND (numuneTarihi IS NULL OR sonucTarihi>=numuneTarihi)) THEN 1 ELSE 0 END,CONVERT(varchar(30),kayitId) FROM d WHERE COALESCE(CASE WHEN sonucTarihi>'19000101' AND sonucTarihi<=GETDATE() AND (istemTarihi IS NULL OR sonucTarihi>=istemTarihi) AND (numuneTarihi IS NULL OR sonucTarihi>=numuneTarihi) THEN sonucTarihi END,numuneTarihi,istemTarihi)>=DATEADD(DAY,-@gun,GETDATE()) AND COALESCE(CASE WHEN sonucTarihi>'19000101' AND sonucTarihi<=GETDATE() AND (istemTarihi IS NULL OR sonucTarihi>=istemTarihi) AND (numuneTarihi IS NULL OR sonucTarihi>=numuneTarihi) THEN sonucTarihi END,numuneTarihi,istemTarihi)<=GETDATE() ORDER BY COALESCE(CASE WHEN sonucTarihi>'19000101' AND sonucTarihi<=GETDATE() AND (istemTarihi IS NULL OR sonucTarihi>=istemTarihi) AND (numuneTarihi IS NULL OR sonucTarihi>=numuneTarihi) THEN sonucTarihi END,numuneTarihi,istemTarihi) DESC,kayitId DESC", tc, birlesik.ad, limit, gun);
+                var yerel = KlinikLabSatirlar(conn, filtreli + "SELECT TOP (@limit) testAdi,sonuc,birim,referans,degerDurumu,sonucTarihi,@kaynak,numuneTarihi,istemTarihi,CASE WHEN sonucTarihi IS NOT NULL AND NOT (" + KlinikGecerliTarih + ") THEN 1 ELSE 0 END,CONVERT(varchar(30),kayitId) FROM d WHERE " + KlinikGorunumTarihi + ">=DATEADD(DAY,-@gun,GETDATE()) AND " + KlinikGorunumTarihi + "<=GETDATE() ORDER BY " + KlinikGorunumTarihi + " DESC,kayitId DESC", tc, birlesik.ad, limit, gun);
                 // The summary query reuses the unfiltered CTE prefix, so its counts are built from
                 // the same source rows as the detail query.
                 var toplam = KlinikLabSatirlar(conn, KlinikLaboratuvarOzetSql(on), tc, birlesik.ad, limit, gun);

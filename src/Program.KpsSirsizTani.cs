@@ -382,9 +382,9 @@ namespace EskiSistemKoprusu
             sonuc("kps_token_suresi_dolmus", () => KpsTaniTokenTarihiniDogrula(simdi.DateTime, simdi.DateTime));
             sonuc("kps_token_suresi_dolmus", () => KpsTaniTokenTarihiniDogrula(DBNull.Value, simdi.DateTime));
             KpsTaniTokenTarihiniDogrula(simdi.DateTime.AddHours(1), simdi.DateTime); dogrula(true);
-            dogrula((string)KpsSureSiniriylaCalistir(() => "test", KanIzlemeAraligiMs) == "test");
-            sonuc("kps_sorgu_hatasi", () => KpsSureSiniriylaCalistir(() => { throw new Exception("ham_test_hatasi"); }, KanIzlemeAraligiMs));
-            sonuc("kps_dll_sozlesmesi_uyumsuz", () => KpsSureSiniriylaCalistir(() => { throw new KpsTaniHatasi("kps_dll_sozlesmesi_uyumsuz"); }, KanIzlemeAraligiMs));
+            dogrula((string)KpsSureSiniriylaCalistir(() => "test", 5000) == "test");
+            sonuc("kps_sorgu_hatasi", () => KpsSureSiniriylaCalistir(() => { throw new Exception("ham_test_hatasi"); }, 5000));
+            sonuc("kps_dll_sozlesmesi_uyumsuz", () => KpsSureSiniriylaCalistir(() => { throw new KpsTaniHatasi("kps_dll_sozlesmesi_uyumsuz"); }, 5000));
             // A 1 ms limit against a 100 ms sleep forces the timeout path.
             sonuc("kps_sorgu_zaman_asimi", () => KpsSureSiniriylaCalistir(() => { Thread.Sleep(100); return null; }, 1));
             KpsTestKisi kisi = new KpsTestKisi { TCKimlikNo = "11111111110",
@@ -470,14 +470,14 @@ namespace EskiSistemKoprusu
             // The return value identifies the targeting case: 0 for own patient, 1 for an
             // in-institution guest, 2 for an out-of-province guest. A mismatch between unit,
             // category or province code throws InvalidOperationException.
-            denetle(MuayeneHedefiniDogrula(hasta, "3807069", "kendi_hastamiz", "38") == 0);
+            denetle(MuayeneHedefiniDogrula(hasta, "3807069", "kendi_hastamiz", "38") == MuayeneKendi);
             sonuc(() => MuayeneHedefiniDogrula(hasta, "3807099", "kendi_hastamiz", "38"));
             sonuc(() => MuayeneHedefiniDogrula(hasta, "3807069", "yabanci_belirsiz", "38"));
-            denetle(MuayeneHedefiniDogrula(hasta, "3807068", "kurum_ici_misafir", "38") == 1);
+            denetle(MuayeneHedefiniDogrula(hasta, "3807068", "kurum_ici_misafir", "38") == MuayeneKurumIci);
             sonuc(() => MuayeneHedefiniDogrula(hasta, "3807068", "kendi_hastamiz", "38"));
             hasta.kayitli_birim_kodu = "0601012";
-            denetle(MuayeneHedefiniDogrula(hasta, "3807069", "il_disi_misafir", "06") == 2);
-            denetle(MuayeneHedefiniDogrula(hasta, "3807068", "il_disi_misafir", "06") == 2);
+            denetle(MuayeneHedefiniDogrula(hasta, "3807069", "il_disi_misafir", "06") == MuayeneKurumDisi);
+            denetle(MuayeneHedefiniDogrula(hasta, "3807068", "il_disi_misafir", "06") == MuayeneKurumDisi);
             sonuc(() => MuayeneHedefiniDogrula(hasta, "0601099", "il_disi_misafir", "06"));
             sonuc(() => MuayeneHedefiniDogrula(hasta, "3807069", "il_disi_misafir", "07"));
             sonuc(() => MuayeneHedefiniDogrula(hasta, "380706", "il_disi_misafir", "06"));
