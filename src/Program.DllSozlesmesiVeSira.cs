@@ -218,8 +218,7 @@ namespace EskiSistemKoprusu
             object liste = Activator.CreateInstance(p[1].ParameterType);
             MethodInfo ekle = p[1].ParameterType.GetMethod("Add");
             foreach (object birim in adaylar) ekle.Invoke(liste, new[] { birim });
-            object secilen = method.Invoke(null, new[] { protokol, liste, gelenHasta });
-            return secilen;
+            return method.Invoke(null, new[] { protokol, liste, gelenHasta });
         }
 
         private static string BirimAdi(object birim)

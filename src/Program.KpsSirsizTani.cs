@@ -329,8 +329,7 @@ namespace EskiSistemKoprusu
                 new string[] { "--kps-sirsiz-tani", "--birim-id", "2", "--kalici-stdin" },
                 new string[] { "--kps-sirsiz-tani", "--birim-id", "2", "--tc", "11111111110" } })
             {
-                string[] girdi = arg;
-                sonuc("kps_istek_gecersiz", () => KpsTaniIsteginiOku(girdi));
+                sonuc("kps_istek_gecersiz", () => KpsTaniIsteginiOku(arg));
             }
             List<object> birimler = new List<object> {
                 new KpsTestBirim { AileHekimligiBirimiID = 2, Durum = true },
@@ -390,13 +389,13 @@ namespace EskiSistemKoprusu
             KpsTestKisi kisi = new KpsTestKisi { TCKimlikNo = "11111111110",
                 TemelBilgisi = new KpsTestTemel { Ad = "TEST", Soyad = "KISI",
                     DogumTarih = new KpsTestTarih { Yil = 2000, Ay = 1, Gun = 1 } } };
-            object yanit = new KpsTestYanit { Sonuc = new KpsTestSonuc { TCVatandasiKisiKutukleri =
+            KpsTestYanit yanit = new KpsTestYanit { Sonuc = new KpsTestSonuc { TCVatandasiKisiKutukleri =
                 new KpsTestKutuk { KisiBilgisi = kisi } } };
             KpsTaniYanitiniDogrula(yanit, "11111111110"); dogrula(true);
             sonuc("kps_yanit_bicimi_gecersiz", () => KpsTaniYanitiniDogrula(null, "11111111110"));
-            ((KpsTestYanit)yanit).HataBilgisi = new object();
+            yanit.HataBilgisi = new object();
             sonuc("kps_servis_reddetti", () => KpsTaniYanitiniDogrula(yanit, "11111111110"));
-            ((KpsTestYanit)yanit).HataBilgisi = null;
+            yanit.HataBilgisi = null;
             dogrula(KpsTaniServisKodunuOku(null) == null);
             dogrula(KpsTaniServisKodunuOku(new KpsTestHata { Kod = 123,
                 Aciklama = "ham_sentetik_yanit" }) == 123);
@@ -409,7 +408,7 @@ namespace EskiSistemKoprusu
             dogrula(KpsTaniHataVarMi(new KpsTestHata { Aciklama = "ham_sentetik_yanit" }));
             dogrula(KpsTaniHataVarMi(new KpsTestHata { Kod = "beklenmeyen_tur" }));
             dogrula(KpsTaniHataVarMi(new object()));
-            ((KpsTestYanit)yanit).HataBilgisi = new KpsTestHata { Kod = 123,
+            yanit.HataBilgisi = new KpsTestHata { Kod = 123,
                 Aciklama = "ham_sentetik_yanit" };
             try
             {
@@ -421,19 +420,19 @@ namespace EskiSistemKoprusu
                 dogrula(ex.Message == "kps_servis_reddetti" && ex.ServisKodu == 123
                     && ex.ServisAciklamasiVar == true && ex.YanitSonucuVar == true);
             }
-            ((KpsTestYanit)yanit).HataBilgisi = new KpsTestHata();
-            ((KpsTestYanit)yanit).Sonuc.TCVatandasiKisiKutukleri.HataBilgisi = new KpsTestHata();
+            yanit.HataBilgisi = new KpsTestHata();
+            yanit.Sonuc.TCVatandasiKisiKutukleri.HataBilgisi = new KpsTestHata();
             // Empty error blocks at response, registry and person level must all still pass.
             kisi.HataBilgisi = new KpsTestHata();
             KpsTaniYanitiniDogrula(yanit, "11111111110"); dogrula(true);
-            KpsTestSonuc sonucKopyasi = ((KpsTestYanit)yanit).Sonuc;
-            ((KpsTestYanit)yanit).Sonuc = null;
+            KpsTestSonuc sonucKopyasi = yanit.Sonuc;
+            yanit.Sonuc = null;
             sonuc("kps_kisi_bulunamadi", () => KpsTaniYanitiniDogrula(yanit, "11111111110"));
-            ((KpsTestYanit)yanit).Sonuc = sonucKopyasi;
+            yanit.Sonuc = sonucKopyasi;
             sonuc("kps_kimlik_eslesmedi", () => KpsTaniYanitiniDogrula(yanit, "11111111111"));
-            ((KpsTestYanit)yanit).HataBilgisi = new KpsTestHata { Kod = 123 };
+            yanit.HataBilgisi = new KpsTestHata { Kod = 123 };
             sonuc("kps_servis_reddetti", () => KpsTaniYanitiniDogrula(yanit, "11111111110"));
-            ((KpsTestYanit)yanit).HataBilgisi = null;
+            yanit.HataBilgisi = null;
             kisi.TCKimlikNo = "11111111111";
             sonuc("kps_kimlik_eslesmedi", () => KpsTaniYanitiniDogrula(yanit, "11111111110"));
             kisi.TCKimlikNo = "11111111110"; kisi.TemelBilgisi.Ad = "";
@@ -442,18 +441,18 @@ namespace EskiSistemKoprusu
             sonuc("kps_kimlik_alanlari_eksik", () => KpsTaniYanitiniDogrula(yanit, "11111111110"));
             kisi.TemelBilgisi.DogumTarih.Ay = 1; kisi.TCKimlikNo = null;
             kisi.KimlikNo = "11111111110";
-            ((KpsTestYanit)yanit).Sonuc.MaviKartliKisiKutukleri = ((KpsTestYanit)yanit).Sonuc.TCVatandasiKisiKutukleri;
-            ((KpsTestYanit)yanit).Sonuc.TCVatandasiKisiKutukleri = null;
+            yanit.Sonuc.MaviKartliKisiKutukleri = yanit.Sonuc.TCVatandasiKisiKutukleri;
+            yanit.Sonuc.TCVatandasiKisiKutukleri = null;
             KpsTaniYanitiniDogrula(yanit, "11111111110"); dogrula(true);
-            ((KpsTestYanit)yanit).Sonuc.YabanciKisiKutukleri = ((KpsTestYanit)yanit).Sonuc.MaviKartliKisiKutukleri;
+            yanit.Sonuc.YabanciKisiKutukleri = yanit.Sonuc.MaviKartliKisiKutukleri;
             // The same person present in two registries yields two matches and is rejected.
             sonuc("kps_kimlik_eslesmedi", () => KpsTaniYanitiniDogrula(yanit, "11111111110"));
-            ((KpsTestYanit)yanit).Sonuc.MaviKartliKisiKutukleri = null;
+            yanit.Sonuc.MaviKartliKisiKutukleri = null;
             KpsTaniYanitiniDogrula(yanit, "11111111110"); dogrula(true);
-            ((KpsTestYanit)yanit).Sonuc.YabanciKisiKutukleri.HataBilgisi = new object();
+            yanit.Sonuc.YabanciKisiKutukleri.HataBilgisi = new object();
             // A registry-level error hides its person, leaving no candidate.
             sonuc("kps_kimlik_eslesmedi", () => KpsTaniYanitiniDogrula(yanit, "11111111110"));
-            ((KpsTestYanit)yanit).Sonuc = null;
+            yanit.Sonuc = null;
             sonuc("kps_kisi_bulunamadi", () => KpsTaniYanitiniDogrula(yanit, "11111111110"));
             Console.WriteLine("KPS_SIRSIZ_TEST=basarili:{0};gercek_ag=0;SQL=0;kisi_yazma=0;yenileme=0;sira=0;dis_anahtar=0", sayi);
             return 0;

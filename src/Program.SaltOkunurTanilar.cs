@@ -378,8 +378,7 @@ GROUP BY BIRIMID, HASTATIPI, ISNULL(MISAFIRDURUM, -1),
             // The connection is reached through reflection via Database.Connection. Null is
             // returned if either step is missing or the connection is not a SqlClient connection.
             object db = OzellikDegeri(context, "Database");
-            object baglanti = db == null ? null : OzellikDegeri(db, "Connection");
-            return baglanti as System.Data.SqlClient.SqlConnection;
+            return db == null ? null : OzellikDegeri(db, "Connection") as System.Data.SqlClient.SqlConnection;
         }
 
         /// <summary>T.C.'yi DLL ile şifreleyip yerel KSF eşleşmelerini sayar; sıra akışına dokunmaz.</summary>

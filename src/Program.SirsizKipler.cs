@@ -295,7 +295,7 @@ namespace EskiSistemKoprusu
                         bilgi.Contains("randevu") ? "randevu_kosulu" : bilgi.Contains("sıra") || bilgi.Contains("sira") ? "sira_kosulu" :
                         string.IsNullOrEmpty(bilgi) ? "bos" : "diger"));
                     bool uyumTamam = !apiUyumu;
-                    if (apiUyumu && kayitYapildi != false && hata == null)
+                    if (apiUyumu && kayitYapildi && hata == null)
                     {
                         int hedefKabulId;
                         // The compatibility update runs only when the DLL's result names a

@@ -211,7 +211,7 @@ namespace EskiSistemKoprusu {
                 }
                 // --ksfid is only allowed together with --canli; --birim-id is always required.
                 // Each flag may appear once, and a repeat is rejected.
-                if (birimId <= 0 || (ksfId > 0 ? !canli : false)) throw new InvalidOperationException("istek_gecersiz");
+                if (birimId <= 0 || (ksfId > 0 && !canli)) throw new InvalidOperationException("istek_gecersiz");
                 uygulamaDizini = SonUygulamaDizininiBul();
                 Assembly kutuphane = DllSozlesmesiniDogrula(uygulamaDizini);
                 Type asmTipi = TipiBul(kutuphane, AsmTipAdi);

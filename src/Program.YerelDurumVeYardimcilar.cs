@@ -28,8 +28,7 @@ namespace EskiSistemKoprusu
             try
             {
                 object db = OzellikDegeri(context, "Database");
-                object connectionValue = db == null ? null : OzellikDegeri(db, "Connection");
-                System.Data.SqlClient.SqlConnection connection = connectionValue as System.Data.SqlClient.SqlConnection;
+                System.Data.SqlClient.SqlConnection connection = db == null ? null : OzellikDegeri(db, "Connection") as System.Data.SqlClient.SqlConnection;
                 if (connection == null) { Console.WriteLine("KOPRU_HAM_KSF=baglanti_yok"); return; }
                 // The connection belongs to the context and is opened here only when it is not
                 // already open; it is never closed in this method.

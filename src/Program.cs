@@ -65,7 +65,7 @@ namespace EskiSistemKoprusu
         /// These four fields cache one prepared patient for an examination. -1 and
         /// DateTime.MinValue mark that nothing is cached, so they should be reset together.
         /// </summary>
-        private static Program.HastaCozumSonucu muayeneHazirHasta = null;
+        private static HastaCozumSonucu muayeneHazirHasta = null;
         private static String muayeneHazirTc = null;
         private static Int32 muayeneHazirHesap = -1;
         private static DateTime muayeneHazirZaman = DateTime.MinValue;
