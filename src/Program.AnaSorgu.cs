@@ -379,11 +379,11 @@ namespace EskiSistemKoprusu
             beklenmedik(() => AnaSorguIstegiOku("{\"sql\":\"DROP TABLE X\"}"));
             beklenmedik(() => AnaSorguIstegiOku("bozuk"));
             beklenmedik(() => AnaSorguIstegiOku(""));
-            var bilimsel = AnaSorguIstegiOku("{\"sorgu\":\"klinik_ozeti\",\"bildirim_id\":42,\"laboratuvar_limit\":500,\"laboratuvar_gun\":1}");
-            denetle(AnaSorguSayisi(bilimsel, "bildirim_id", 0, 0, int.MaxValue) == 42);
-            denetle(AnaSorguSayisi(bilimsel, "laboratuvar_limit", 10, 1, 20) == 20);
-            denetle(AnaSorguSayisi(bilimsel, "laboratuvar_gun", 90, 7, 365) == 7);
-            denetle(AnaSorguSayisi(bilimsel, "olmayan", 50, 1, 100) == 50);
+            var klinikIstegi = AnaSorguIstegiOku("{\"sorgu\":\"klinik_ozeti\",\"bildirim_id\":42,\"laboratuvar_limit\":500,\"laboratuvar_gun\":1}");
+            denetle(AnaSorguSayisi(klinikIstegi, "bildirim_id", 0, 0, int.MaxValue) == 42);
+            denetle(AnaSorguSayisi(klinikIstegi, "laboratuvar_limit", 10, 1, 20) == 20);
+            denetle(AnaSorguSayisi(klinikIstegi, "laboratuvar_gun", 90, 7, 365) == 7);
+            denetle(AnaSorguSayisi(klinikIstegi, "olmayan", 50, 1, 100) == 50);
             beklenmedik(() => AnaSorguSayisi(AnaSorguIstegiOku("{\"sorgu\":\"ilac_onerileri\",\"limit\":\"1;DROP\"}"), "limit", 50, 1, 100));
             denetle(Convert.ToString(AnaSorguIstegiOku("{\"sorgu\":\"mhrs_bugun\"}")["sorgu"]) == "mhrs_bugun");
             denetle(AnaSorguIdleri(AnaSorguIstegiOku("{\"sorgu\":\"hasta_id_ile\",\"idler\":[5,7,5]}")).Count == 2);

@@ -23,11 +23,11 @@ namespace EskiSistemKoprusu
                 string alanlar = string.Join(",", tip.GetProperties(BindingFlags.Instance | BindingFlags.Public).Where(delegate(PropertyInfo p) { return p.GetIndexParameters().Length == 0; }).OrderBy(delegate(PropertyInfo p) { return p.Name; }).Select(delegate(PropertyInfo p) { return p.Name + ":" + p.PropertyType.Name; }).ToArray());
                 Console.WriteLine("KOPRU_TIP_B64=" + Base64(tip.FullName + "|" + alanlar));
             }
-            Type db = TipiBul(kutuphane, "HastaKabulLibrary.HastaKabulDB");
+            Type dbTipi = TipiBul(kutuphane, "HastaKabulLibrary.HastaKabulDB");
             // Here the "name:type" pairs are sorted as whole strings, while the loop above sorts
             // by property name.
-            string dbAlanlar = string.Join(",", db.GetProperties(BindingFlags.Instance | BindingFlags.Public).Where(delegate(PropertyInfo p) { return p.GetIndexParameters().Length == 0; }).Select(delegate(PropertyInfo p) { return p.Name + ":" + p.PropertyType.Name; }).OrderBy(delegate(string x) { return x; }).ToArray());
-            Console.WriteLine("KOPRU_DB_TIP_B64=" + Base64(db.FullName + "|" + dbAlanlar));
+            string dbAlanlar = string.Join(",", dbTipi.GetProperties(BindingFlags.Instance | BindingFlags.Public).Where(delegate(PropertyInfo p) { return p.GetIndexParameters().Length == 0; }).Select(delegate(PropertyInfo p) { return p.Name + ":" + p.PropertyType.Name; }).OrderBy(delegate(string x) { return x; }).ToArray());
+            Console.WriteLine("KOPRU_DB_TIP_B64=" + Base64(dbTipi.FullName + "|" + dbAlanlar));
         }
 
         private static string SonUygulamaDizininiBul()
@@ -365,19 +365,19 @@ namespace EskiSistemKoprusu
             if (getKisi == null) return;
             object kesinKayit = getKisi.Invoke(kisi, new object[] { kisiId });
             if (kesinKayit == null) return;
-            MethodInfo birimId = MetotBul(kisi.GetType(), "GetHastaKesinKayitBirimID", new[] { typeof(int) });
+            MethodInfo getKesinBirimId = MetotBul(kisi.GetType(), "GetHastaKesinKayitBirimID", new[] { typeof(int) });
             int kesinBirimId = 0;
-            if (birimId != null)
+            if (getKesinBirimId != null)
             {
-                object deger = birimId.Invoke(kisi, new object[] { kisiId });
+                object deger = getKesinBirimId.Invoke(kisi, new object[] { kisiId });
                 if (deger != null) kesinBirimId = Convert.ToInt32(deger);
             }
             Console.WriteLine("KOPRU_GETKISI_KESIN_BIRIM_ID=" + kesinBirimId.ToString(CultureInfo.InvariantCulture));
             // The patient's flags are overwritten only when a positive registered unit ID was
             // found; until then every early return leaves the patient unchanged.
             if (kesinBirimId <= 0) return;
-            MethodInfo birim = MetotBul(kisi.GetType(), "GetHastaKesinKayitBirim", new[] { typeof(int) });
-            object kesinBirim = birim == null ? null : birim.Invoke(kisi, new object[] { kisiId });
+            MethodInfo getKesinBirim = MetotBul(kisi.GetType(), "GetHastaKesinKayitBirim", new[] { typeof(int) });
+            object kesinBirim = getKesinBirim == null ? null : getKesinBirim.Invoke(kisi, new object[] { kisiId });
             // Marking the patient registered also clears both guest flags, so SiraAlacagiBirimiCoz
             // later picks the registered unit instead of guest candidates.
             OzellikYaz(gelenHasta, "KesinKayitlimi", true);
@@ -401,8 +401,8 @@ namespace EskiSistemKoprusu
             object db = Activator.CreateInstance(dbTipi);
             try
             {
-                object baglanti = OzellikDegeri(db, "Database");
-                SqlConnection con = baglanti == null ? null : OzellikDegeri(baglanti, "Connection") as SqlConnection;
+                object veritabani = OzellikDegeri(db, "Database");
+                SqlConnection con = veritabani == null ? null : OzellikDegeri(veritabani, "Connection") as SqlConnection;
                 if (con == null) return 0;
                 // The connection belongs to the library's database object and is opened only if it
                 // is not already open; disposing the object in finally is left to close it.

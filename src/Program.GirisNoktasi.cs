@@ -110,14 +110,14 @@ namespace EskiSistemKoprusu
 
                 if (ayarlar.BirimProfilleri)
                 {
-                    Assembly assemblyPath = DllSozlesmesiniDogrula(uygulamaDizini);
-                    Type t = TipiBul(assemblyPath, AsmTipAdi);
+                    Assembly kutuphane = DllSozlesmesiniDogrula(uygulamaDizini);
+                    Type t = TipiBul(kutuphane, AsmTipAdi);
                     // The working directory is switched to the application folder before the
                     // library is prepared and instantiated. It is set before the type is
                     // constructed, and the construction is followed by a fixed 3-second wait
                     // before any reads. The same order is repeated in the branches below.
                     Environment.CurrentDirectory = uygulamaDizini;
-                    YerelDllBaglantisiniHazirla(assemblyPath, t);
+                    YerelDllBaglantisiniHazirla(kutuphane, t);
                     // The instance is created only for its side effects and is then discarded. The
                     // readers that follow receive the Type, not this instance.
                     Activator.CreateInstance(t); Thread.Sleep(3000); BirimProfilleriniYaz(t);
@@ -127,10 +127,10 @@ namespace EskiSistemKoprusu
 
                 if (ayarlar.ParametreListesi)
                 {
-                    Assembly assemblyPath = DllSozlesmesiniDogrula(uygulamaDizini);
-                    Type t = TipiBul(assemblyPath, AsmTipAdi);
+                    Assembly kutuphane = DllSozlesmesiniDogrula(uygulamaDizini);
+                    Type t = TipiBul(kutuphane, AsmTipAdi);
                     Environment.CurrentDirectory = uygulamaDizini;
-                    YerelDllBaglantisiniHazirla(assemblyPath, t);
+                    YerelDllBaglantisiniHazirla(kutuphane, t);
                     Activator.CreateInstance(t); Thread.Sleep(3000); ParametreListesiniYaz(t);
                     Console.WriteLine("SIRA METODU ÇAĞRILMADI; yalnız parametreler okundu, sır içeren değerler basılmadı.");
                     return 0;
@@ -138,10 +138,10 @@ namespace EskiSistemKoprusu
 
                 if (ayarlar.YerelKabulDok)
                 {
-                    Assembly assemblyPath = DllSozlesmesiniDogrula(uygulamaDizini);
-                    Type t = TipiBul(assemblyPath, AsmTipAdi);
+                    Assembly kutuphane = DllSozlesmesiniDogrula(uygulamaDizini);
+                    Type t = TipiBul(kutuphane, AsmTipAdi);
                     Environment.CurrentDirectory = uygulamaDizini;
-                    YerelDllBaglantisiniHazirla(assemblyPath, t);
+                    YerelDllBaglantisiniHazirla(kutuphane, t);
                     Activator.CreateInstance(t);
                     Thread.Sleep(3000); YerelKabulSatirlariniYaz(t, ayarlar.YerelKabulSayisi);
                     Console.WriteLine("SIRA METODU ÇAĞRILMADI; yalnız yerel kabul satırları okundu.");
@@ -150,8 +150,8 @@ namespace EskiSistemKoprusu
 
                 if (ayarlar.DllMetotFiltre != null)
                 {
-                    Assembly assemblyPath = DllSozlesmesiniDogrula(uygulamaDizini);
-                    DllMetotlariniYaz(assemblyPath, ayarlar.DllMetotFiltre);
+                    Assembly kutuphane = DllSozlesmesiniDogrula(uygulamaDizini);
+                    DllMetotlariniYaz(kutuphane, ayarlar.DllMetotFiltre);
                     Console.WriteLine("SIRA METODU ÇAĞRILMADI; yalnız DLL metadata'sı okundu, metot çağrılmadı.");
                     return 0;
                 }
@@ -161,13 +161,13 @@ namespace EskiSistemKoprusu
                 // instantiation run only when counts are requested.
                 if (ayarlar.KabulSayilariGun > 0 || ayarlar.HastaEnumDok)
                 {
-                    Assembly assemblyPath = DllSozlesmesiniDogrula(uygulamaDizini);
-                    Type t = TipiBul(assemblyPath, AsmTipAdi);
-                    if (ayarlar.HastaEnumDok) HastaEnumlariniYaz(assemblyPath);
+                    Assembly kutuphane = DllSozlesmesiniDogrula(uygulamaDizini);
+                    Type t = TipiBul(kutuphane, AsmTipAdi);
+                    if (ayarlar.HastaEnumDok) HastaEnumlariniYaz(kutuphane);
                     if (ayarlar.KabulSayilariGun > 0)
                     {
                         Environment.CurrentDirectory = uygulamaDizini;
-                        YerelDllBaglantisiniHazirla(assemblyPath, t);
+                        YerelDllBaglantisiniHazirla(kutuphane, t);
                         Activator.CreateInstance(t);
                         Thread.Sleep(3000); KabulSayilariniYaz(t, ayarlar.KabulSayilariGun);
                     }
@@ -177,10 +177,10 @@ namespace EskiSistemKoprusu
 
                 if (ayarlar.YerelSayim)
                 {
-                    Assembly assemblyPath = DllSozlesmesiniDogrula(uygulamaDizini);
-                    Type t = TipiBul(assemblyPath, AsmTipAdi);
+                    Assembly kutuphane = DllSozlesmesiniDogrula(uygulamaDizini);
+                    Type t = TipiBul(kutuphane, AsmTipAdi);
                     Environment.CurrentDirectory = uygulamaDizini;
-                    YerelDllBaglantisiniHazirla(assemblyPath, t);
+                    YerelDllBaglantisiniHazirla(kutuphane, t);
                     Activator.CreateInstance(t);
                     Thread.Sleep(3000); YerelSayimlariYaz(t);
                     Console.WriteLine("SIRA METODU ÇAĞRILMADI; yalnız toplu sayım okundu, hasta verisi okunmadı.");
@@ -193,23 +193,23 @@ namespace EskiSistemKoprusu
                 {
                     if (!TcGecerliMi(ayarlar.YolBDogrulaTc))
                         throw new ArgumentException("T.C. kimlik numarası biçimi/checksum geçersiz.");
-                    Assembly assemblyPath = DllSozlesmesiniDogrula(uygulamaDizini);
-                    Type t = TipiBul(assemblyPath, AsmTipAdi);
+                    Assembly kutuphane = DllSozlesmesiniDogrula(uygulamaDizini);
+                    Type t = TipiBul(kutuphane, AsmTipAdi);
                     Environment.CurrentDirectory = uygulamaDizini;
-                    YerelDllBaglantisiniHazirla(assemblyPath, t);
+                    YerelDllBaglantisiniHazirla(kutuphane, t);
                     Activator.CreateInstance(t);
                     Thread.Sleep(3000);
-                    YolBDogrulamasiniYaz(assemblyPath, ayarlar.YolBDogrulaTc);
+                    YolBDogrulamasiniYaz(kutuphane, ayarlar.YolBDogrulaTc);
                     Console.WriteLine("SIRA METODU ÇAĞRILMADI; yalnız yerel KSF eşleşmesi okundu.");
                     return 0;
                 }
 
                 if (ayarlar.YolBBirimKsfId > 0)
                 {
-                    Assembly assemblyPath = DllSozlesmesiniDogrula(uygulamaDizini);
-                    Type t = TipiBul(assemblyPath, AsmTipAdi);
+                    Assembly kutuphane = DllSozlesmesiniDogrula(uygulamaDizini);
+                    Type t = TipiBul(kutuphane, AsmTipAdi);
                     Environment.CurrentDirectory = uygulamaDizini;
-                    YerelDllBaglantisiniHazirla(assemblyPath, t);
+                    YerelDllBaglantisiniHazirla(kutuphane, t);
                     Activator.CreateInstance(t);
                     Thread.Sleep(3000);
                     YolBBiriminiYaz(t, ayarlar.YolBBirimKsfId);
@@ -219,10 +219,10 @@ namespace EskiSistemKoprusu
 
                 if (ayarlar.KriptoTani)
                 {
-                    Assembly assemblyPath = DllSozlesmesiniDogrula(uygulamaDizini);
-                    Type t = TipiBul(assemblyPath, AsmTipAdi);
+                    Assembly kutuphane = DllSozlesmesiniDogrula(uygulamaDizini);
+                    Type t = TipiBul(kutuphane, AsmTipAdi);
                     Environment.CurrentDirectory = uygulamaDizini;
-                    YerelDllBaglantisiniHazirla(assemblyPath, t);
+                    YerelDllBaglantisiniHazirla(kutuphane, t);
                     Activator.CreateInstance(t);
                     Thread.Sleep(3000);
                     KriptoTanisiYaz(t);
@@ -232,10 +232,10 @@ namespace EskiSistemKoprusu
 
                 if (ayarlar.SemaDok)
                 {
-                    Assembly assemblyPath = DllSozlesmesiniDogrula(uygulamaDizini);
-                    Type t = TipiBul(assemblyPath, AsmTipAdi);
+                    Assembly kutuphane = DllSozlesmesiniDogrula(uygulamaDizini);
+                    Type t = TipiBul(kutuphane, AsmTipAdi);
                     Environment.CurrentDirectory = uygulamaDizini;
-                    YerelDllBaglantisiniHazirla(assemblyPath, t);
+                    YerelDllBaglantisiniHazirla(kutuphane, t);
                     Activator.CreateInstance(t);
                     Thread.Sleep(3000); SemaDokumuYaz(t, ayarlar.SemaTablolari);
                     Console.WriteLine("SIRA METODU ÇAĞRILMADI; yalnız şema okundu, hasta verisi okunmadı.");
@@ -244,10 +244,10 @@ namespace EskiSistemKoprusu
 
                 if (ayarlar.MhrsListeBirimKodu != null)
                 {
-                    Assembly assemblyPath = DllSozlesmesiniDogrula(uygulamaDizini);
-                    Type t = TipiBul(assemblyPath, AsmTipAdi);
+                    Assembly kutuphane = DllSozlesmesiniDogrula(uygulamaDizini);
+                    Type t = TipiBul(kutuphane, AsmTipAdi);
                     Environment.CurrentDirectory = uygulamaDizini;
-                    YerelDllBaglantisiniHazirla(assemblyPath, t);
+                    YerelDllBaglantisiniHazirla(kutuphane, t);
                     Activator.CreateInstance(t);
                     Thread.Sleep(3000); MhrsListesiniYaz(t, ayarlar.MhrsListeBirimKodu);
                     Console.WriteLine("SIRA METODU ÇAĞRILMADI; yalnız yerel MHRS listesi okundu.");
@@ -258,10 +258,10 @@ namespace EskiSistemKoprusu
                 // alone.
                 if (ayarlar.MhrsTcRandevuTc != null)
                 {
-                    Assembly assemblyPath = DllSozlesmesiniDogrula(uygulamaDizini);
-                    Type t = TipiBul(assemblyPath, AsmTipAdi);
+                    Assembly kutuphane = DllSozlesmesiniDogrula(uygulamaDizini);
+                    Type t = TipiBul(kutuphane, AsmTipAdi);
                     Environment.CurrentDirectory = uygulamaDizini;
-                    YerelDllBaglantisiniHazirla(assemblyPath, t);
+                    YerelDllBaglantisiniHazirla(kutuphane, t);
                     MhrsTcRandevusunuYaz(t, ayarlar.MhrsTcRandevuTc);
                     Console.WriteLine("SIRA METODU ÇAĞRILMADI; yalnız bugünkü MHRS randevusu salt okunur arandı.");
                     return 0;
@@ -269,10 +269,10 @@ namespace EskiSistemKoprusu
 
                 if (ayarlar.MhrsYarinBirimKodu != null)
                 {
-                    Assembly assemblyPath = DllSozlesmesiniDogrula(uygulamaDizini);
-                    Type t = TipiBul(assemblyPath, AsmTipAdi);
+                    Assembly kutuphane = DllSozlesmesiniDogrula(uygulamaDizini);
+                    Type t = TipiBul(kutuphane, AsmTipAdi);
                     Environment.CurrentDirectory = uygulamaDizini;
-                    YerelDllBaglantisiniHazirla(assemblyPath, t);
+                    YerelDllBaglantisiniHazirla(kutuphane, t);
                     Activator.CreateInstance(t);
                     Thread.Sleep(3000); MhrsYarinListesiniYaz(t, ayarlar.MhrsYarinBirimKodu);
                     Console.WriteLine("SIRA METODU ÇAĞRILMADI; yarının MHRS listesi salt okunur sorgulandı.");
@@ -283,9 +283,9 @@ namespace EskiSistemKoprusu
                 if (ayarlar.BaslangicDogrula)
                 {
                     Console.WriteLine("Eski Sistem Köprüsü — başlangıç doğrulaması");
-                    Assembly assemblyPath = DllSozlesmesiniDogrula(uygulamaDizini);
+                    Assembly kutuphane = DllSozlesmesiniDogrula(uygulamaDizini);
                     ServisPortunuDogrula(ayarlar.ServisPortu);
-                    BaslangiciDogrula(assemblyPath);
+                    BaslangiciDogrula(kutuphane);
                     Console.WriteLine("SONUÇ: BAŞLANGIÇ DOĞRULANDI; sıra metodu çağrılmadı.");
                     return 0;
                 }
@@ -294,10 +294,10 @@ namespace EskiSistemKoprusu
                 {
                     if (!TcGecerliMi(ayarlar.YerelHastaKontrolTc))
                         throw new ArgumentException("T.C. kimlik numarası biçimi/checksum geçersiz.");
-                    Assembly assemblyPath = DllSozlesmesiniDogrula(uygulamaDizini);
-                    Type t = TipiBul(assemblyPath, AsmTipAdi);
+                    Assembly kutuphane = DllSozlesmesiniDogrula(uygulamaDizini);
+                    Type t = TipiBul(kutuphane, AsmTipAdi);
                     Environment.CurrentDirectory = uygulamaDizini;
-                    YerelDllBaglantisiniHazirla(assemblyPath, t);
+                    YerelDllBaglantisiniHazirla(kutuphane, t);
                     Activator.CreateInstance(t);
                     Thread.Sleep(3000);
                     // Prints 1 or 0 as a machine-readable presence flag before the detailed record
@@ -309,10 +309,10 @@ namespace EskiSistemKoprusu
                 }
                 if (ayarlar.YerelDurum)
                 {
-                    Assembly assemblyPath = DllSozlesmesiniDogrula(uygulamaDizini);
-                    Type t = TipiBul(assemblyPath, AsmTipAdi);
+                    Assembly kutuphane = DllSozlesmesiniDogrula(uygulamaDizini);
+                    Type t = TipiBul(kutuphane, AsmTipAdi);
                     Environment.CurrentDirectory = uygulamaDizini;
-                    YerelDllBaglantisiniHazirla(assemblyPath, t);
+                    YerelDllBaglantisiniHazirla(kutuphane, t);
                     Activator.CreateInstance(t);
                     Thread.Sleep(3000);
                     YerelDurumuYaz(t);
@@ -324,10 +324,10 @@ namespace EskiSistemKoprusu
                 Console.WriteLine("Eski Sistem Köprüsü — salt okunur dry-run");
                 Console.WriteLine("UYARI: Bu araç sıra oluşturma metodunu çağırmaz.\n");
 
-                Assembly dllPath = DllSozlesmesiniDogrula(uygulamaDizini);
-                Type asm = TipiBul(dllPath, AsmTipAdi);
+                Assembly dogrulananKutuphane = DllSozlesmesiniDogrula(uygulamaDizini);
+                Type asm = TipiBul(dogrulananKutuphane, AsmTipAdi);
                 Environment.CurrentDirectory = uygulamaDizini;
-                YerelDllBaglantisiniHazirla(dllPath, asm);
+                YerelDllBaglantisiniHazirla(dogrulananKutuphane, asm);
                 VeritabaniBaglantisiniDogrula(asm);
                 ServisPortunuDogrula(ayarlar.ServisPortu);
 

@@ -361,10 +361,10 @@ namespace EskiSistemKoprusu
         /// </summary>
         private sealed class SorguParcasi
         {
-            public KisiIdTipBilgisi vs;
+            public KisiIdTipBilgisi tipBilgisi;
             public Array degerler;
-            public System.Linq.Expressions.Expression vt(System.Linq.Expressions.ParameterExpression r) =>
-                System.Linq.Expressions.Expression.Call(typeof(Enumerable), "Contains", new[] { vs.tip },
+            public System.Linq.Expressions.Expression KisiIdKosulu(System.Linq.Expressions.ParameterExpression r) =>
+                System.Linq.Expressions.Expression.Call(typeof(Enumerable), "Contains", new[] { tipBilgisi.tip },
                     System.Linq.Expressions.Expression.Constant(degerler), System.Linq.Expressions.Expression.Property(r, "KisiID"));
         }
 
@@ -407,7 +407,7 @@ namespace EskiSistemKoprusu
             }
             KisiIdTipBilgisi tipBilgisi = new KisiIdTipBilgisi();
             tipBilgisi.tip = kisiIdOzelligi.PropertyType;
-            Type kisiIdDegeri = Nullable.GetUnderlyingType(tipBilgisi.tip) ?? tipBilgisi.tip;
+            Type kisiIdTemelTipi = Nullable.GetUnderlyingType(tipBilgisi.tip) ?? tipBilgisi.tip;
             // Candidate records can repeat a person, so ids are compared as text and de-duplicated
             // before batching; each person is queried at most once per call.
             string[] kisiIdleri = adaylar.Select(k => OzellikMetni(k, "KisiID")).Distinct().ToArray();
@@ -416,7 +416,7 @@ namespace EskiSistemKoprusu
             for (int grupBaslangici = 0; grupBaslangici < kisiIdleri.Length; grupBaslangici += 200)
             {
                 SorguParcasi parca = new SorguParcasi();
-                parca.vs = tipBilgisi;
+                parca.tipBilgisi = tipBilgisi;
                 string[] grup = kisiIdleri.Skip(grupBaslangici).Take(200).ToArray();
                 // The value array is built with the exact KisiID property type, including a
                 // nullable wrapper, so its element type matches the table's id column rather than
@@ -427,9 +427,9 @@ namespace EskiSistemKoprusu
                     // Each text id is converted to the underlying non-nullable type with the
                     // invariant culture. A text id that cannot be converted throws here and stops
                     // the whole load.
-                    parca.degerler.SetValue(Convert.ChangeType(grup[i], kisiIdDegeri, CultureInfo.InvariantCulture), i);
+                    parca.degerler.SetValue(Convert.ChangeType(grup[i], kisiIdTemelTipi, CultureInfo.InvariantCulture), i);
                 }
-                foreach (object kisi in RandevuSuz(kisiTablo, parca.vt))
+                foreach (object kisi in RandevuSuz(kisiTablo, parca.KisiIdKosulu))
                 {
                     string id = OzellikMetni(kisi, "KisiID");
                     // Only the first record seen for an id is kept; later duplicates from any

@@ -78,12 +78,12 @@ WHERE GUNCELLEMETARIHI >= @baslangic ORDER BY HASTABIRIMID DESC";
             // example, 10 and 110 pass (101 ids) but 10 and 111 are rejected. A missing stdin line
             // reads as empty, fails the parse and throws.
             if (!(int.TryParse((Console.ReadLine() ?? string.Empty).Trim(), out ilk) && int.TryParse((Console.ReadLine() ?? string.Empty).Trim(), out son) && ilk > 0 && son >= ilk && son - ilk <= 100)) throw new ArgumentException("En fazla 101 LOGID kapsayan geçerli aralık gerekir.");
-            uygulamaDizini = SonUygulamaDizininiBul(); Assembly da = DllSozlesmesiniDogrula(uygulamaDizini); Type asmTipi = TipiBul(da, AsmTipAdi);
-            Environment.CurrentDirectory = uygulamaDizini; YerelDllBaglantisiniHazirla(da, asmTipi); Activator.CreateInstance(asmTipi);
+            uygulamaDizini = SonUygulamaDizininiBul(); Assembly kutuphane = DllSozlesmesiniDogrula(uygulamaDizini); Type asmTipi = TipiBul(kutuphane, AsmTipAdi);
+            Environment.CurrentDirectory = uygulamaDizini; YerelDllBaglantisiniHazirla(kutuphane, asmTipi); Activator.CreateInstance(asmTipi);
             // Waits three seconds after the instance is created before building the database
             // context.
             System.Threading.Thread.Sleep(TimeSpan.FromSeconds(3));
-            Type dbTipi = TipiBul(da, "HastaKabulLibrary.HastaKabulDB"); object db = Activator.CreateInstance(dbTipi);
+            Type dbTipi = TipiBul(kutuphane, "HastaKabulLibrary.HastaKabulDB"); object db = Activator.CreateInstance(dbTipi);
             try
             {
                 SqlConnection baglanti = ContextBaglantisi(db); if (baglanti == null) throw new InvalidOperationException("DLL yerel bağlantısı bulunamadı.");
@@ -106,7 +106,7 @@ WHERE LOGID BETWEEN @ilk AND @son ORDER BY LOGID";
                         string cozum = "HATA", asama = "COZULEMEDI";
                         // Any decryption failure leaves COZUM=HATA and ASAMA=COZULEMEDI. An empty
                         // description skips decryption with the same result.
-                        if (!string.IsNullOrEmpty(hamAciklama)) { try { string acik = Kirp(DllSifreCoz(da, hamAciklama)); if (MakulMetin(acik)) { cozum = "MAKUL"; asama = LogAsamasi(acik); } else cozum = "BOS_VEYA_ANLAMSIZ"; } catch { /* Tam hata raporlanmaz; ham LOG değişmez. */ } }
+                        if (!string.IsNullOrEmpty(hamAciklama)) { try { string acik = Kirp(DllSifreCoz(kutuphane, hamAciklama)); if (MakulMetin(acik)) { cozum = "MAKUL"; asama = LogAsamasi(acik); } else cozum = "BOS_VEYA_ANLAMSIZ"; } catch { /* Tam hata raporlanmaz; ham LOG değişmez. */ } }
                         Console.WriteLine("KOPRU_LOG_OZET_ID=" + Convert.ToString(r["LOGID"], CultureInfo.InvariantCulture) + ";TUR=" + IzGuvenliTur(r.IsDBNull(1) ? "" : r.GetString(1)) + ";ACIKLAMA_UZUNLUK=" + hamAciklama.Length.ToString(CultureInfo.InvariantCulture) + ";AES_BLOK_BASE64=" + (base64Blok ? "1" : "0") + ";COZUM=" + cozum + ";ASAMA=" + asama);
                     } }
                 }
@@ -132,10 +132,10 @@ WHERE LOGID BETWEEN @ilk AND @son ORDER BY LOGID";
             // The TC must pass TcGecerliMi and both ids must be positive integers, or an exception
             // is thrown before any DLL or database work.
             if (!(TcGecerliMi(tc) && int.TryParse((Console.ReadLine() ?? string.Empty).Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out ksfId) && ksfId > 0 && int.TryParse((Console.ReadLine() ?? string.Empty).Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out kabulId) && kabulId > 0)) throw new ArgumentException("Geçerli T.C., KSFID ve HASTA_KABULID gerekir.");
-            uygulamaDizini = SonUygulamaDizininiBul(); Assembly da = DllSozlesmesiniDogrula(uygulamaDizini); Type asmTipi = TipiBul(da, AsmTipAdi);
-            Environment.CurrentDirectory = uygulamaDizini; YerelDllBaglantisiniHazirla(da, asmTipi); Activator.CreateInstance(asmTipi);
+            uygulamaDizini = SonUygulamaDizininiBul(); Assembly kutuphane = DllSozlesmesiniDogrula(uygulamaDizini); Type asmTipi = TipiBul(kutuphane, AsmTipAdi);
+            Environment.CurrentDirectory = uygulamaDizini; YerelDllBaglantisiniHazirla(kutuphane, asmTipi); Activator.CreateInstance(asmTipi);
             System.Threading.Thread.Sleep(TimeSpan.FromSeconds(3));
-            Type dbTipi = TipiBul(da, "HastaKabulLibrary.HastaKabulDB"); object db = Activator.CreateInstance(dbTipi);
+            Type dbTipi = TipiBul(kutuphane, "HastaKabulLibrary.HastaKabulDB"); object db = Activator.CreateInstance(dbTipi);
             try
             {
                 SqlConnection baglanti = ContextBaglantisi(db); if (baglanti == null) throw new InvalidOperationException("DLL yerel bağlantısı bulunamadı.");
@@ -148,10 +148,10 @@ WHERE LOGID BETWEEN @ilk AND @son ORDER BY LOGID";
                 Console.WriteLine("KOPRU_ESLESME_KSF_VAR=1"); Console.WriteLine("KOPRU_ESLESME_KSF_ID=" + ksfId.ToString(CultureInfo.InvariantCulture)); Console.WriteLine("KOPRU_ESLESME_KSF_TC_UZUNLUK=" + ksfTc.Length.ToString(CultureInfo.InvariantCulture)); Console.WriteLine("KOPRU_ESLESME_DUZ_ESIT=" + (ksfTc == tc ? "1" : "0"));
                 // Compares against the DLL's encryption of the given TC, since the stored column
                 // may hold either form.
-                string dllSifreli = DllTcSifrele(da, tc); Console.WriteLine("KOPRU_ESLESME_DLL_SIFRE_ESIT=" + (ksfTc == dllSifreli ? "1" : "0"));
+                string dllSifreli = DllTcSifrele(kutuphane, tc); Console.WriteLine("KOPRU_ESLESME_DLL_SIFRE_ESIT=" + (ksfTc == dllSifreli ? "1" : "0"));
                 // Decryption is tried only for a non-empty stored value. An exception leaves the
                 // result as HATA and prints nothing of the stored value.
-                string dllCoz = "HATA"; if (ksfTc.Length > 0) { try { dllCoz = DllSifreCoz(da, ksfTc) == tc ? "1" : "0"; } catch { /* ham şifre yazılmaz */ } }
+                string dllCoz = "HATA"; if (ksfTc.Length > 0) { try { dllCoz = DllSifreCoz(kutuphane, ksfTc) == tc ? "1" : "0"; } catch { /* ham şifre yazılmaz */ } }
                 Console.WriteLine("KOPRU_ESLESME_DLL_COZUM_ESIT=" + dllCoz);
                 // A missing admission also returns 2. KAYITTARIHI from this row anchors the LOG
                 // time window below.
@@ -225,8 +225,8 @@ FROM dbo.LOG WHERE KAYITTARIHI BETWEEN @ilk AND @son";
                 object lazyConn = kurucu.GetParameters().Length == 2 ? kurucu.Invoke(new object[] { ctx, "SBHASTAKABUL" }) : kurucu.Invoke(new object[] { "SBHASTAKABUL" });
                 // Only the first argument is set. Any further parameters of the initializer are
                 // passed as null.
-                object[] init2 = new object[initPar.Length]; init2[0] = lazyConn;
-                init.Invoke(ctx, init2);
+                object[] initArgumanlari = new object[initPar.Length]; initArgumanlari[0] = lazyConn;
+                init.Invoke(ctx, initArgumanlari);
                 Console.WriteLine("SIRSIZ_ALT_EF=elle_baslatildi");
             }
             catch (Exception hata)
@@ -254,9 +254,9 @@ FROM dbo.LOG WHERE KAYITTARIHI BETWEEN @ilk AND @son";
                 using (SqlCommand cmd = bag.CreateCommand()) { cmd.CommandText = "SELECT COUNT(*) FROM dbo.KSF"; cmd.CommandTimeout = 10; Console.WriteLine("SIRSIZ_ALT_KSF_SAYI=" + Convert.ToString(cmd.ExecuteScalar(), CultureInfo.InvariantCulture)); }
                 Console.WriteLine("SIRSIZ_ALT_SONUC=BAGLANDI");
             }
-            catch (Exception yokClamaHata)
+            catch (Exception yoklamaHatasi)
             {
-                Exception taban = yokClamaHata is TargetInvocationException && yokClamaHata.InnerException != null ? yokClamaHata.InnerException : yokClamaHata;
+                Exception taban = yoklamaHatasi is TargetInvocationException && yoklamaHatasi.InnerException != null ? yoklamaHatasi.InnerException : yoklamaHatasi;
                 Console.WriteLine("SIRSIZ_ALT_YOKLA_HATA_B64=" + Base64(taban.GetType().Name + ": " + taban.Message));
             }
         }

@@ -168,11 +168,11 @@ namespace EskiSistemKoprusu
                     using (var conn = new SqlConnection(hedef.ConnectionString))
                     {
                         conn.Open();
-                        bool kabulslz;
-                        string kaynakId = KaynakKimligi(conn, out kabulslz);
+                        bool kabulVeritabani;
+                        string kaynakId = KaynakKimligi(conn, out kabulVeritabani);
                         // Databases for which the identity check reports false contribute no
                         // units.
-                        if (!kabulslz) continue;
+                        if (!kabulVeritabani) continue;
                         using (var birimler = conn.CreateCommand())
                         {
                             birimler.CommandTimeout = 3;
@@ -461,9 +461,9 @@ namespace EskiSistemKoprusu
             var parametre = System.Linq.Expressions.Expression.Parameter(sorgu.ElementType, "r");
             // Builds Queryable.Where over the element type known only at run time, so the provider
             // can translate the condition.
-            var söndoner = System.Linq.Expressions.Expression.Call(typeof(System.Linq.Queryable), "Where", new Type[] { sorgu.ElementType }, sorgu.Expression,
+            var whereCagrisi = System.Linq.Expressions.Expression.Call(typeof(System.Linq.Queryable), "Where", new Type[] { sorgu.ElementType }, sorgu.Expression,
                 System.Linq.Expressions.Expression.Quote(System.Linq.Expressions.Expression.Lambda(kosul(parametre), parametre)));
-            return System.Linq.Enumerable.ToList(System.Linq.Enumerable.Cast<object>((System.Collections.IEnumerable)sorgu.Provider.CreateQuery(söndoner)));
+            return System.Linq.Enumerable.ToList(System.Linq.Enumerable.Cast<object>(sorgu.Provider.CreateQuery(whereCagrisi)));
         }
 
         private static List<object> BugunkuRandevuAdaylariniOku(object context, DateTime bugun)

@@ -142,12 +142,12 @@ namespace EskiSistemKoprusu
             List<object[]> konumlar = new List<object[]>(), idSatirlari = new List<object[]>();
             if (melisNo.Length > 0)
             {
-                long e = Int64.Parse(melisNo);
+                long melisSayisi = Int64.Parse(melisNo);
                 // Joining on system_type_id maps user-defined types to their base type. An int
                 // column is a candidate only when the number fits in int, so the comparison cannot
                 // fail on conversion. For nvarchar and nchar, max_length is in bytes, hence twice
                 // the character length. A value of -1 means max.
-                List<object[]> adaylar = AnaSatirlar(conn, "SELECT t.name,c.name,ty.name FROM sys.tables t JOIN sys.columns c ON c.object_id=t.object_id JOIN sys.types ty ON ty.user_type_id=c.system_type_id AND ty.user_type_id=ty.system_type_id WHERE (t.name LIKE '%MELIS%' OR t.name LIKE '%ISTEM%' OR t.name LIKE '%LAB%' OR t.name LIKE '%TETKIK%' OR t.name LIKE '%NUMUNE%' OR t.name LIKE '%BARKOD%' OR t.name LIKE 'H[_]MUAYENE[_]KABUL%') AND (ty.name IN ('bigint','numeric','decimal') OR (ty.name='int' AND @sayi<=2147483647) OR (ty.name IN ('varchar','char') AND (c.max_length=-1 OR c.max_length>=@uzunluk)) OR (ty.name IN ('nvarchar','nchar') AND (c.max_length=-1 OR c.max_length>=2*@uzunluk))) ORDER BY t.name,c.column_id", AnaParametre("@sayi", SqlDbType.BigInt, e), AnaParametre("@uzunluk", SqlDbType.Int, melisNo.Length));
+                List<object[]> adaylar = AnaSatirlar(conn, "SELECT t.name,c.name,ty.name FROM sys.tables t JOIN sys.columns c ON c.object_id=t.object_id JOIN sys.types ty ON ty.user_type_id=c.system_type_id AND ty.user_type_id=ty.system_type_id WHERE (t.name LIKE '%MELIS%' OR t.name LIKE '%ISTEM%' OR t.name LIKE '%LAB%' OR t.name LIKE '%TETKIK%' OR t.name LIKE '%NUMUNE%' OR t.name LIKE '%BARKOD%' OR t.name LIKE 'H[_]MUAYENE[_]KABUL%') AND (ty.name IN ('bigint','numeric','decimal') OR (ty.name='int' AND @sayi<=2147483647) OR (ty.name IN ('varchar','char') AND (c.max_length=-1 OR c.max_length>=@uzunluk)) OR (ty.name IN ('nvarchar','nchar') AND (c.max_length=-1 OR c.max_length>=2*@uzunluk))) ORDER BY t.name,c.column_id", AnaParametre("@sayi", SqlDbType.BigInt, melisSayisi), AnaParametre("@uzunluk", SqlDbType.Int, melisNo.Length));
                 var muayeneIdleri = new HashSet<string>();
                 foreach (var tablo in adaylar.GroupBy(s => (string)s[0]))
                 {
@@ -166,7 +166,7 @@ namespace EskiSistemKoprusu
                     string tabloSql = "dbo.[" + tablo.Key.Replace("]", "]]") + "]";
                     try
                     {
-                        List<object[]> sonuc = AnaSatirlar(conn, "SELECT " + String.Join(",", ifadeler.ToArray()) + " FROM " + tabloSql, AnaParametre("@sayi", SqlDbType.BigInt, e), MetinParametre(melisNo, "@metin"));
+                        List<object[]> sonuc = AnaSatirlar(conn, "SELECT " + String.Join(",", ifadeler.ToArray()) + " FROM " + tabloSql, AnaParametre("@sayi", SqlDbType.BigInt, melisSayisi), MetinParametre(melisNo, "@metin"));
                         for (int i = 0; i < sutunlar.Count; i++)
                         {
                             // A zero count or a missing row means the number is not in that
@@ -180,7 +180,7 @@ namespace EskiSistemKoprusu
                             string sutun = "[" + ((string)sutunlar[i][1]).Replace("]", "]]") + "]";
                             string kosul = ((string)sutunlar[i][2]).EndsWith("char") ? "LTRIM(RTRIM(" + sutun + "))=@metin" : sutun + "=@sayi";
                             // At most 5 ids are taken per matching column.
-                            foreach (object[] r in AnaSatirlar(conn, "SELECT DISTINCT TOP 5 CONVERT(varchar(30),MUAYENEID) FROM " + tabloSql + " WHERE " + kosul, AnaParametre("@sayi", SqlDbType.BigInt, e), MetinParametre(melisNo, "@metin"))) if (r[0] != null) muayeneIdleri.Add((string)r[0]);
+                            foreach (object[] r in AnaSatirlar(conn, "SELECT DISTINCT TOP 5 CONVERT(varchar(30),MUAYENEID) FROM " + tabloSql + " WHERE " + kosul, AnaParametre("@sayi", SqlDbType.BigInt, melisSayisi), MetinParametre(melisNo, "@metin"))) if (r[0] != null) muayeneIdleri.Add((string)r[0]);
                         }
                     }
                     catch (SqlException x) { uyarilar.Add("konum:" + tablo.Key + ":sql" + x.Number); }

@@ -232,14 +232,14 @@ namespace EskiSistemKoprusu
                 sirsizKip = true;
                 asama = "baglanti";
                 uygulamaDizini = SonUygulamaDizininiBul();
-                Assembly durumTipi = DllSozlesmesiniDogrula(uygulamaDizini);
-                Type tip = TipiBul(durumTipi, AsmTipAdi);
+                Assembly kutuphane = DllSozlesmesiniDogrula(uygulamaDizini);
+                Type tip = TipiBul(kutuphane, AsmTipAdi);
                 // The working directory moves to the application folder before the DLL-dependent
                 // setup. Code invoked from the DLL may resolve relative paths against it.
                 System.IO.Directory.SetCurrentDirectory(uygulamaDizini);
-                SirsizVeriKaynaginiAyarla(durumTipi);
+                SirsizVeriKaynaginiAyarla(kutuphane);
                 SirsizDllBaglan(tip);
-                object veriTabani = Activator.CreateInstance(TipiBul(durumTipi, "HastaKabulLibrary.HastaKabulDB"));
+                object veriTabani = Activator.CreateInstance(TipiBul(kutuphane, "HastaKabulLibrary.HastaKabulDB"));
                 string token;
                 string tokenKaynagi;
                 try
@@ -252,9 +252,9 @@ namespace EskiSistemKoprusu
                     KpsTaniTokenTarihiniDogrula(OzellikDegeri(birim, "StsTokenEndOfDate"), DateTime.Now);
                     token = KpsTaniTokeniniCoz(OzellikMetni(birim, "StsTokenEncrypted"),
                         YerelKriptoSaglayici.Coz, YerelKriptoSaglayici.Sifrele,
-                        s => (string)InvokeIlkUygun(durumTipi, "kpsSifreCozYeni",
+                        s => (string)InvokeIlkUygun(kutuphane, "kpsSifreCozYeni",
                             new Type[] { typeof(string), typeof(string), typeof(string) }, s, null, null),
-                        s => (string)InvokeIlkUygun(durumTipi, "kpsSifreCozEski",
+                        s => (string)InvokeIlkUygun(kutuphane, "kpsSifreCozEski",
                             new Type[] { typeof(string) }, s), out tokenKaynagi);
                     // UtcNow is used here because the token timestamps carry their own offset,
                     // unlike the local StsTokenEndOfDate above.

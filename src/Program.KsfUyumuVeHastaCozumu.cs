@@ -151,12 +151,12 @@ AND KAYITTARIHI<DATEADD(day,1,CONVERT(date,GETDATE()))";
         sirsizKip = true;
         uygulamaDizini = SirsizUygulamaDizininiBul(args);
         Assembly kutuphane = DllSozlesmesiniDogrula(uygulamaDizini);
-        Type durum = TipiBul(kutuphane, AsmTipAdi);
+        Type asmTipi = TipiBul(kutuphane, AsmTipAdi);
         Environment.CurrentDirectory = uygulamaDizini;
         SirsizVeriKaynaginiAyarla(kutuphane);
-        RuntimeHelpers.RunClassConstructor(durum.TypeHandle);
-        SirsizDllBaglan(durum);
-        Activator.CreateInstance(durum);
+        RuntimeHelpers.RunClassConstructor(asmTipi.TypeHandle);
+        SirsizDllBaglan(asmTipi);
+        Activator.CreateInstance(asmTipi);
         // The fixed three-second pause runs after the library instance is created and before the
         // lock and database work start.
         Thread.Sleep(TimeSpan.FromSeconds(3));
@@ -287,9 +287,9 @@ WHERE k.TCKIMLIKNO IN (@api,@dll) ORDER BY k.KSFID,hb.BIRIMID";
         Assembly kutuphane = DllSozlesmesiniDogrula(uygulamaDizini);
         Environment.CurrentDirectory = uygulamaDizini;
         SirsizVeriKaynaginiAyarla(kutuphane);
-        Type durum = TipiBul(kutuphane, AsmTipAdi);
-        SirsizDllBaglan(durum);
-        HastaCozumSonucu sonuc = HastaCoz(kutuphane, SirsizKsfTc(durum, ksfId));
+        Type asmTipi = TipiBul(kutuphane, AsmTipAdi);
+        SirsizDllBaglan(asmTipi);
+        HastaCozumSonucu sonuc = HastaCoz(kutuphane, SirsizKsfTc(asmTipi, ksfId));
         Console.WriteLine("HASTA_COZ_TANI bulundu={0};ksfid={1};aday={2};birim_id={3};birim_kodu={4};ckys={5};hekim_var={6};uyari={7};yazma=0;sira=0",
             sonuc.bulundu, sonuc.ksf_id, sonuc.aday_ksf_idleri.Length, sonuc.kayitli_birim_id, sonuc.kayitli_birim_kodu,
             sonuc.kayitli_ckys, !string.IsNullOrEmpty(sonuc.aile_hekimi), sonuc.uyari_kodu);
@@ -337,12 +337,12 @@ WHERE k.TCKIMLIKNO IN (@api,@dll) ORDER BY k.KSFID,hb.BIRIMID";
         // It is stored in its normalised form, so "00123" becomes "123".
         if (long.TryParse(OzellikMetni(birimBilgisi, "kodu"), NumberStyles.None, CultureInfo.InvariantCulture, out kurum) && kurum > 0)
             sonuc.kayitli_ckys = kurum.ToString(CultureInfo.InvariantCulture);
-        List<object> distinctBirimler = birimler.Where(p =>
+        List<object> eslesenBirimler = birimler.Where(p =>
             sonuc.kayitli_ckys != "" && OzellikMetni(p, "CkysBirimKodu") == sonuc.kayitli_ckys).ToList();
-        if (distinctBirimler.Count > 1) sonuc.uyari_kodu = "hasta_birim_celiskisi";
-        else if (distinctBirimler.Count == 1)
+        if (eslesenBirimler.Count > 1) sonuc.uyari_kodu = "hasta_birim_celiskisi";
+        else if (eslesenBirimler.Count == 1)
         {
-            object hedef = distinctBirimler[0];
+            object hedef = eslesenBirimler[0];
             sonuc.kayitli_birim_id = Convert.ToInt32(OzellikDegeri(hedef, "AileHekimligiBirimiID"));
             string kod = OzellikMetni(hedef, "BirimKodu");
             // Kurum kodu ayrı ve tahminsiz alandadır; diğer koda veya adrese yapıştırılmaz.
@@ -404,11 +404,11 @@ WHERE k.TCKIMLIKNO IN (@api,@dll) ORDER BY k.KSFID,hb.BIRIMID";
             Assembly kutuphane = DllSozlesmesiniDogrula(uygulamaDizini);
             Environment.CurrentDirectory = uygulamaDizini;
             SirsizVeriKaynaginiAyarla(kutuphane);
-            Type durum = TipiBul(kutuphane, AsmTipAdi);
-            SirsizDllBaglan(durum);
+            Type asmTipi = TipiBul(kutuphane, AsmTipAdi);
+            SirsizDllBaglan(asmTipi);
             // Without a KSFID, the identity number is read from standard input rather than from
             // the argument list.
-            string tc = ksfId > 0 ? SirsizKsfTc(durum, ksfId) : (Console.ReadLine() ?? "").Trim();
+            string tc = ksfId > 0 ? SirsizKsfTc(asmTipi, ksfId) : (Console.ReadLine() ?? "").Trim();
             if (!TcGecerliMi(tc)) throw new InvalidOperationException("istek_gecersiz");
             HastaCozumSonucu yerel = HastaCoz(kutuphane, tc);
             Console.WriteLine("HASTA_COZ_USS_YEREL bulundu={0};USS_gerekli={1};sira=0",

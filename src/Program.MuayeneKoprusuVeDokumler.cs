@@ -256,7 +256,7 @@ namespace EskiSistemKoprusu
                 : (ilkAdimHastaCozumuBasladi ? "SIRA METODU ÇAĞRILMADI; DLL kişi kaydını oluşturmuş/güncellemiş olabilir."
                    : "SIRA METODU ÇAĞRILMADI; hiçbir hasta veya sıra kaydı oluşturulmadı.");
             // The four cache fields are reset together, as their declaration asks.
-            Action onbellegiBosalt = () => { muayeneHazirHasta = null; muayeneHazirTc = null; muayeneHazirHesap = -1; muayeneHazirZaman = DateTime.MinValue; };
+            Action onbellegiBosalt = () => { muayeneHazirHasta = null; muayeneHazirTc = null; muayeneHazirBirimId = -1; muayeneHazirZaman = DateTime.MinValue; };
             Assembly kutuphane;
             Type asmTipi;
             MethodInfo hastaGetir;
@@ -308,14 +308,14 @@ namespace EskiSistemKoprusu
                     string tc = ksfId > 0 ? KisiTcGetir(asmTipi, ksfId) : deger("tc");
                     // A patient prepared for the same person and unit today is reused; a
                     // "hazirla" request has just cleared the cache, so it always resolves.
-                    HastaCozumSonucu hasta = muayeneHazirHasta != null && muayeneHazirTc == tc && muayeneHazirHesap == birimId && muayeneHazirZaman.Date == DateTime.Today
+                    HastaCozumSonucu hasta = muayeneHazirHasta != null && muayeneHazirTc == tc && muayeneHazirBirimId == birimId && muayeneHazirZaman.Date == DateTime.Today
                         ? muayeneHazirHasta
                         : HastaCozUssIleTamamla(HastaCoz(kutuphane, tc), birimId, () => UssHastaSaglayiciIleSorgula(kutuphane, asmTipi, birimId, tc),
                             () => { object db = kutuphane.CreateInstance("HastaKabulLibrary.HastaKabulDB");
                                 try { return TabloListesi(db, "AileHekimligiBirimiTable"); } finally { if (db is IDisposable dispose) dispose.Dispose(); } });
                     if (!muayene)
                     {
-                        muayeneHazirHasta = hasta; muayeneHazirTc = tc; muayeneHazirHesap = birimId; muayeneHazirZaman = DateTime.Now;
+                        muayeneHazirHasta = hasta; muayeneHazirTc = tc; muayeneHazirBirimId = birimId; muayeneHazirZaman = DateTime.Now;
                         Console.WriteLine("KOPRU_HASTA_B64=" + Base64(new JavaScriptSerializer().Serialize(hasta)));
                         Console.WriteLine("SIRA METODU ÇAĞRILMADI; yalnız hasta hazırlandı.");
                     }
@@ -481,9 +481,9 @@ namespace EskiSistemKoprusu
         /// </summary>
         private static int MuayeneSirsizSozlesme()
         {
-            uygulamaDizini = SonUygulamaDizininiBul(); Assembly da = DllSozlesmesiniDogrula(uygulamaDizini);
-            Type genel = TipiBul(da, AsmTipAdi + "+GenelIslemler"), arayuz = TipiBul(da, AsmTipAdi + "+ArayuzTipi"), bilgi = TipiBul(da, AsmTipAdi + "+GelenHastaBilgileri");
-            Type kisiDao = TipiBul(da, "HastaKabulLibrary.Data.Dao.KisiDao");
+            uygulamaDizini = SonUygulamaDizininiBul(); Assembly kutuphane = DllSozlesmesiniDogrula(uygulamaDizini);
+            Type genel = TipiBul(kutuphane, AsmTipAdi + "+GenelIslemler"), arayuz = TipiBul(kutuphane, AsmTipAdi + "+ArayuzTipi"), bilgi = TipiBul(kutuphane, AsmTipAdi + "+GelenHastaBilgileri");
+            Type kisiDao = TipiBul(kutuphane, "HastaKabulLibrary.Data.Dao.KisiDao");
             UyeleriListele("MUAYENE_SOZLESME_HASTA", System.Runtime.Serialization.FormatterServices.GetUninitializedObject(bilgi));
             Enum.Parse(arayuz, "personel_arayuzu"); Enum.Parse(arayuz, "kiosk_arayuzu");
             // Looked up as their call sites do, so a member that would fail there fails here.
@@ -491,7 +491,7 @@ namespace EskiSistemKoprusu
             MethodInfo[] metotlar = {
                 genel.GetMethod("HastaBilgileriGetirV2", BindingFlags.Public | BindingFlags.Static, null, new[] { typeof(string), arayuz, typeof(int) }, null),
                 genel.GetMethod("SiraVerV2", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static, null, new[] { bilgi, arayuz }, null),
-                da.GetTypes().SelectMany(t => t.GetMethods(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static)).FirstOrDefault(m => m.Name == "MisafirHastaProtokolKontroluV2" && m.GetParameters().Length == 3),
+                kutuphane.GetTypes().SelectMany(t => t.GetMethods(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static)).FirstOrDefault(m => m.Name == "MisafirHastaProtokolKontroluV2" && m.GetParameters().Length == 3),
                 MetotBul(kisiDao, "GetKisi", typeof(int)), MetotBul(kisiDao, "GetHastaKesinKayitBirimID", typeof(int)), MetotBul(kisiDao, "GetHastaKesinKayitBirim", typeof(int)) };
             for (int i = 0; i < metotlar.Length; i++)
             {
@@ -515,8 +515,8 @@ namespace EskiSistemKoprusu
             int saniye = 1800;
             if (args[0] != "--kiosk-izle" || args.Length > 2 || (args.Length == 2 && !(int.TryParse(args[1], NumberStyles.None, CultureInfo.InvariantCulture, out saniye) && saniye > 0)))
                 throw new ArgumentException("Kullanım: --kiosk-izle [saniye]");
-            uygulamaDizini = SonUygulamaDizininiBul(); Assembly da = DllSozlesmesiniDogrula(uygulamaDizini); Type asmTipi = TipiBul(da, AsmTipAdi);
-            Environment.CurrentDirectory = uygulamaDizini; YerelDllBaglantisiniHazirla(da, asmTipi); Activator.CreateInstance(asmTipi);
+            uygulamaDizini = SonUygulamaDizininiBul(); Assembly kutuphane = DllSozlesmesiniDogrula(uygulamaDizini); Type asmTipi = TipiBul(kutuphane, AsmTipAdi);
+            Environment.CurrentDirectory = uygulamaDizini; YerelDllBaglantisiniHazirla(kutuphane, asmTipi); Activator.CreateInstance(asmTipi);
             System.Threading.Thread.Sleep(TimeSpan.FromSeconds(3));
             YerelBaglantidaYurut(asmTipi, baglanti =>
             {
@@ -675,18 +675,18 @@ namespace EskiSistemKoprusu
         /// </summary>
         private static void MhrsGunListesiniYaz(Type asmTipi, string birimKodu, DateTime gun)
         {
-            object cozumleyici = Activator.CreateInstance(TipiBul(asmTipi.Assembly, "HastaKabulLibrary.HastaKabulDB"));
+            object db = Activator.CreateInstance(TipiBul(asmTipi.Assembly, "HastaKabulLibrary.HastaKabulDB"));
             try
             {
                 AileHekimligiFiltresi filtre = new AileHekimligiFiltresi();
                 filtre.BirimFiltre = new BirimKodFiltresi();
                 filtre.BirimFiltre.birimKodu = birimKodu;
-                object birim = TabloListesi(cozumleyici, "AileHekimligiBirimiTable").FirstOrDefault(filtre.BirimFiltre.BirimKoduEslesiyor);
+                object birim = TabloListesi(db, "AileHekimligiBirimiTable").FirstOrDefault(filtre.BirimFiltre.BirimKoduEslesiyor);
                 if (birim == null) throw new InvalidOperationException("MHRS listesi için birim bulunamadı: " + birimKodu);
                 // The filter's birimId must be set before it is used as the predicate below.
                 filtre.birimId = OzellikMetni(birim, "AileHekimligiBirimiID");
-                List<object> adaylar = BugunkuRandevuAdaylariniOku(cozumleyici, gun).Where(filtre.AileHekimligiEslesiyor).ToList();
-                Dictionary<string, object> kisiler = RandevuKisileriniOku(cozumleyici, adaylar);
+                List<object> adaylar = BugunkuRandevuAdaylariniOku(db, gun).Where(filtre.AileHekimligiEslesiyor).ToList();
+                Dictionary<string, object> kisiler = RandevuKisileriniOku(db, adaylar);
                 Console.WriteLine("KOPRU_MHRS_BIRIM=" + birimKodu);
                 Console.WriteLine("KOPRU_MHRS_TARIH=" + gun.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture));
                 foreach (object aday in adaylar)
@@ -699,7 +699,7 @@ namespace EskiSistemKoprusu
             }
             finally
             {
-                IDisposable atim = cozumleyici as IDisposable;
+                IDisposable atim = db as IDisposable;
                 if (atim != null) atim.Dispose();
             }
         }
@@ -710,11 +710,11 @@ namespace EskiSistemKoprusu
         /// </summary>
         private static void MhrsTcRandevusunuYaz(Type asmTipi, string tc)
         {
-            object cozumleyici = Activator.CreateInstance(TipiBul(asmTipi.Assembly, "HastaKabulLibrary.HastaKabulDB"));
+            object db = Activator.CreateInstance(TipiBul(asmTipi.Assembly, "HastaKabulLibrary.HastaKabulDB"));
             try
             {
-                List<object> adaylar = BugunkuRandevuAdaylariniOku(cozumleyici, DateTime.Today);
-                Dictionary<string, object> kisiler = RandevuKisileriniOku(cozumleyici, adaylar);
+                List<object> adaylar = BugunkuRandevuAdaylariniOku(db, DateTime.Today);
+                Dictionary<string, object> kisiler = RandevuKisileriniOku(db, adaylar);
                 List<object> eslesenler = adaylar.Where(a => HastaAlaniniCoz(asmTipi.Assembly, "TCKIMLIKNO", OzellikMetni(kisiler[OzellikMetni(a, "KisiID")], "TcKimlikNoEncrypted")) == tc).ToList();
                 foreach (object aday in eslesenler)
                     Console.WriteLine("KOPRU_MHRS_TC_RANDEVU=" + string.Join("|", OzellikMetni(OzellikDegeri(aday, "ENCOUNTER"), "WARD"), OzellikMetni(aday, "HastaKabulID"), OzellikMetni(aday, "KisiID"),
@@ -723,7 +723,7 @@ namespace EskiSistemKoprusu
             }
             finally
             {
-                IDisposable atim = cozumleyici as IDisposable;
+                IDisposable atim = db as IDisposable;
                 if (atim != null) atim.Dispose();
             }
         }

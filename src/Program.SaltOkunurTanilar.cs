@@ -58,16 +58,16 @@ namespace EskiSistemKoprusu
         private static void KabulSayilariniYaz(Type asmTipi, int gun)
         {
             Type dbTipi = TipiBul(asmTipi.Assembly, "HastaKabulLibrary.HastaKabulDB");
-            object cozumleyici = Activator.CreateInstance(dbTipi);
+            object db = Activator.CreateInstance(dbTipi);
             try
             {
                 // Birim kimlerini eşleştirmek için birim tablosunu da yalnız-okunur alalım.
                 Dictionary<string, string> birimler = new Dictionary<string, string>();
                 // Unit ids map to unit codes. If an id appears twice, the later row wins.
-                foreach (object birimKaydi in TabloListesi(cozumleyici, "AileHekimligiBirimiTable"))
+                foreach (object birimKaydi in TabloListesi(db, "AileHekimligiBirimiTable"))
                     birimler[OzellikMetni(birimKaydi, "AileHekimligiBirimiID")] = OzellikMetni(birimKaydi, "BirimKodu");
 
-                System.Data.SqlClient.SqlConnection baglanti = ContextBaglantisi(cozumleyici);
+                System.Data.SqlClient.SqlConnection baglanti = ContextBaglantisi(db);
                 if (baglanti == null) throw new InvalidOperationException("Yerel SQL bağlantısı yok.");
                 // The connection is opened only if it is not already open, because opening an
                 // already-open connection throws.
@@ -120,7 +120,7 @@ GROUP BY BIRIMID, HASTATIPI, ISNULL(MISAFIRDURUM, -1),
             {
                 // The library context is disposed even when a query throws, which also closes the
                 // connection that was opened through it.
-                IDisposable atim = cozumleyici as IDisposable;
+                IDisposable atim = db as IDisposable;
                 if (atim != null) atim.Dispose();
             }
         }
@@ -192,10 +192,10 @@ GROUP BY BIRIMID, HASTATIPI, ISNULL(MISAFIRDURUM, -1),
         private static void YerelSayimlariYaz(Type asmTipi)
         {
             Type dbTipi = TipiBul(asmTipi.Assembly, "HastaKabulLibrary.HastaKabulDB");
-            object cozumleyici = Activator.CreateInstance(dbTipi);
+            object db = Activator.CreateInstance(dbTipi);
             try
             {
-                System.Data.SqlClient.SqlConnection baglanti = ContextBaglantisi(cozumleyici);
+                System.Data.SqlClient.SqlConnection baglanti = ContextBaglantisi(db);
                 // A missing connection is reported as an output line instead of an exception. The
                 // finally block still disposes the context.
                 if (baglanti == null) { Console.WriteLine("KOPRU_SAYIM_HATA=baglanti_yok"); return; }
@@ -219,7 +219,7 @@ GROUP BY BIRIMID, HASTATIPI, ISNULL(MISAFIRDURUM, -1),
             }
             finally
             {
-                IDisposable atim = cozumleyici as IDisposable;
+                IDisposable atim = db as IDisposable;
                 if (atim != null) atim.Dispose();
             }
         }
@@ -269,11 +269,11 @@ GROUP BY BIRIMID, HASTATIPI, ISNULL(MISAFIRDURUM, -1),
 
             // B) Var olan bir personel TC'si şifreli alandan çözülür mü? (TC okunur, basılmaz)
             Type dbTipi = TipiBul(kutuphane, "HastaKabulLibrary.HastaKabulDB");
-            object cozumleyici = Activator.CreateInstance(dbTipi);
+            object db = Activator.CreateInstance(dbTipi);
             try
             {
                 object personel = null;
-                foreach (object kayit in TabloListesi(cozumleyici, "PersonelTable"))
+                foreach (object kayit in TabloListesi(db, "PersonelTable"))
                 {
                     // The first staff row with a non-blank encrypted TC is used. If there is none,
                     // the check reports kayit_yok.
@@ -282,7 +282,7 @@ GROUP BY BIRIMID, HASTATIPI, ISNULL(MISAFIRDURUM, -1),
                 Console.WriteLine("KOPRU_KRIPTO_B_PERSONEL_TC=" + AlanKriptoTanisi(kutuphane, personel, "TcKimlikNoEncrypted", true));
 
                 // C) BaglantiTable şifreli alanları
-                List<object> baglantilar = TabloListesi(cozumleyici, "BaglantiTable");
+                List<object> baglantilar = TabloListesi(db, "BaglantiTable");
                 // Only the first connection row is checked. An empty table gives kayit_yok for
                 // both fields.
                 object baglanti = baglantilar.Count > 0 ? baglantilar[0] : null;
@@ -291,7 +291,7 @@ GROUP BY BIRIMID, HASTATIPI, ISNULL(MISAFIRDURUM, -1),
             }
             finally
             {
-                IDisposable atim = cozumleyici as IDisposable;
+                IDisposable atim = db as IDisposable;
                 if (atim != null) atim.Dispose();
             }
         }
@@ -390,10 +390,10 @@ GROUP BY BIRIMID, HASTATIPI, ISNULL(MISAFIRDURUM, -1),
             if (string.IsNullOrWhiteSpace(dllSifreli)) throw new InvalidOperationException("DLL T.C. şifresi boş döndü.");
 
             Type dbTipi = TipiBul(kutuphane, "HastaKabulLibrary.HastaKabulDB");
-            object cozumleyici = Activator.CreateInstance(dbTipi);
+            object db = Activator.CreateInstance(dbTipi);
             try
             {
-                System.Data.SqlClient.SqlConnection baglanti = ContextBaglantisi(cozumleyici);
+                System.Data.SqlClient.SqlConnection baglanti = ContextBaglantisi(db);
                 if (baglanti == null) throw new InvalidOperationException("DLL yerel bağlantısı bulunamadı.");
                 if (baglanti.State != System.Data.ConnectionState.Open) baglanti.Open();
                 // This guard stops the lookup if the library's context points to any database
@@ -415,7 +415,7 @@ GROUP BY BIRIMID, HASTATIPI, ISNULL(MISAFIRDURUM, -1),
             }
             finally
             {
-                IDisposable atim = cozumleyici as IDisposable;
+                IDisposable atim = db as IDisposable;
                 if (atim != null) atim.Dispose();
             }
         }
@@ -423,11 +423,11 @@ GROUP BY BIRIMID, HASTATIPI, ISNULL(MISAFIRDURUM, -1),
         private static void YolBBiriminiYaz(Type asmTipi, int ksfId)
         {
             Type dbTipi = TipiBul(asmTipi.Assembly, "HastaKabulLibrary.HastaKabulDB");
-            object cozumleyici = Activator.CreateInstance(dbTipi);
+            object db = Activator.CreateInstance(dbTipi);
             try
             {
                 BirimProfilFiltresi filtre = new BirimProfilFiltresi();
-                System.Data.SqlClient.SqlConnection baglanti = ContextBaglantisi(cozumleyici);
+                System.Data.SqlClient.SqlConnection baglanti = ContextBaglantisi(db);
                 if (baglanti == null) throw new InvalidOperationException("DLL yerel bağlantısı bulunamadı.");
                 if (baglanti.State != System.Data.ConnectionState.Open) baglanti.Open();
                 if (!string.Equals(baglanti.Database, "SBHASTAKABUL", StringComparison.OrdinalIgnoreCase))
@@ -469,7 +469,7 @@ WHERE KSFID = @id AND KSFDURUM = 1 AND DURUM = 1";
                 // The filter's birimId must be set before it is used as the predicate below.
                 filtre.birimId = birimId.ToString(CultureInfo.InvariantCulture);
 
-                List<object> birimler = TabloListesi(cozumleyici, "AileHekimligiBirimiTable");
+                List<object> birimler = TabloListesi(db, "AileHekimligiBirimiTable");
                 // The first unit row that passes BirimVeAktiflikUygun is used. Later matching rows
                 // are ignored.
                 object profil = birimler.FirstOrDefault(filtre.BirimVeAktiflikUygun);
@@ -478,11 +478,11 @@ WHERE KSFID = @id AND KSFDURUM = 1 AND DURUM = 1";
                 Console.WriteLine("KOPRU_YOL_B_PROFIL_BIRIM_KODU=" + OzellikMetni(profil, "BirimKodu"));
                 Console.WriteLine("KOPRU_YOL_B_PROFIL_CKYS=" + OzellikMetni(profil, "CkysBirimKodu"));
 
-                List<object> doktorlar = TabloListesi(cozumleyici, "HekimTable");
-                List<object> aseler = TabloListesi(cozumleyici, "ASETable");
+                List<object> doktorlar = TabloListesi(db, "HekimTable");
+                List<object> aseler = TabloListesi(db, "ASETable");
                 // personeller must be filled before PersonelEslesiyorMu is counted. Only the
                 // candidate counts are printed, never the people.
-                filtre.personeller = TabloListesi(cozumleyici, "PersonelTable");
+                filtre.personeller = TabloListesi(db, "PersonelTable");
                 int doktorAdayi = doktorlar.Count(filtre.HedefKisiEslesiyor);
                 int aseAdayi = aseler.Count(filtre.PersonelEslesiyorMu);
                 Console.WriteLine("KOPRU_YOL_B_DOKTOR_ADAY_SAYISI=" + doktorAdayi.ToString(CultureInfo.InvariantCulture));
@@ -490,7 +490,7 @@ WHERE KSFID = @id AND KSFDURUM = 1 AND DURUM = 1";
             }
             finally
             {
-                IDisposable atim = cozumleyici as IDisposable;
+                IDisposable atim = db as IDisposable;
                 if (atim != null) atim.Dispose();
             }
         }

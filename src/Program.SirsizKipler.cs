@@ -19,10 +19,10 @@ namespace EskiSistemKoprusu
             Console.WriteLine("Eski Sistem Köprüsü — T11 sırsız inceleme (sıra YAZILMAZ)");
             Console.WriteLine("SIRSIZ_ORTAM_ANAHTARI=yok");
             int kaynakKsf = 0;
-            int seq = Array.IndexOf(args, "--ksfid");
+            int ksfIndis = Array.IndexOf(args, "--ksfid");
             // --ksfid is optional here, but when it is given, its value must be a positive integer
             // with no sign or whitespace. Without it, the T.C. number is read from stdin.
-            if (seq >= 0 && (seq + 1 >= args.Length || !int.TryParse(args[seq + 1], NumberStyles.None,
+            if (ksfIndis >= 0 && (ksfIndis + 1 >= args.Length || !int.TryParse(args[ksfIndis + 1], NumberStyles.None,
                     CultureInfo.InvariantCulture, out kaynakKsf) || kaynakKsf <= 0))
                 throw new ArgumentException("Kullanım: --sirsiz-incele [--ksfid N]  (N yoksa T.C. stdin'den)");
             uygulamaDizini = SirsizUygulamaDizininiBul(args);
@@ -107,8 +107,8 @@ namespace EskiSistemKoprusu
             // before anything is loaded.
             if (!args.Contains("--gercek-sira-onayi"))
                 throw new InvalidOperationException("Canlı kiosk çağrısı için --gercek-sira-onayi gereklidir.");
-            int ksfId = Array.IndexOf(args, "--ksfid");
-            if (ksfId < 0 || ksfId + 1 >= args.Length || !int.TryParse(args[ksfId + 1], NumberStyles.None, CultureInfo.InvariantCulture, out int kaynakKsf) || kaynakKsf <= 0)
+            int ksfIndis = Array.IndexOf(args, "--ksfid");
+            if (ksfIndis < 0 || ksfIndis + 1 >= args.Length || !int.TryParse(args[ksfIndis + 1], NumberStyles.None, CultureInfo.InvariantCulture, out int kaynakKsf) || kaynakKsf <= 0)
                 throw new ArgumentException("Kullanım: --sirsiz-kiosk-ilk --ksfid N --gercek-sira-onayi");
             sirsizKip = true;
             uygulamaDizini = SirsizUygulamaDizininiBul(args);
@@ -157,15 +157,15 @@ namespace EskiSistemKoprusu
             bool apiUyumu = args.Contains("--api-uyumu");
             if (!args.Contains("--gercek-sira-onayi"))
                 throw new InvalidOperationException("Canlı sıra için --gercek-sira-onayi gereklidir.");
-            int ksfId = Array.IndexOf(args, "--ksfid");
-            int birim = Array.IndexOf(args, "--birim-kodu");
+            int ksfIndis = Array.IndexOf(args, "--ksfid");
+            int birimIndis = Array.IndexOf(args, "--birim-kodu");
             // The unit code must be exactly seven ASCII or Unicode digits; char.IsDigit also
             // accepts non-Latin decimal digits.
-            if (ksfId < 0 || ksfId + 1 >= args.Length || !int.TryParse(args[ksfId + 1], NumberStyles.None, CultureInfo.InvariantCulture, out int kaynakKsf) || kaynakKsf <= 0 ||
-                birim < 0 || birim + 1 >= args.Length || args[birim + 1].Length != 7 || !args[birim + 1].All(char.IsDigit))
+            if (ksfIndis < 0 || ksfIndis + 1 >= args.Length || !int.TryParse(args[ksfIndis + 1], NumberStyles.None, CultureInfo.InvariantCulture, out int kaynakKsf) || kaynakKsf <= 0 ||
+                birimIndis < 0 || birimIndis + 1 >= args.Length || args[birimIndis + 1].Length != 7 || !args[birimIndis + 1].All(char.IsDigit))
                 throw new ArgumentException("Kullanım: --sirsiz-kiosk-sira --ksfid N --birim-kodu NNNNNNN --gercek-sira-onayi");
             sirsizKip = true;
-            string hedefBirimKodu = args[birim + 1];
+            string hedefBirimKodu = args[birimIndis + 1];
             uygulamaDizini = SirsizUygulamaDizininiBul(args);
             Assembly kutuphane = DllSozlesmesiniDogrula(uygulamaDizini);
             Type asm = TipiBul(kutuphane, AsmTipAdi);
@@ -273,20 +273,20 @@ namespace EskiSistemKoprusu
                         hata = ex is TargetInvocationException && ex.InnerException != null ? ex.InnerException : ex;
                         Console.WriteLine("SIRSIZ_SIRA_HATA_TIPI=" + hata.GetType().Name);
                     }
-                    object mesajAliti = yanit == null ? null : OzellikDegeri(yanit, "HastaSiraVerDonusMesaj");
+                    object donusMesaji = yanit == null ? null : OzellikDegeri(yanit, "HastaSiraVerDonusMesaj");
                     // A missing response or message object counts as "not recorded", which makes
                     // the exit code 2.
-                    bool kayitYapildi = mesajAliti != null && Convert.ToBoolean(OzellikDegeri(mesajAliti, "KayitYapildimi"));
-                    // These reads run even when mesajAliti is null, so OzellikDegeri and
+                    bool kayitYapildi = donusMesaji != null && Convert.ToBoolean(OzellikDegeri(donusMesaji, "KayitYapildimi"));
+                    // These reads run even when donusMesaji is null, so OzellikDegeri and
                     // OzellikMetni are expected to return null or empty for a null object rather
                     // than throw.
-                    object siraBilgisi = OzellikDegeri(mesajAliti, "HastaSiraBilgisi");
-                    object siraBirimBilgisi = OzellikDegeri(mesajAliti, "SiraAldigiBirimBilgisi");
+                    object siraBilgisi = OzellikDegeri(donusMesaji, "HastaSiraBilgisi");
+                    object siraBirimBilgisi = OzellikDegeri(donusMesaji, "SiraAldigiBirimBilgisi");
                     Console.WriteLine("SIRSIZ_SIRA_KAYIT=" + (kayitYapildi ? "1" : "0"));
                     Console.WriteLine("SIRSIZ_SIRA_HASTA_KABUL_ID=" + OzellikMetni(siraBilgisi, "HastaKabulID"));
                     Console.WriteLine("SIRSIZ_SIRA_NO=" + OzellikMetni(siraBilgisi, "SiraNo"));
                     Console.WriteLine("SIRSIZ_SIRA_SONUC_BIRIM=" + OzellikMetni(siraBirimBilgisi, "BirimKodu"));
-                    string bilgi = OzellikMetni(mesajAliti, "BilgiMesaji").ToLowerInvariant();
+                    string bilgi = OzellikMetni(donusMesaji, "BilgiMesaji").ToLowerInvariant();
                     // The message is sorted by keyword in a fixed order: hours, then appointment,
                     // then queue. Text with both "saat" and "randevu" is therefore reported as
                     // saat_kosulu.

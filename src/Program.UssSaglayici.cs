@@ -266,7 +266,7 @@ namespace EskiSistemKoprusu {
             } finally { sirsizKip = kip; }
             // Passes only when the action throws InvalidOperationException with exactly the given
             // code. Any other exception, or no exception, fails the test run.
-            Action<string, Action> ag = (kod, islem) => {
+            Action<string, Action> hataBekle = (kod, islem) => {
                 try { islem(); }
                 catch (InvalidOperationException yakalanan) { dogrula(yakalanan.Message == kod); return; }
                 catch { throw new InvalidOperationException("uss_tani_hatasi"); }
@@ -282,10 +282,10 @@ namespace EskiSistemKoprusu {
                 istemci.DefaultRequestHeaders.Add("UygulamaKodu", "eski-test");
                 UssKimlikBasliklariniAyarla(istemci, "10000000146", "sentetik-test", "00000000-0000-0000-0000-000000000001");
                 dogrula(new[] { "KullaniciAdi", "Sifre", "UygulamaKodu" }.All(ad => UssBaslikDegerSayisi(istemci, ad) == 1));
-                ag("uss_birim_parametresi_cozulemedi", () => UssKimlikAlaniniCoz(typeof(UssTestAsm).Assembly, "KullaniciAdi", "", out kaynak));
-                ag("uss_birim_parametresi_cozulemedi", () => UssKimlikAlaniniCoz(typeof(UssTestAsm).Assembly, "Sifre", " ", out kaynak));
-                ag("uss_birim_parametresi_cozulemedi", () => UssKimlikAlaniniCoz(typeof(UssTestAsm).Assembly, "KullaniciAdi", "sonucu-bozulmus", out kaynak));
-                ag("uss_uygulama_kodu_cozulemedi", () => UssKimlikAlaniniCoz(typeof(UssTestAsm).Assembly, "UygulamaKodu", "sonucu-bozulmus", out kaynak));
+                hataBekle("uss_birim_parametresi_cozulemedi", () => UssKimlikAlaniniCoz(typeof(UssTestAsm).Assembly, "KullaniciAdi", "", out kaynak));
+                hataBekle("uss_birim_parametresi_cozulemedi", () => UssKimlikAlaniniCoz(typeof(UssTestAsm).Assembly, "Sifre", " ", out kaynak));
+                hataBekle("uss_birim_parametresi_cozulemedi", () => UssKimlikAlaniniCoz(typeof(UssTestAsm).Assembly, "KullaniciAdi", "sonucu-bozulmus", out kaynak));
+                hataBekle("uss_uygulama_kodu_cozulemedi", () => UssKimlikAlaniniCoz(typeof(UssTestAsm).Assembly, "UygulamaKodu", "sonucu-bozulmus", out kaynak));
                 // The decode failures above must not have sent any request.
                 dogrula(tasiyici.Cagri == 0);
                 object yanit = UssHastaHttpSorgula(istemci, "api/genel/GetHastaHekimBirimBilgisi?tcKimlikNo=10000000146", typeof(UssTestYaniti), out http);
@@ -295,26 +295,26 @@ namespace EskiSistemKoprusu {
                 tasiyici.Govde = "{\"durum\":1,\"sonuc\":{\"hastaAdSoyad\":\"TEST KISI\",\"hekimAdSoyad\":\"TEST HEKIM\"}}";
                 dogrula(OzellikMetni(UssServisSonucunuAl(UssHastaHttpSorgula(istemci, "sorgu", typeof(UssTestYaniti), out http)), "hekimAdSoyad") == "TEST HEKIM");
                 tasiyici.Govde = "{\"durum\":0,\"mesaj\":\"Uygulama bulunamadi\",\"sonuc\":null}";
-                ag("uss_uygulama_kodu_reddedildi", () => UssServisSonucunuAl(UssHastaHttpSorgula(istemci, "sorgu", typeof(UssTestYaniti), out http)));
+                hataBekle("uss_uygulama_kodu_reddedildi", () => UssServisSonucunuAl(UssHastaHttpSorgula(istemci, "sorgu", typeof(UssTestYaniti), out http)));
                 tasiyici.Govde = "{\"durum\":0,\"Mesaj\":\"Kullanici veya sifre reddedildi\",\"sonuc\":null}";
-                ag("uss_birim_kimligi_reddedildi", () => UssServisSonucunuAl(UssHastaHttpSorgula(istemci, "sorgu", typeof(UssTestYaniti), out http)));
+                hataBekle("uss_birim_kimligi_reddedildi", () => UssServisSonucunuAl(UssHastaHttpSorgula(istemci, "sorgu", typeof(UssTestYaniti), out http)));
                 foreach (string govde in new[] { "bozuk", "{}", "{\"durum\":1}", "{\"durum\":true,\"sonuc\":null}" }) {
                     tasiyici.Govde = govde;
-                    ag("uss_yanit_bicimi_gecersiz", () => UssHastaHttpSorgula(istemci, "sorgu", typeof(UssTestYaniti), out http));
+                    hataBekle("uss_yanit_bicimi_gecersiz", () => UssHastaHttpSorgula(istemci, "sorgu", typeof(UssTestYaniti), out http));
                 }
                 tasiyici.Durum = System.Net.HttpStatusCode.Unauthorized;
-                ag("uss_http_reddedildi", () => UssHastaHttpSorgula(istemci, "sorgu", typeof(UssTestYaniti), out http));
+                hataBekle("uss_http_reddedildi", () => UssHastaHttpSorgula(istemci, "sorgu", typeof(UssTestYaniti), out http));
                 dogrula(http == 401);
                 tasiyici.Durum = System.Net.HttpStatusCode.Found;
                 // The call count is captured first to prove a 302 reply counts as one request and
                 // is not followed.
-                int yonlendirmeSonrasi = tasiyici.Cagri;
-                ag("uss_http_reddedildi", () => UssHastaHttpSorgula(istemci, "sorgu", typeof(UssTestYaniti), out http));
-                dogrula(http == 302 && tasiyici.Cagri == yonlendirmeSonrasi + 1);
+                int yonlendirmeOncesiCagri = tasiyici.Cagri;
+                hataBekle("uss_http_reddedildi", () => UssHastaHttpSorgula(istemci, "sorgu", typeof(UssTestYaniti), out http));
+                dogrula(http == 302 && tasiyici.Cagri == yonlendirmeOncesiCagri + 1);
                 tasiyici.Durum = System.Net.HttpStatusCode.OK; tasiyici.ZamanAsimi = true;
-                ag("uss_sorgu_zaman_asimi", () => UssHastaHttpSorgula(istemci, "sorgu", typeof(UssTestYaniti), out http));
+                hataBekle("uss_sorgu_zaman_asimi", () => UssHastaHttpSorgula(istemci, "sorgu", typeof(UssTestYaniti), out http));
                 int istekSayisi = tasiyici.Cagri;
-                ag("uss_servis_adresi_gecersiz", () => UssHastaHttpSorgula(istemci, "https://gerceksaglik.gov.tr/servis", typeof(UssTestYaniti), out http));
+                hataBekle("uss_servis_adresi_gecersiz", () => UssHastaHttpSorgula(istemci, "https://gerceksaglik.gov.tr/servis", typeof(UssTestYaniti), out http));
                 // An off-host absolute path must be rejected without a request being sent.
                 dogrula(tasiyici.Cagri == istekSayisi);
             }

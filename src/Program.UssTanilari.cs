@@ -112,14 +112,14 @@ namespace EskiSistemKoprusu
             // A null registry result yields bulundu false with warning code hasta_uss_bulunamadi.
             // db is still 1, so the unit list is only read after the registry returns a patient.
             TestDogru(!ussden.bulundu && ussden.uyari_kodu == "hasta_uss_bulunamadi" && db == 1);
-            var odemeAsimi = false;
+            var hataIletildi = false;
             try { HastaCozUssIleTamamla(bos, 2, () => { ag++; throw new InvalidOperationException("uss_http_reddedildi"); }, liste); }
-            catch (InvalidOperationException hata) { odemeAsimi = hata.Message == "uss_http_reddedildi"; }
-            // The ag counter reaches 3 because this is the third registry call, after the ones on
-            // lines 82 and 92. The exception thrown by the registry delegate propagates unchanged
+            catch (InvalidOperationException hata) { hataIletildi = hata.Message == "uss_http_reddedildi"; }
+            // The ag counter reaches 3 because this is the third registry call, after the two above.
+            // The exception thrown by the registry delegate propagates unchanged
             // rather than becoming a warning code. db staying at 1 shows that the unit list is not
             // loaded when the registry call fails.
-            TestDogru(odemeAsimi && ag == 3 && db == 1);
+            TestDogru(hataIletildi && ag == 3 && db == 1);
 
             // yerel is mutated here and reused below, so the earlier checks must run before this
             // point.

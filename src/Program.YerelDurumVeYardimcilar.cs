@@ -244,15 +244,15 @@ ORDER BY KSFID, HASTA_KABULID";
             PropertyInfo[] ozellikler = context.GetType().GetProperties(BindingFlags.Public | BindingFlags.Instance);
             foreach (PropertyInfo ozellik in ozellikler)
             {
-                string ilken = ozellik.Name.ToLowerInvariant();
-                bool tablo = false;
+                string kucukAd = ozellik.Name.ToLowerInvariant();
+                bool eslesti = false;
                 foreach (string ad in adlar)
                 {
                     // Property names match either exactly or after removing underscores, both
                     // ignoring case, so "HASTA_KABUL" also finds "HastaKabul".
-                    if (ilken == ad.ToLowerInvariant() || ilken.Replace("_", string.Empty) == ad.ToLowerInvariant().Replace("_", string.Empty)) { tablo = true; break; }
+                    if (kucukAd == ad.ToLowerInvariant() || kucukAd.Replace("_", string.Empty) == ad.ToLowerInvariant().Replace("_", string.Empty)) { eslesti = true; break; }
                 }
-                if (!tablo) continue;
+                if (!eslesti) continue;
                 IEnumerable liste = ozellik.GetValue(context, null) as IEnumerable;
                 if (liste != null && !(liste is string)) return liste.Cast<object>().ToList();
             }
@@ -273,19 +273,19 @@ ORDER BY KSFID, HASTA_KABULID";
             {
                 birimSayisi++;
                 string encrypted = OzellikMetni(birim, "StsTokenEncrypted");
-                object biteceTarih = OzellikDegeri(birim, "StsTokenEndOfDate");
+                object bitisTarihi = OzellikDegeri(birim, "StsTokenEndOfDate");
                 // A token counts as usable only if it is still valid two minutes from now, so one
                 // about to expire is reported as not fit.
-                bool sureUygun = biteceTarih != null && Convert.ToDateTime(biteceTarih) > simdi.AddMinutes(2);
+                bool sureUygun = bitisTarihi != null && Convert.ToDateTime(bitisTarihi) > simdi.AddMinutes(2);
 
-                string encrypt = string.Empty;
+                string cozumSonucu = string.Empty;
                 string cozumHatasi = string.Empty;
                 try
                 {
                     string cozulmus = DllSifreCoz(asmTipi.Assembly, encrypted);
                     // The decrypted text is sorted into BOS (blank), ASSERTION (contains that
                     // word, case ignored) or BASKA; the plain text itself is never printed.
-                    encrypt = string.IsNullOrWhiteSpace(cozulmus) ? "BOS" : (cozulmus.IndexOf("Assertion", StringComparison.OrdinalIgnoreCase) >= 0 ? "ASSERTION" : "BASKA");
+                    cozumSonucu = string.IsNullOrWhiteSpace(cozulmus) ? "BOS" : (cozulmus.IndexOf("Assertion", StringComparison.OrdinalIgnoreCase) >= 0 ? "ASSERTION" : "BASKA");
                 }
                 catch (Exception hata)
                 {
@@ -293,7 +293,7 @@ ORDER BY KSFID, HASTA_KABULID";
                     // TargetInvocationException, so the inner exception is used to report the real
                     // error type.
                     Exception temel = hata is TargetInvocationException && hata.InnerException != null ? hata.InnerException : hata;
-                    encrypt = "HATA";
+                    cozumSonucu = "HATA";
                     cozumHatasi = temel.GetType().Name;
                 }
 
@@ -323,7 +323,7 @@ ORDER BY KSFID, HASTA_KABULID";
                     OzellikMetni(birim, "CkysBirimKodu"),
                     OzellikMetni(birim, "Durum"),
                     encrypted.Length,
-                    biteceTarih == null ? string.Empty : Convert.ToDateTime(biteceTarih).ToString("O"));
+                    bitisTarihi == null ? string.Empty : Convert.ToDateTime(bitisTarihi).ToString("O"));
                 Console.WriteLine("KOPRU_TOKEN_TANI={0};SURE_UYGUN={1};COZULMUS={2};HATA_TIPI={3}",
                     birimSayisi,
                     sureUygun ? "1" : "0",
@@ -331,7 +331,7 @@ ORDER BY KSFID, HASTA_KABULID";
                     stsHatasi);
                 Console.WriteLine("KOPRU_TOKEN_DOGRUDAN={0};COZUM={1};HATA_TIPI={2}",
                     birimSayisi,
-                    encrypt,
+                    cozumSonucu,
                     cozumHatasi);
             }
             Console.WriteLine("KOPRU_BIRIM_SAYISI=" + birimSayisi);
@@ -391,8 +391,8 @@ ORDER BY KSFID, HASTA_KABULID";
         static object OzellikDegeri(object nesne, string ad)
         {
             if (nesne == null) return null;
-            PropertyInfo owner = nesne.GetType().GetProperty(ad, BindingFlags.Public | BindingFlags.Instance);
-            return owner == null ? null : owner.GetValue(nesne, null);
+            PropertyInfo ozellik = nesne.GetType().GetProperty(ad, BindingFlags.Public | BindingFlags.Instance);
+            return ozellik == null ? null : ozellik.GetValue(nesne, null);
         }
 
         static string OzellikMetni(object nesne, string ad)

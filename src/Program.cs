@@ -67,7 +67,7 @@ namespace EskiSistemKoprusu
         /// </summary>
         private static HastaCozumSonucu muayeneHazirHasta = null;
         private static String muayeneHazirTc = null;
-        private static Int32 muayeneHazirHesap = -1;
+        private static Int32 muayeneHazirBirimId = -1;
         private static DateTime muayeneHazirZaman = DateTime.MinValue;
 
         /// <summary>
