@@ -366,12 +366,21 @@ namespace EskiSistemKoprusu
                 // multi-line or non-ASCII text survives line-based parsing by the caller.
                 string m = HataMesaji(hata); Console.Error.WriteLine(m);
                 Console.Error.WriteLine("KOPRU_HATA_B64=" + Base64(m));
-                Console.Error.WriteLine(gercekSiraCagrisiBasladi
-                    ? "SIRA METODU ÇAĞRILDI; sonuç alınamadı. Mükerrer çağrı yapmadan kayıt kontrol edilmelidir."
-                    : (ilkAdimHastaCozumuBasladi ? "SIRA METODU ÇAĞRILMADI; DLL kişi kaydını oluşturmuş/güncellemiş olabilir."
-                       : "SIRA METODU ÇAĞRILMADI; hiçbir hasta veya sıra kaydı oluşturulmadı."));
+                Console.Error.WriteLine(SiraDurumuMesaji());
                 return 1;
             }
+        }
+
+        /// <summary>
+        /// What a failed request may have left behind, by how far the queue work had got; also
+        /// printed by the persistent bridge after each failed request.
+        /// </summary>
+        private static string SiraDurumuMesaji()
+        {
+            return gercekSiraCagrisiBasladi
+                ? "SIRA METODU ÇAĞRILDI; sonuç alınamadı. Mükerrer çağrı yapmadan kayıt kontrol edilmelidir."
+                : (ilkAdimHastaCozumuBasladi ? "SIRA METODU ÇAĞRILMADI; DLL kişi kaydını oluşturmuş/güncellemiş olabilir."
+                   : "SIRA METODU ÇAĞRILMADI; hiçbir hasta veya sıra kaydı oluşturulmadı.");
         }
 
         /// <summary>

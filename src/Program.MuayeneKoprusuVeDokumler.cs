@@ -251,10 +251,6 @@ namespace EskiSistemKoprusu
         /// </summary>
         private static int KaliciKopruCalistir(bool gercekSiraOnayi)
         {
-            Func<string> siraDurumu = () => gercekSiraCagrisiBasladi
-                ? "SIRA METODU ÇAĞRILDI; sonuç alınamadı. Mükerrer çağrı yapmadan kayıt kontrol edilmelidir."
-                : (ilkAdimHastaCozumuBasladi ? "SIRA METODU ÇAĞRILMADI; DLL kişi kaydını oluşturmuş/güncellemiş olabilir."
-                   : "SIRA METODU ÇAĞRILMADI; hiçbir hasta veya sıra kaydı oluşturulmadı.");
             // The four cache fields are reset together, as their declaration asks.
             Action onbellegiBosalt = () => { muayeneHazirHasta = null; muayeneHazirTc = null; muayeneHazirBirimId = -1; muayeneHazirZaman = DateTime.MinValue; };
             Assembly kutuphane;
@@ -284,7 +280,7 @@ namespace EskiSistemKoprusu
                 Console.Error.WriteLine("\nSONUÇ: KÖPRÜ BAŞARISIZ");
                 string m = HataMesaji(hata); Console.Error.WriteLine(m);
                 Console.Error.WriteLine("KOPRU_HATA_B64=" + Base64(m));
-                Console.Error.WriteLine(siraDurumu());
+                Console.Error.WriteLine(SiraDurumuMesaji());
                 return 1;
             }
             Console.WriteLine("KOPRU_HAZIR");
@@ -356,7 +352,7 @@ namespace EskiSistemKoprusu
                 catch (Exception hata)
                 {
                     Console.WriteLine("KOPRU_HATA_B64=" + Base64(GuvenliIlkAdimHataMesaji(HataMesaji(hata))));
-                    Console.WriteLine(siraDurumu());
+                    Console.WriteLine(SiraDurumuMesaji());
                 }
                 Console.Out.Flush();
             }
