@@ -30,7 +30,7 @@ namespace Sunucular.Veri
                 EskiBirim eb = e.Birimler.Single(x => x.Id == b.Id);
                 DateTime? bitis = t.Coz(eb.Sts);
                 y.Ekle("BIRIM", ("BIRIMID", b.Id), ("BIRIMKODU", b.Kodu), ("BIRIMADI", b.Adi), ("CKYSBIRIMKODU", eb.CkysKodu),
-                    ("STSTOKEN", bitis == null ? null : dll(Saml(b.Id, bitis.Value))), ("STSTOKENBITIS", bitis), ("DURUM", b.Durum), ("SILINDI", b.Silindi));
+                    ("STSTOKEN", bitis == null ? null : dll(Saml(b.Id, bitis.Value, t.Bugun))), ("STSTOKENBITIS", bitis), ("DURUM", b.Durum), ("SILINDI", b.Silindi));
             }
 
             // Staff, with the physicians and the nurses (ASE) of the units; former staff are passive.
@@ -105,12 +105,14 @@ namespace Sunucular.Veri
                     ("ISLEMYAPILANKISITC", l.Tc == null || l.TcAcik ? l.Tc : dll(l.Tc)), ("KAYITTARIHI", t.Gerekli(l.Kayit)));
         }
 
-        /// <summary>A SAML 2.0 assertion of the KPS STS, valid for the twelve hours up to bitis (local time).</summary>
-        private static string Saml(int birimId, DateTime bitis)
+        /// <summary>A SAML 2.0 assertion of the KPS STS, valid up to bitis (local time) from twelve hours before it,
+        /// or from the start of the load day when that is earlier, so that a token still valid is so all day.</summary>
+        private static string Saml(int birimId, DateTime bitis, DateTime bugun)
         {
             Func<DateTime, string> z = d => DateTime.SpecifyKind(d, DateTimeKind.Local).ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture);
-            return "<saml:Assertion xmlns:saml=\"urn:oasis:names:tc:SAML:2.0:assertion\" ID=\"_birim" + birimId + "\" Version=\"2.0\" IssueInstant=\"" + z(bitis.AddHours(-12)) +
-                "\"><saml:Issuer>https://kps.nvi.gov.tr/sts</saml:Issuer><saml:Conditions NotBefore=\"" + z(bitis.AddHours(-12)) + "\" NotOnOrAfter=\"" + z(bitis) +
+            DateTime verilis = bitis.AddHours(-12) < bugun ? bitis.AddHours(-12) : bugun;
+            return "<saml:Assertion xmlns:saml=\"urn:oasis:names:tc:SAML:2.0:assertion\" ID=\"_birim" + birimId + "\" Version=\"2.0\" IssueInstant=\"" + z(verilis) +
+                "\"><saml:Issuer>https://kps.nvi.gov.tr/sts</saml:Issuer><saml:Conditions NotBefore=\"" + z(verilis) + "\" NotOnOrAfter=\"" + z(bitis) +
                 "\"/></saml:Assertion>";
         }
 
